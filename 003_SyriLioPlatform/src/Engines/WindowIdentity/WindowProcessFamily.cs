@@ -1,0 +1,9 @@
+namespace SyriLio.Platform.Engines.WindowIdentity
+{
+    public enum WindowProcessFamily
+    {
+        SyriLio,
+        MediaCreationTool,
+        WindowsSetup
+    }
+}

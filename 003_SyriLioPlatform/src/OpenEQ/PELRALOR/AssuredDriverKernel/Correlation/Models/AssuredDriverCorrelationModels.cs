@@ -1,0 +1,9 @@
+namespace SyriLio.Platform.Evbedex.AssuredDriver.Correlation.Models;
+
+public enum AdeDependencyRelationship
+{
+    Target,
+    Parent,
+    Ancestor,
+    PlatformCompanion
+}

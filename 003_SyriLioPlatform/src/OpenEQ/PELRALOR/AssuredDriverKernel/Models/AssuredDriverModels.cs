@@ -1,0 +1,8 @@
+namespace SyriLio.Platform.Evbedex.AssuredDriver.Models;
+
+public enum NetworkAdapterKind
+{
+    Unknown,
+    Ethernet,
+    WiFi
+}

@@ -1,0 +1,1 @@
+namespace SyriLio.Platform.Evbedex.HardwareTruth.Discovery;

@@ -1,0 +1,8 @@
+namespace SyriLio.Platform.CanonicalArchitecture.Contracts;
+
+public enum AcceptanceOutcome
+{
+    Verified,
+    Uncertain,
+    Failed,
+}

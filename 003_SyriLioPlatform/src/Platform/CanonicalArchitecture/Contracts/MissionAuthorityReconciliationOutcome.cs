@@ -1,0 +1,8 @@
+namespace SyriLio.Platform.CanonicalArchitecture.Contracts;
+
+public enum MissionAuthorityReconciliationOutcome
+{
+    Agreement,
+    NoAuthoritativeLegacyIdentity,
+    ConflictingEvidenceReconciliationRequired,
+}

@@ -1,0 +1,9 @@
+namespace SyriLio.Platform.Engines.Assessment;
+
+public enum AssessmentStatus
+{
+    Pass,
+    ActionRequired,
+    Blocked,
+    Informational
+}

@@ -1,0 +1,6 @@
+namespace SyriLio.Platform.Contracts.Provisioning;
+
+public interface IDriverVaultReadinessProvider
+{
+    DriverVaultReadiness GetReadiness();
+}

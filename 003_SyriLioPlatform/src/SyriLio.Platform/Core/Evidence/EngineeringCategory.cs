@@ -1,0 +1,15 @@
+public enum EngineeringCategory
+{
+    General,
+    Discovery,
+    Telemetry,
+    Recovery,
+    Compatibility,
+    Media,
+    Provisioning,
+    Driver,
+    Verification,
+    Workflow,
+    Performance,
+    Security,
+}

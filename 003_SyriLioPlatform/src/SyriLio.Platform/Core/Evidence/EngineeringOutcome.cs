@@ -1,0 +1,11 @@
+public enum EngineeringOutcome
+{
+    Unknown,
+    Started,
+    InProgress,
+    Completed,
+    Verified,
+    Failed,
+    Skipped,
+    Cancelled,
+}

@@ -1,0 +1,9 @@
+public enum EngineeringSeverity
+{
+    Trace,
+    Information,
+    Verified,
+    Warning,
+    Error,
+    Critical,
+}
