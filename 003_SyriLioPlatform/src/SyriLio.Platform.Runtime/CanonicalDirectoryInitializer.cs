@@ -117,7 +117,7 @@ public sealed class CanonicalDirectoryInitializer
                 events);
 
             return Complete(operationId, started,
-                restored ? CanonicalDirectoryInitializationStatus.RolledBack : CanonicalDirectoryInitializationStatus.Failed,
+                restored ? CanonicalDirectoryInitializationStatus.FailedRolledBack : CanonicalDirectoryInitializationStatus.FailedRollbackIncomplete,
                 false, exception, events);
         }
     }

@@ -9,8 +9,6 @@ using SyriLio.Platform.Evbedex.OwnerSecurity;
 using SyriLio.Platform.Evbedex.HardwareTruth.Contracts;
 using SyriLio.Platform.Evbedex.HardwareTruth.Services;
 using SyriLio.Platform.Contracts.Instrumentation;
-using SyriLio.Platform.Contracts.Mission;
-using SyriLio.Platform.Contracts.Updater;
 using SyriLio.Platform.Engines.Mission;
 using SyriLio.Platform.Engines.InstrumentationDiscovery;
 using SyriLio.Platform.Engines.Updater;
@@ -80,7 +78,7 @@ namespace SyriLio.Platform
                 return;
 
             var trust = OwnerExitTrustEvaluator.Evaluate(MissionEngine.Snapshot, OperationalStateStore.State);
-            if (!trust.CanExit)
+            if (!trust.CanLeave)
             {
                 ResidentHost?.RestoreCockpit();
                 MessageBox.Show(

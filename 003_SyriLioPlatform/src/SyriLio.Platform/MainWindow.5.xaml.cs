@@ -11,48 +11,16 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Windows.Interop;
-using Internal.AppxPackaging.Interop;
-using LibreHardwareMonitor.Hardware;
-using MyCockpit.Native;
-using SyriLio.Platform.Configuration;
-using SyriLio.Platform.Engines.Appx;
-using SyriLio.Platform.Engines.ClaimVerification;
-using SyriLio.Platform.Engines.Control;
 using SyriLio.Platform.Engines.Compatibility;
-using SyriLio.Platform.Engines.Display;
-using SyriLio.Platform.Engines.Environment;
-using SyriLio.Platform.Engines.Evidence;
-using SyriLio.Platform.Engines.Hardware;
-using SyriLio.Platform.Engines.Hostile;
-using SyriLio.Platform.Engines.Installation;
 using SyriLio.Platform.Engines.Licensing;
-using SyriLio.Platform.Engines.Maintenance;
 using SyriLio.Platform.Engines.Mission;
-using SyriLio.Platform.Engines.Peripheral;
-using SyriLio.Platform.Engines.Platform;
-using SyriLio.Platform.Engines.Post;
 using SyriLio.Platform.Engines.Provisioning;
 using SyriLio.Platform.Engines.Recovery;
-using SyriLio.Platform.Engines.Restore;
-using SyriLio.Platform.Engines.Runtime;
-using SyriLio.Platform.Engines.Servicing;
-using SyriLio.Platform.Engines.Smoke;
-using SyriLio.Platform.Engines.Surface;
-using SyriLio.Platform.Engines.Telemetry;
-using SyriLio.Platform.Engines.Tuneup;
-using SyriLio.Platform.Engines.Tweaks;
-using SyriLio.Platform.Engines.Updates;
-using SyriLio.Platform.Engines.WindowsOfficial;
-using SyriLio.Platform.Engines.Workflow;
-using SyriLio.Platform.Engines.Uninstall;
 using SyriLio.Platform.Services;
 using SyriLio.Platform.Views;
 using SyriLio.Platform.Views.Provisioning;
-using SyriLio.Platform.ViewModels;
 using SyriLio.Platform.Evbedex.Continuity;
 using SyriLio.Platform.Evbedex.OwnerTrust;
-using SyriLio.Platform.Evbedex.Recovery;
-
 namespace SyriLio.Platform
 {
     public partial class MainWindow : Window
@@ -71,7 +39,7 @@ namespace SyriLio.Platform
                 var requirement = await engine.AdjudicateRequirementAsync(cancellationToken);
                 var preRestartStep = ProvisioningMissionCatalog.Resolve("pre-provision restart requirement");
 
-                if (requirement.Disposition == PreProvisionRestartDisposition.NoRestartRequired
+                if (requirement.Disposition == PreProvisionRestartDisposition.NotRequired
                     && requirement.SuccessorEligible)
                 {
                     var windowsServicing = ProvisioningMissionCatalog.Resolve("full Tune-Up");

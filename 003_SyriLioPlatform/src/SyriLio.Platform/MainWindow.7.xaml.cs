@@ -7,14 +7,8 @@ using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Engines.Mission;
-using SyriLio.Platform.Services.Legacy;
 using SyriLio.Platform.Evbedex;
 using SyriLio.Platform.Evbedex.Continuity;
-using SyriLio.Platform.Evbedex.Explanations;
-using SyriLio.Platform.Evbedex.Media;
-using SyriLio.Platform.Evbedex.Pipelines;
-using SyriLio.Platform.Evbedex.Profiles;
-
 namespace SyriLio.Platform
 {
     public partial class MainWindow

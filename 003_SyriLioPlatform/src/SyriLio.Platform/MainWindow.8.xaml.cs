@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SyriLio.Platform.Engines.Audit;
 using SyriLio.Platform.Engines.PostProvision;
 using SyriLio.Platform.Engines.Mission;
 using SyriLio.Platform.Engines.Provisioning;

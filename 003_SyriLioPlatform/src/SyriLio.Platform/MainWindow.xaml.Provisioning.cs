@@ -14,14 +14,8 @@ using SyriLio.Platform.Engines;
 using SyriLio.Platform.Engines.MediaAcquisition;
 using SyriLio.Platform.Engines.Mission;
 using SyriLio.Platform.Engines.Provisioning;
-using SyriLio.Platform.Engines.Runtime;
-using SyriLio.Platform.Engines.SourceAwarenessCenter;
-using SyriLio.Platform.Engines.Tools;
 using SyriLio.Platform.EventArchitecture.Events;
-using SyriLio.Platform.EventArchitecture.Executive;
-using SyriLio.Platform.Models;
 using SyriLio.Platform.Services;
-using SyriLio.Platform.Support;
 using SyriLio.Platform.Evbedex.Continuity;
 using SyriLio.Platform.Evbedex.OwnerTrust;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using SyriLio.Platform.Engines.Compatibility;
-using SyriLio.Platform.Engines.HardwareDiscovery;
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Runtime;
 

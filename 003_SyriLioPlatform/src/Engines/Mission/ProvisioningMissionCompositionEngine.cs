@@ -1,12 +1,8 @@
 using SyriLio.Platform.Engines.Compatibility;
-using SyriLio.Platform.Engines.HardwareDiscovery;
-using SyriLio.Platform.Engines.Mission.Compiler;
 using SyriLio.Platform.Engines.Provisioning;
-using SyriLio.Platform.Engines.Restore;
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Runtime;
 using SyriLio.Platform.Evbedex.AssuredDriver.Contracts;
-using SyriLio.Platform.Evbedex.AssuredDriver.Cost;
 using SyriLio.Platform.Evbedex.AssuredDriver.Models;
 using SyriLio.Platform.Evbedex.HardwareTruth.Contracts;
 

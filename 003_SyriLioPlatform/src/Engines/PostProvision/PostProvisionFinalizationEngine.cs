@@ -1,11 +1,8 @@
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using SyriLio.Platform.Engines.Compatibility;
-using SyriLio.Platform.Engines.HardwareDiscovery;
 using SyriLio.Platform.Engines.Mission;
-using SyriLio.Platform.Engines.PostProvision.Diagnostics;
 using SyriLio.Platform.Engines.Provisioning;
-using SyriLio.Platform.Engines.WindowsInstallation;
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Runtime;
 using SyriLio.Platform.Evbedex.AssuredDriver.Acquisition.Contracts;

@@ -2,34 +2,18 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using SyriLio.Platform.Analyzers;
-using SyriLio.Platform.Actions;
-using SyriLio.Platform.Core.Interfaces;
 using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using SyriLio.Platform.CommandCenter;
-using SyriLio.Platform.Controllers;
-using SyriLio.Platform.Core;
-using SyriLio.Platform.DSET;
-using SyriLio.Platform.DSET.Catalog;
-using SyriLio.Platform.DSET.Security;
-using SyriLio.Platform.Engines.Activation;
-using SyriLio.Platform.Engines.Boot;
-using SyriLio.Platform.Engines.Continuity;
 using SyriLio.Platform.Engines.HardwareTruth;
 using SyriLio.Platform.EventArchitecture.Events;
-using SyriLio.Platform.Launcher;
 using SyriLio.Platform.Modules;
 using SyriLio.Platform.Runtime;
-using SyriLio.Platform.Telemetry;
 using SyriLio.Platform.Evbedex;
 using SyriLio.Platform.Evbedex.Settings;
-using SyriLio.Platform.Evbedex.Entitlement;
-
 namespace SyriLio.Platform;
 
 public partial class MainWindow : Window

@@ -1,6 +1,5 @@
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Runtime;
-using SyriLio.Platform.Evbedex.DriverDependencyIntelligence.Graph;
 using SyriLio.Platform.Evbedex.DriverDependencyIntelligence.Models;
 using System.Collections.Concurrent;
 using System.Text.Json;

@@ -1,7 +1,6 @@
 using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Win32;
-using SyriLio.Platform.Engines.System;
 using SyriLio.Platform.Engines.TuneUp;
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Runtime;

@@ -1,11 +1,5 @@
 namespace SyriLio.Platform.Engines.InstrumentationDiscovery;
 
-public sealed record CpuTelemetry(string? Name, int PhysicalCores, int LogicalProcessors, double? CoreBaselineMhz, double? ProcessorTemperatureCelsius, double? ProcessorLoadPercent, string? BaselineSource, string? TemperatureSource);
-
-public sealed record MemoryTelemetry(double? TotalPhysicalGigabytes, double? FreePhysicalGigabytes, double? PercentUsed, string? MemoryCondition);
-
-public sealed record DiskTelemetry(string? Name, string? Model, double? TotalSpaceGigabytes, double? FreeSpaceGigabytes, double? ReadBytesPerSecond, double? WriteBytesPerSecond, double? ActiveTimePercent, double? AverageResponseTimeMs);
-
 public sealed record NetworkTelemetry(string? AdapterName, double? DownloadBytesPerSecond, double? UploadBytesPerSecond, bool IsConnected, string? LocalIpAddress, long? LinkSpeedBitsPerSecond, long? SessionBytesReceived, long? SessionBytesSent);
 
 public sealed record GpuTelemetry(string? Name, double? LoadPercent, double? TemperatureCelsius);

@@ -1,5 +1,3 @@
-using SyriLio.Platform.Evbedex.Provisioning;
-
 namespace SyriLio.Platform.Evbedex.Continuity;
 
 /// <summary>

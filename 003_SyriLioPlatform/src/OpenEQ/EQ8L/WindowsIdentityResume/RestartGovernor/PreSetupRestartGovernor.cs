@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using System.Text.Json;
-using SyriLio.Platform.Engines.System;
 using SyriLio.Platform.EventArchitecture.Events;
 
 namespace SyriLio.Platform.Evbedex.Continuity;
