@@ -148,3 +148,9 @@ public sealed class RuntimeDirectoryInitializer
     }
 
 }
+
+public sealed record RuntimeInitializationResult(
+    string RuntimeRoot,
+    bool LegacyDetected,
+    bool MigrationPerformed,
+    int ImportedFileCount);

@@ -72,16 +72,16 @@ public static class CanonicalTopologyCutoverCoordinator
             }
 
             CanonicalTopologyCutoverReceipt receipt = new(
-                cutoverId: CutoverId,
-                cutoverVersion: CutoverVersion,
-                runId: Guid.NewGuid().ToString("N"),
-                committedAt: DateTimeOffset.UtcNow,
-                status: AcceptedStatus,
-                sourcePreserved: true,
-                selectionRule: "FAIL_CLOSED_NO_TIMESTAMP_FILENAME_OR_LATEST_PRECEDENCE",
-                authority: "COORDINATED_BEFORE_AFFECTED_STORE_INITIALIZATION",
-                artifacts: observations,
-                performedCutoverThisProcess: true);
+                CutoverId: CutoverId,
+                CutoverVersion: CutoverVersion,
+                RunId: Guid.NewGuid().ToString("N"),
+                AcceptedUtc: DateTimeOffset.UtcNow,
+                Status: AcceptedStatus,
+                SourcePreserved: true,
+                CollisionPolicy: "FAIL_CLOSED_NO_TIMESTAMP_FILENAME_OR_LATEST_PRECEDENCE",
+                ReaderWriterCutover: "COORDINATED_BEFORE_AFFECTED_STORE_INITIALIZATION",
+                Artifacts: observations,
+                PerformedCutoverThisProcess: true);
 
             // Receipt is authored only after every planned artifact has an
             // exact copy or a verified identical preexisting destination. It
@@ -149,19 +149,19 @@ public static class CanonicalTopologyCutoverCoordinator
             .ToArray();
 
         CanonicalTopologyCutoverFailureDiagnostic diagnostic = new(
-            diagnosticSchemaVersion: CutoverVersion,
-            diagnosticId: $"B3Q1-{DateTimeOffset.UtcNow:yyyyMMddTHHmmssfffZ}-{Guid.NewGuid():N}",
-            capturedAt: DateTimeOffset.UtcNow,
-            operation: CutoverId,
-            cutoverVersion: CutoverVersion,
-            interruptedDuringMutation: true,
-            stage: _diagnosticStage,
-            artifactId: _diagnosticArtifactId,
-            sourcePath: _diagnosticSourcePath,
-            destinationPath: _diagnosticDestinationPath,
-            receiptCreated: File.Exists(ReceiptPath),
-            exceptionChain: FlattenException(exception),
-            artifacts: artifacts);
+            SchemaVersion: CutoverVersion,
+            DiagnosticId: $"B3Q1-{DateTimeOffset.UtcNow:yyyyMMddTHHmmssfffZ}-{Guid.NewGuid():N}",
+            GeneratedAtUtc: DateTimeOffset.UtcNow,
+            CutoverId: CutoverId,
+            CutoverVersion: CutoverVersion,
+            NonAuthoritativeDiagnostic: true,
+            FailureStage: _diagnosticStage,
+            FailureArtifactId: _diagnosticArtifactId,
+            FailureSourcePath: _diagnosticSourcePath,
+            FailureDestinationPath: _diagnosticDestinationPath,
+            ReceiptAlreadyExists: File.Exists(ReceiptPath),
+            ExceptionChain: FlattenException(exception),
+            Artifacts: artifacts);
 
         string temporaryPath = $"{FailureDiagnosticPath}.tmp-{Guid.NewGuid():N}";
 
@@ -258,17 +258,17 @@ public static class CanonicalTopologyCutoverCoordinator
         }
 
         return new CanonicalTopologyArtifactDiagnostic(
-            artifactId: spec.ArtifactId,
-            sourcePath: spec.SourcePath,
-            destinationPath: spec.DestinationPath,
-            destinationTerritory: spec.DestinationTerritory,
-            sourceExists: sourceExists,
-            destinationExists: destinationExists,
-            sourceSha256: sourceSha,
-            destinationSha256: destinationSha,
-            sourceError: sourceError,
-            destinationError: destinationError,
-            state: state);
+            ArtifactId: spec.ArtifactId,
+            SourcePath: spec.SourcePath,
+            DestinationPath: spec.DestinationPath,
+            DestinationTerritory: spec.DestinationTerritory,
+            SourcePresent: sourceExists,
+            DestinationPresent: destinationExists,
+            SourceSha256: sourceSha,
+            DestinationSha256: destinationSha,
+            SourceReadError: sourceError,
+            DestinationReadError: destinationError,
+            Relationship: state);
     }
 
     private static IReadOnlyList<CanonicalTopologyExceptionDiagnostic> FlattenException(
@@ -280,9 +280,9 @@ public static class CanonicalTopologyCutoverCoordinator
         while (current is not null)
         {
             chain.Add(new CanonicalTopologyExceptionDiagnostic(
-                type: current.GetType().FullName ?? current.GetType().Name,
-                message: current.Message,
-                hResult: current.HResult));
+                ExceptionType: current.GetType().FullName ?? current.GetType().Name,
+                Message: current.Message,
+                HResult: current.HResult));
 
             current = current.InnerException;
         }
@@ -391,10 +391,10 @@ public static class CanonicalTopologyCutoverCoordinator
                 spec.SourcePath,
                 spec.DestinationPath,
                 spec.DestinationTerritory,
-                SourceExisted: false,
+                SourcePresent: false,
                 SourceSha256: null,
-                DestinationSha256: null,
-                Action: "NO_SOURCE_NO_COPY",
+                DestinationSha256AtCutover: null,
+                Disposition: "NO_SOURCE_NO_COPY",
                 SourcePreserved: true);
         }
 
@@ -448,10 +448,10 @@ public static class CanonicalTopologyCutoverCoordinator
             spec.SourcePath,
             spec.DestinationPath,
             spec.DestinationTerritory,
-            SourceExisted: true,
+            SourcePresent: true,
             SourceSha256: sourceSha,
-            DestinationSha256: destinationSha,
-            Action: action,
+            DestinationSha256AtCutover: destinationSha,
+            Disposition: action,
             SourcePreserved: true);
     }
 

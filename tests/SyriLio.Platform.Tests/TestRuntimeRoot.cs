@@ -1,0 +1,41 @@
+using System.Runtime.CompilerServices;
+using SyriLio.Platform.Runtime;
+
+namespace SyriLio.Platform.Tests;
+
+/// <summary>
+/// Points the runtime tree (LocalApplicationData, Documents) at a private temporary home before any
+/// test runs. Tests that touch it share one collection so that they do not run at the same time.
+/// </summary>
+internal static class TestRuntimeRoot
+{
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "syrilio-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", null);
+    }
+
+    public static void Reset()
+    {
+        if (Directory.Exists(RuntimePaths.ProductRoot))
+            Directory.Delete(RuntimePaths.ProductRoot, recursive: true);
+        if (Directory.Exists(RuntimePaths.LegacyDocumentsVault))
+            Directory.Delete(RuntimePaths.LegacyDocumentsVault, recursive: true);
+    }
+}
+
+[CollectionDefinition("Runtime tree")]
+public sealed class RuntimeTreeCollection;
+
+public sealed class WindowsFactAttribute : FactAttribute
+{
+    public WindowsFactAttribute()
+    {
+        if (!OperatingSystem.IsWindows())
+            Skip = "Needs Windows security identifiers.";
+    }
+}
