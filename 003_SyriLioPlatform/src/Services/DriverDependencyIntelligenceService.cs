@@ -105,7 +105,7 @@ public sealed class DriverDependencyIntelligenceService :
                     details,
                     matrix,
                     dependency.EvidenceState == DependencyEvidenceState.Insufficient
-                        ? EngineeringOutcome.Warning
+                        ? EngineeringOutcome.Degraded
                         : EngineeringOutcome.Verified,
                     correlationId,
                     dependency.Confidence,
@@ -127,7 +127,7 @@ public sealed class DriverDependencyIntelligenceService :
                 $"Acquisition={plan.AcquisitionCount} " +
                 $"Confidence={plan.Confidence:P1}",
                 plan.NetworkRecoveryPlanningReady
-                    ? EngineeringOutcome.Verified : EngineeringOutcome.Warning,
+                    ? EngineeringOutcome.Verified : EngineeringOutcome.Degraded,
                 correlationId, plan.Confidence, clock.Elapsed, report);
             PlanReady?.Invoke(plan);
             return plan;
@@ -216,8 +216,8 @@ public sealed class DriverDependencyIntelligenceService :
             Severity = outcome == EngineeringOutcome.Failed
                 ? EngineeringSeverity.Error
                 : outcome == EngineeringOutcome.Verified
-                    ? EngineeringSeverity.Success
-                    : EngineeringSeverity.Info,
+                    ? EngineeringSeverity.Verified
+                    : EngineeringSeverity.Information,
             Outcome = outcome,
             Lifecycle = outcome switch
             {

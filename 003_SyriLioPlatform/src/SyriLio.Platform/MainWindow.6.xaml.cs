@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                             : "EVBEDEX completed system preparation with items requiring review.",
                         tuneUpResult.Message,
                         "PROVISION:TUNEUP:COMPLETE",
-                        tuneUpResult.Success ? EngineeringOutcome.Progressed : EngineeringOutcome.CoveredWithWarnings);
+                        tuneUpResult.Success ? EngineeringOutcome.Completed : EngineeringOutcome.Degraded);
 
                     if (!tuneUpResult.Success)
                     {

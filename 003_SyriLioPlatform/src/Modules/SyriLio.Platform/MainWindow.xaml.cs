@@ -276,7 +276,7 @@ namespace SyriLio.Platform
                 ActionId = step.StepId,
                 Engine = step.StepId.StartsWith("PR-92", StringComparison.Ordinal) ? EngineeringEngine.HostUiEvidence : EngineeringEngine.PrivacyAction,
                 Category = step.StepId.StartsWith("PR-92", StringComparison.Ordinal) ? EngineeringCategory.Operation : EngineeringCategory.CleanupCommit,
-                Severity = outcome == EngineeringOutcome.Failed ? EngineeringSeverity.Error : lifecycle == SystoryLifecycleState.Verified ? EngineeringSeverity.Success : EngineeringSeverity.Info,
+                Severity = outcome == EngineeringOutcome.Failed ? EngineeringSeverity.Error : lifecycle == SystoryLifecycleState.Verified ? EngineeringSeverity.Verified : EngineeringSeverity.Information,
                 Outcome = outcome,
                 Lifecycle = lifecycle,
                 Action = step.StepName,

@@ -103,10 +103,10 @@ public sealed class HardwareTruthService : IHardwareTruthService
                     "",
                     $"Provider={provider.Name} Duration={result.Observation.Duration.TotalMilliseconds:N0}ms Success={result.Observation.Success}",
                     result.Observation.Success
-                        ? EngineeringOutcome.Succeeded
+                        ? EngineeringOutcome.Completed
                         : EngineeringOutcome.Failed,
                     result.Observation.Success
-                        ? SystoryLifecycleState.Established
+                        ? SystoryLifecycleState.Verified
                         : SystoryLifecycleState.Failed,
                     correlationId,
                     result.Observation.Confidence,
@@ -151,9 +151,9 @@ public sealed class HardwareTruthService : IHardwareTruthService
                     : $"EEA::HardwareTruth.Degraded Confidence={snapshot.DiscoveryConfidence:P1} Correlation=PARTIAL",
                 established
                     ? EngineeringOutcome.Verified
-                    : EngineeringOutcome.Succeeded,
+                    : EngineeringOutcome.Completed,
                 established
-                    ? SystoryLifecycleState.Established
+                    ? SystoryLifecycleState.Verified
                     : SystoryLifecycleState.Degraded,
                 correlationId,
                 snapshot.DiscoveryConfidence,
@@ -227,7 +227,7 @@ public sealed class HardwareTruthService : IHardwareTruthService
                     ? EngineeringSeverity.Critical
                     : lifecycle == SystoryLifecycleState.Verified
                         ? EngineeringSeverity.Verified
-                        : EngineeringSeverity.Normal,
+                        : EngineeringSeverity.Information,
 
             Outcome = outcome,
             Lifecycle = lifecycle,

@@ -347,7 +347,7 @@ namespace SyriLio.Platform
                     "Hardware Truth Dependency Satisfied",
                     $"Telemetry readiness resolved {telemetryPrerequisite.State} before Hardware Truth evaluation.",
                     telemetryPrerequisite.State == TelemetryReadinessState.Ready
-                        ? EngineeringSeverity.Success
+                        ? EngineeringSeverity.Verified
                         : EngineeringSeverity.Warning,
                     telemetryPrerequisite.State == TelemetryReadinessState.Ready
                         ? EngineeringOutcome.Completed

@@ -68,8 +68,8 @@ public sealed class LicensingEngine : ILicensingEngine
             Engine = EngineeringEngine.Licensing,
             Category = EngineeringCategory.Security,
             Severity = outcome is EngineeringOutcome.Failed ? EngineeringSeverity.Error :
-                outcome is EngineeringOutcome.Verified ? EngineeringSeverity.Success :
-                EngineeringSeverity.Info,
+                outcome is EngineeringOutcome.Verified ? EngineeringSeverity.Verified :
+                EngineeringSeverity.Information,
             Outcome = outcome,
             Lifecycle = EngineeringLifecyclePolicy.FromOutcome(outcome),
             Title = title,

@@ -12,4 +12,6 @@ public enum EngineeringCategory
     Workflow,
     Performance,
     Security,
+    Operation,
+    CleanupCommit,
 }

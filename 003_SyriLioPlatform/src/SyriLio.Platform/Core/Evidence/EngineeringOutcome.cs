@@ -8,4 +8,8 @@ public enum EngineeringOutcome
     Failed,
     Skipped,
     Cancelled,
+    Degraded,
+    Unavailable,
+    Blocked,
+    ActionRequired,
 }

@@ -313,8 +313,8 @@ public sealed class TelemetryHub
             Severity = lifecycle == SystoryLifecycleState.Degraded
                 ? EngineeringSeverity.Warning
                 : lifecycle == SystoryLifecycleState.Verified
-                    ? EngineeringSeverity.Passed
-                    : EngineeringSeverity.Info,
+                    ? EngineeringSeverity.Verified
+                    : EngineeringSeverity.Information,
 
             Outcome = outcome,
             Lifecycle = lifecycle,

@@ -349,10 +349,10 @@ public sealed class GenesisMissionEngine
             Engine = EngineeringEngine.EvbedexMission,
             Category = EngineeringCategory.Workflow,
             Severity = entry.Status == GenesisStepStatus.Failed
-                ? EngineeringSeverity.Failed
+                ? EngineeringSeverity.Error
                 : entry.Status == GenesisStepStatus.Completed
-                    ? EngineeringSeverity.Success
-                    : EngineeringSeverity.Info,
+                    ? EngineeringSeverity.Verified
+                    : EngineeringSeverity.Information,
             Outcome = outcome,
             Lifecycle = lifecycle,
             Title = $"{entry.StepId} • {entry.Status}",

@@ -514,8 +514,8 @@ public sealed class PreProvisionRestartReconciliationEngine
             Severity = lifecycle == SystoryLifecycleState.Degraded
                 ? EngineeringSeverity.Warning
                 : lifecycle == SystoryLifecycleState.Verified
-                    ? EngineeringSeverity.Success
-                    : EngineeringSeverity.Progress,
+                    ? EngineeringSeverity.Verified
+                    : EngineeringSeverity.Information,
             Outcome = outcome,
             Lifecycle = lifecycle,
             Title = title,

@@ -25,5 +25,9 @@ public enum EngineeringEngine
     DriveAwareness,
     HardwareTruth,
     Platform,
-    Evbedex
+    Evbedex,
+    Assessment,
+    DriverTruth,
+    HostUiEvidence,
+    PrivacyAction
 }

@@ -17,5 +17,8 @@ public enum SystoryLifecycleState
     Completed,
     Verified,
     Degraded,
-    Failed
+    Failed,
+    Preserved,
+    Skipped,
+    Unavailable
 }

@@ -124,7 +124,7 @@ public sealed class AssuredDriverService : IAssuredDriverService
             ResultingState = outcome.ToString(),
             Engine = EngineeringEngine.AssuredDriver,
             Category = EngineeringCategory.Driver,
-            Severity = outcome == EngineeringOutcome.Failed ? EngineeringSeverity.High : outcome == EngineeringOutcome.Verified ? EngineeringSeverity.Success : EngineeringSeverity.Info,
+            Severity = outcome == EngineeringOutcome.Failed ? EngineeringSeverity.Error : outcome == EngineeringOutcome.Verified ? EngineeringSeverity.Verified : EngineeringSeverity.Information,
             Outcome = outcome,
             Lifecycle = outcome == EngineeringOutcome.Verified ? SystoryLifecycleState.Verified : outcome == EngineeringOutcome.Failed ? SystoryLifecycleState.Failed : outcome == EngineeringOutcome.Started || outcome == EngineeringOutcome.InProgress ? SystoryLifecycleState.Started : SystoryLifecycleState.Completed,
             Title = title,

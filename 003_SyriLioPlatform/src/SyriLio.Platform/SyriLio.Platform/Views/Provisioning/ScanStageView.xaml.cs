@@ -891,7 +891,7 @@ public partial class ScanStageView : UserControl
             EventSemanticKey = semanticKey,
             Engine = EngineeringEngine.HardwareDiscovery,
             Category = EngineeringCategory.Discovery,
-            Severity = outcome == EngineeringOutcome.Verified ? EngineeringSeverity.Success : EngineeringSeverity.Information,
+            Severity = outcome == EngineeringOutcome.Verified ? EngineeringSeverity.Verified : EngineeringSeverity.Information,
             Outcome = outcome,
             Lifecycle = outcome switch
             {
@@ -932,7 +932,7 @@ public partial class ScanStageView : UserControl
                 ? EngineeringSeverity.Warning
                 : result.Status == AssessmentStatus.Informational
                     ? EngineeringSeverity.Information
-                    : EngineeringSeverity.Success,
+                    : EngineeringSeverity.Verified,
             Outcome = outcome,
             Lifecycle = result.IsBlocking
                 ? SystoryLifecycleState.Failed

@@ -45,7 +45,11 @@ namespace SyriLio.Platform.EventArchitecture.Events
                 [EngineeringEngine.DriveAwareness] = new("ENG-020", "Drive Awareness Engine", "MOD-CORE", "SyriLio Platform"),
                 [EngineeringEngine.HardwareTruth] = new("ENG-021", "Hardware Truth Engine", "MOD-CORE", "SyriLio Platform"),
                 [EngineeringEngine.Platform] = new("ENG-022", "Platform Coordination Engine", "MOD-CORE", "SyriLio Platform"),
-                [EngineeringEngine.Evbedex] = new("ENG-023", "EVBEDEX Coordination Engine", "MOD-CORE", "SyriLio Platform")
+                [EngineeringEngine.Evbedex] = new("ENG-023", "EVBEDEX Coordination Engine", "MOD-CORE", "SyriLio Platform"),
+                [EngineeringEngine.Assessment] = new("ENG-024", "Readiness Assessment Engine", "MOD-PROV", "Provisioning Manager"),
+                [EngineeringEngine.DriverTruth] = new("ENG-025", "Driver Truth Engine", "MOD-PROV", "Provisioning Manager"),
+                [EngineeringEngine.HostUiEvidence] = new("ENG-026", "Host UI Evidence Engine", "MOD-PROV", "Provisioning Manager"),
+                [EngineeringEngine.PrivacyAction] = new("ENG-027", "Privacy Action Engine", "MOD-PROV", "Provisioning Manager")
             };
 
         private sealed record Identity(
@@ -74,6 +78,11 @@ namespace SyriLio.Platform.EventArchitecture.Events
 
             // Cancellation is a distinct, truthful cessation, not rollback or failure.
             EngineeringOutcome.Cancelled => SystoryLifecycleState.Degraded,
+
+            EngineeringOutcome.Degraded => SystoryLifecycleState.Degraded,
+            EngineeringOutcome.ActionRequired => SystoryLifecycleState.Degraded,
+            EngineeringOutcome.Unavailable => SystoryLifecycleState.Unavailable,
+            EngineeringOutcome.Blocked => SystoryLifecycleState.Failed,
 
             EngineeringOutcome.Unknown => throw new InvalidOperationException(
                 "EngineeringOutcome.Unknown cannot be promoted into a SYSTORY lifecycle."),

@@ -432,7 +432,7 @@ public sealed class AdeAcquisitionService : IAdeAcquisitionService
             ActionId = actionId,
             Engine = EngineeringEngine.AssuredDriver,
             Category = EngineeringCategory.Driver,
-            Severity = outcome == EngineeringOutcome.Failed ? EngineeringSeverity.Error : outcome == EngineeringOutcome.Verified ? EngineeringSeverity.Success : EngineeringSeverity.Information,
+            Severity = outcome == EngineeringOutcome.Failed ? EngineeringSeverity.Error : outcome == EngineeringOutcome.Verified ? EngineeringSeverity.Verified : EngineeringSeverity.Information,
             Outcome = outcome,
             Lifecycle = outcome switch
             {
