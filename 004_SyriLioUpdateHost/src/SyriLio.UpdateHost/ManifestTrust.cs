@@ -100,7 +100,9 @@ internal static class ManifestTrust
 {
     public const int SchemaVersion = 1;
     public const string StableChannel = "stable";
-    public static readonly Uri ManifestEndpoint = new("https://api.pelralor.com/api/platform/updates/manifest", UriKind.Absolute);
+    public static readonly Uri ManifestEndpoint = new(
+        (Environment.GetEnvironmentVariable("SYRILIO_API_BASE_URL") ?? "https://api.pelralor.com").TrimEnd('/') + "/api/platform/updates/manifest",
+        UriKind.Absolute);
     private static readonly JsonSerializerOptions Json = new()
     {
         PropertyNameCaseInsensitive = false,

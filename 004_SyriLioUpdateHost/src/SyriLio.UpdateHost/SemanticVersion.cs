@@ -11,8 +11,8 @@ internal readonly record struct SemanticVersion(int Major, int Minor, int Patch,
             return false;
         }
 
-        var withoutBuild = value.Trim().Split('+', 2)[0];
-        var preReleaseSeparator = withoutBuild.Split('-', 2);
+        var withoutBuild = value.Trim().Split(new[] { '+' }, 2)[0];
+        var preReleaseSeparator = withoutBuild.Split(new[] { '-' }, 2);
         var coreParts = preReleaseSeparator[0].Split('.');
         if (coreParts.Length != 3 ||
             !int.TryParse(coreParts[0], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var major) ||
