@@ -1021,8 +1021,8 @@ public sealed class EvbedexOperationalStateStore
             state.MediaLengthBytes = null;
             state.MediaSha256 = null;
             state.MediaValidatedUtc = null;
-            if (state.ProvisioningCheckpoint >= ProvisioningCheckpoint.IsoAttached &&
-                state.ProvisioningCheckpoint <= ProvisioningCheckpoint.SetupLaunchPreparing)
+            if (state.ProvisioningCheckpoint >= ProvisioningCheckpoint.MediaAcquired &&
+                state.ProvisioningCheckpoint <= ProvisioningCheckpoint.NetworkIsolated)
             {
                 state.ProvisioningCheckpoint = ProvisioningCheckpoint.CompatibilityConfigurationApplied;
                 state.CheckpointRecordedUtc = DateTimeOffset.UtcNow;

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         PreSetupRestartGovernorDecision governorResume =
             await _preSetupRestartGovernor.ReconcileStartupAsync().ConfigureAwait(true);
 
-        if (governorResume.Disposition != PreSetupRestartGovernorStartupDisposition.Normal)
+        if (governorResume.Disposition != PreSetupRestartGovernorDisposition.NotApplicable)
         {
             ShowProvisioningStage(ProvisioningStage.Provision);
             if (!_vaultOpen)

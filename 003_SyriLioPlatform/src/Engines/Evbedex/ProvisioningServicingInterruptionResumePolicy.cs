@@ -88,7 +88,7 @@ public static class ProvisioningServicingInterruptionResumePolicy
             !state.PreSetupServicingRestartRequired
             && state.ResumeRequired
             && state.PathAStatus == ProvisioningRouteStatus.Failed
-            && state.PathBStatus == ProvisioningRouteStatus.NotStarted
+            && state.PathBStatus == ProvisioningRouteStatus.NotAttempted
             && predecessorEntry is not null
             && predecessorEntry.BootNumber < state.BootCount
             && predecessorEntry.BootNumber < snapshot.BootNumber;

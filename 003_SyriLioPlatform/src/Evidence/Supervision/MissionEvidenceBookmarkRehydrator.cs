@@ -91,7 +91,7 @@ public sealed class MissionEvidenceBookmarkRehydrator
                 {
                     evidencePath = CanonicalEvidenceSecurityPolicy.ResolveAcceptedEvidenceLocator(
                         reference.LocatorAtAcceptance,
-                        allowLegacyRegisteredPath: legacy);
+                        allowLegacyV1Compatibility: legacy);
                 }
                 catch (Exception exception)
                 {
@@ -121,7 +121,7 @@ public sealed class MissionEvidenceBookmarkRehydrator
                 bookmark,
                 verdict,
                 rehydrated,
-                LegacyCompatibility: legacy);
+                LegacyV1Compatibility: legacy);
         }
         catch (Exception exception)
         {
@@ -171,7 +171,7 @@ public sealed class MissionEvidenceBookmarkRehydrator
             {
                 verdictPath = CanonicalEvidenceSecurityPolicy.ResolveAcceptedEvidenceLocator(
                     bookmark.AcceptedVerdictLocator,
-                    allowLegacyRegisteredPath: false);
+                    allowLegacyV1Compatibility: false);
             }
             catch (Exception exception)
             {
@@ -215,7 +215,7 @@ public sealed class MissionEvidenceBookmarkRehydrator
             return Fail(MissionEvidenceRehydrationDisposition.IdentityConflict, "Accepted verdict identity does not match the mission predecessor boundary.", bookmark, verdict);
         }
 
-        if (verdict.Outcome != AcceptanceOutcome.Accepted || string.IsNullOrWhiteSpace(verdict.LegalSuccessorIdentity))
+        if (verdict.Outcome != AcceptanceOutcome.Verified || string.IsNullOrWhiteSpace(verdict.LegalSuccessorIdentity))
         {
             return Fail(MissionEvidenceRehydrationDisposition.ContractConflict, "Bookmark predecessor verdict is not a verified successor-admitting verdict.", bookmark, verdict);
         }
@@ -340,7 +340,7 @@ public sealed class MissionEvidenceBookmarkRehydrator
             bookmark,
             verdict,
             Array.Empty<RehydratedAcceptedEvidence>(),
-            LegacyCompatibility: string.Equals(bookmark?.BookmarkSchemaVersion, "1.0", StringComparison.Ordinal));
+            LegacyV1Compatibility: string.Equals(bookmark?.BookmarkSchemaVersion, "1.0", StringComparison.Ordinal));
 
 
     private sealed record AcceptanceVerdictLoad(

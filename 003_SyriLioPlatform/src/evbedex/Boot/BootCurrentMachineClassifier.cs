@@ -67,9 +67,9 @@ public static class BootCurrentMachineClassifier
 		var liveWindows11 = windowsIdentity.IsWindows11BuildFamily;
 		var verifiedSetupLineage = state.Windows11ProvisioningVerified;
 		var mvpStateAdvanced =
-			state.ProvisioningCheckpoint >= ProvisioningCheckpoint.MvpExecutionComplete ||
-			state.PathAStatus != PathStatus.NotExecuted ||
-			state.PathBStatus != PathStatus.NotExecuted;
+			state.ProvisioningCheckpoint >= ProvisioningCheckpoint.WindowsSetupCommitted ||
+			state.PathAStatus != ProvisioningRouteStatus.NotAttempted ||
+			state.PathBStatus != ProvisioningRouteStatus.NotAttempted;
 
 		if (sealedProvisioningComplete)
 		{

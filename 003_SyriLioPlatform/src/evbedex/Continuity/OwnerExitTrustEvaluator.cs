@@ -43,8 +43,8 @@ public static class OwnerExitTrustEvaluator
                 ProvisioningExactResumePolicy.Evaluate(
                     snapshot,
                     operationalState,
-                    isSetupCustodyActive: false,
-                    userRequestedPause: true);
+                    windowsSetupCustodyActive: false,
+                    requireDurableResumeMarker: true);
 
             if (!exactResume.CanResume)
             {
@@ -59,9 +59,9 @@ public static class OwnerExitTrustEvaluator
                         snapshot,
                         operationalState,
                         servicingState,
-                        setupCustodyActive: false,
-                        currentWindowsIdentityQualified: currentIdentity.BuildNumber >= 22000,
-                        userRequestedPause: true);
+                        windowsSetupCustodyActive: false,
+                        windows11AlreadyPresent: currentIdentity.BuildNumber >= 22000,
+                        requireDurableResumeMarker: true);
 
                 if (!servicingResume.CanResume)
                 {
@@ -70,8 +70,8 @@ public static class OwnerExitTrustEvaluator
                             .EvaluateContinuationTruth(
                                 snapshot,
                                 operationalState,
-                                isSetupCustodyActive: false,
-                                userRequestedPause: true);
+                                windowsSetupCustodyActive: false,
+                                requireDurableResumeMarker: true);
 
                     if (!preSetupContinuation.CanResume)
                     {
@@ -88,8 +88,7 @@ public static class OwnerExitTrustEvaluator
 
         bool executeOrVerifyInFlight =
             !string.IsNullOrWhiteSpace(snapshot.CurrentStepId) &&
-            snapshot.Status is EvbedexMissionStatus.InExecution
-                or EvbedexMissionStatus.InVerification;
+            snapshot.Status is EvbedexMissionStatus.Running;
 
         if (executeOrVerifyInFlight)
         {

@@ -23,7 +23,7 @@ public sealed record BootAuthorityPreflightResult(
         ContinuityAuthorityUsable &&
         MissionIdentityDisposition != BootMissionIdentityDisposition.Conflict &&
         BookmarkDisposition is
-            BootBookmarkDisposition.Exact or
+            BootBookmarkDisposition.Verified or
             BootBookmarkDisposition.NotRequired;
 
     public string Summary =>

@@ -76,7 +76,7 @@ public static class OwnerCommandAuthorityEvaluator
         }
 
         if (projection.CurrentOwnerActionId is not null &&
-            context.Mission.Status is EvbedexMissionStatus.Running or EvbedexMissionStatus.Waiting)
+            context.Mission.Status is EvbedexMissionStatus.Running or EvbedexMissionStatus.PauseRequested)
         {
             return Hold(
                 projection.CurrentOwnerActionId +

@@ -12,98 +12,98 @@ public static class PostProvisionMissionCatalog
 {
     public static readonly EvbedexMissionStepIdentity NetworkReset = new(
         StepId: "PR-9100",
-        Name: "Reconcile post-provision network state",
-        Phase: "POST-NETWORK");
+        StepName: "Reconcile post-provision network state",
+        SegmentId: "POST-NETWORK");
 
     public static readonly EvbedexMissionStepIdentity RebootEvidence = new(
         StepId: "PR-9110",
-        Name: "Verify physical reboot after network reset",
-        Phase: "POST-NETWORK");
+        StepName: "Verify physical reboot after network reset",
+        SegmentId: "POST-NETWORK");
 
     public static readonly EvbedexMissionStepIdentity NetworkRestored = new(
         StepId: "PR-9120",
-        Name: "Verify restored network adapter",
-        Phase: "POST-NETWORK");
+        StepName: "Verify restored network adapter",
+        SegmentId: "POST-NETWORK");
 
     public static readonly EvbedexMissionStepIdentity MvpFinalization = new(
         StepId: "PR-9130",
-        Name: "Seal Provisioning Manager 1.0 mission",
-        Phase: "POST-NETWORK");
+        StepName: "Seal Provisioning Manager 1.0 mission",
+        SegmentId: "POST-NETWORK");
 
     public static readonly EvbedexMissionStepIdentity DriverAssurance = new(
         StepId: "PR-9200",
-        Name: "Post-provision driver assurance",
-        Phase: "POST-DRIVER");
+        StepName: "Post-provision driver assurance",
+        SegmentId: "POST-DRIVER");
 
     public static readonly EvbedexMissionStepIdentity DriverInventory = new(
         StepId: "PR-9205",
-        Name: "Inventory post-provision driver requirements",
-        Phase: "POST-DRIVER");
+        StepName: "Inventory post-provision driver requirements",
+        SegmentId: "POST-DRIVER");
 
     public static readonly EvbedexMissionStepIdentity DriverDecision = new(
         StepId: "PR-9210",
-        Name: "Reconcile post-provision driver requirements",
-        Phase: "POST-DRIVER");
+        StepName: "Reconcile post-provision driver requirements",
+        SegmentId: "POST-DRIVER");
 
     public static readonly EvbedexMissionStepIdentity DriverInstall = new(
         StepId: "PR-9215",
-        Name: "Install assured post-provision drivers",
-        Phase: "POST-DRIVER");
+        StepName: "Install assured post-provision drivers",
+        SegmentId: "POST-DRIVER");
 
     public static readonly EvbedexMissionStepIdentity DriverVerification = new(
         StepId: "PR-9220",
-        Name: "Verify post-provision driver assurance",
-        Phase: "POST-DRIVER");
+        StepName: "Verify post-provision driver assurance",
+        SegmentId: "POST-DRIVER");
 
     public static readonly EvbedexMissionStepIdentity WindowsUpdate = new(
         StepId: "PR-9300",
-        Name: "Govern post-provision Windows Update",
-        Phase: "POST-UPDATE");
+        StepName: "Govern post-provision Windows Update",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity UpdateDiscovery = new(
         StepId: "PR-9305",
-        Name: "Discover applicable Windows updates",
-        Phase: "POST-UPDATE");
+        StepName: "Discover applicable Windows updates",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity UpdateClassification = new(
         StepId: "PR-9310",
-        Name: "Classify and admit Windows updates",
-        Phase: "POST-UPDATE");
+        StepName: "Classify and admit Windows updates",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity UpdateInstall = new(
         StepId: "PR-9315",
-        Name: "Install admitted Windows updates",
-        Phase: "POST-UPDATE");
+        StepName: "Install admitted Windows updates",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity UpdateRebootDecision = new(
         StepId: "PR-9320",
-        Name: "Determine Windows Update reboot requirement",
-        Phase: "POST-UPDATE");
+        StepName: "Determine Windows Update reboot requirement",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity UpdateRebootEvidence = new(
         StepId: "PR-9325",
-        Name: "Verify physical reboot after Windows Update",
-        Phase: "POST-UPDATE");
+        StepName: "Verify physical reboot after Windows Update",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity UpdateRescan = new(
         StepId: "PR-9330",
-        Name: "Rescan Windows Update after install or reboot",
-        Phase: "POST-UPDATE");
+        StepName: "Rescan Windows Update after install or reboot",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity UpdateVerification = new(
         StepId: "PR-9335",
-        Name: "Verify Windows Update convergence",
-        Phase: "POST-UPDATE");
+        StepName: "Verify Windows Update convergence",
+        SegmentId: "POST-UPDATE");
 
     public static readonly EvbedexMissionStepIdentity Cleanup = new(
         StepId: "PR-9400",
-        Name: "Perform post-provision cleanup",
-        Phase: "POST-CLEANUP");
+        StepName: "Perform post-provision cleanup",
+        SegmentId: "POST-CLEANUP");
 
     public static readonly EvbedexMissionStepIdentity Finalization = new(
         StepId: "PR-9500",
-        Name: "Verify post-provision finalization",
-        Phase: "POST-FINAL");
+        StepName: "Verify post-provision finalization",
+        SegmentId: "POST-FINAL");
 
     /// <summary>
     /// Provisioning Manager 1.0's complete finite mission: these values are
@@ -184,7 +184,7 @@ public static class PostProvisionMissionCatalog
 
         if (!state.PostProvisionNetworkResetVerified
             || state.ProvisioningCheckpoint <
-                Evbedex.Continuity.ProvisioningCheckpoint.Complete)
+                Evbedex.Continuity.ProvisioningCheckpoint.MissionComplete)
         {
             return NetworkRestored;
         }

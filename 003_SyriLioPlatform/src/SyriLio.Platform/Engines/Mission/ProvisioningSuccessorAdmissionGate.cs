@@ -165,7 +165,7 @@ public sealed class ProvisioningSuccessorAdmissionGate
     private bool IsOwnerPausePendingUnsafe(EvbedexMissionSnapshot snapshot)
         => _ownerPauseIntent ||
            snapshot.PauseRequested ||
-           snapshot.Status is EvbedexMissionStatus.PausePending or EvbedexMissionStatus.Paused;
+           snapshot.Status is EvbedexMissionStatus.PauseRequested or EvbedexMissionStatus.Paused;
 
     private static string? ResolvePredecessor(EvbedexMissionSnapshot snapshot, string requestedStepId)
     {

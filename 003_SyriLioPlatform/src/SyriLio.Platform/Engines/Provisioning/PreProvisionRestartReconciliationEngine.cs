@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using Microsoft.Win32;
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Evbedex.Continuity;
 
@@ -39,7 +38,7 @@ public sealed class PreProvisionRestartReconciliationEngine
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        var observation = ObservePendingRestart();
+        var observation = WindowsServicingStateProbe.Observe();
         var current = _store.State;
         var priorEvidence = current.PreProvisionRestartEvidence ?? "<none>";
 
@@ -310,7 +309,7 @@ public sealed class PreProvisionRestartReconciliationEngine
 
         if (persisted.PreProvisionRestartRequestedBootNumber is not { } requestedBoot)
         {
-            const string hold =
+            const string missingBootHold =
                 "PR-0210 cannot verify a post-restart boundary because no PR-0200 requested Boot identity is durably recorded.";
             Publish(
                 VerificationActionId,
@@ -319,13 +318,13 @@ public sealed class PreProvisionRestartReconciliationEngine
                 EngineeringOutcome.Failed,
                 "Post-Restart Pre-Provision Verification Hold",
                 "RequestedBootMissing",
-                hold,
+                missingBootHold,
                 persisted.PreProvisionRestartEvidence ?? "<none>",
                 confidence: 0d);
             return new PreProvisionRestartResult(
                 PreProvisionRestartDisposition.Hold,
                 SuccessorEligible: false,
-                hold,
+                missingBootHold,
                 persisted.PreProvisionRestartEvidence ?? "<none>");
         }
 
@@ -359,7 +358,7 @@ public sealed class PreProvisionRestartReconciliationEngine
             $"Physical boot advanced from PR-0200 requested boot {requestedBoot} to current boot {persisted.BootCount}; PR-0210 now owns fresh servicing verification.",
             cancellationToken);
 
-        var observation = ObservePendingRestart();
+        var observation = WindowsServicingStateProbe.Observe();
         var state = _store.State;
         if (observation.IsConclusive && !observation.IsPending)
         {
@@ -415,85 +414,6 @@ public sealed class PreProvisionRestartReconciliationEngine
             observation.Evidence);
     }
 
-    /// <summary>
-    /// Enumerates the documented Windows servicing indicators. Missing keys and
-    /// values are a conclusive negative; denied or failed observations are not.
-    /// </summary>
-    private static PendingRestartObservation ObservePendingRestart()
-    {
-        var signals = new List<string>();
-        var errors = new List<string>();
-
-        ObserveKey(
-            Registry.LocalMachine,
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending",
-            "CBS:RebootPending",
-            signals,
-            errors);
-
-        ObserveKey(
-            Registry.LocalMachine,
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired",
-            "WindowsUpdate:RebootRequired",
-            signals,
-            errors);
-
-        ObserveValue(
-            Registry.LocalMachine,
-            @"SYSTEM\CurrentControlSet\Control\Session Manager",
-            "PendingFileRenameOperations",
-            "SessionManager:PendingFileRenameOperations",
-            signals,
-            errors);
-
-        var isConclusive = errors.Count == 0;
-        var isPending = signals.Count > 0;
-        var evidence = $"Pending={isPending}; Conclusive={isConclusive}; " +
-                       $"Signals={(signals.Count == 0 ? "<none>" : string.Join(",", signals))}; " +
-                       $"Errors={(errors.Count == 0 ? "<none>" : string.Join(" | ", errors))}";
-
-        return new PendingRestartObservation(isPending, isConclusive, evidence);
-    }
-
-    private static void ObserveKey(
-        RegistryKey root,
-        string path,
-        string signal,
-        List<string> signals,
-        List<string> errors)
-    {
-        try
-        {
-            using var key = root.OpenSubKey(path);
-            if (key is not null)
-                signals.Add(signal);
-        }
-        catch (Exception ex)
-        {
-            errors.Add(signal + "=" + ex.GetBaseException().Message);
-        }
-    }
-
-    private static void ObserveValue(
-        RegistryKey root,
-        string path,
-        string valueName,
-        string signal,
-        List<string> signals,
-        List<string> errors)
-    {
-        try
-        {
-            using var key = root.OpenSubKey(path);
-            if (key?.GetValue(valueName) is not null)
-                signals.Add(signal);
-        }
-        catch (Exception ex)
-        {
-            errors.Add(signal + "=" + ex.GetBaseException().Message);
-        }
-    }
-
     private void Publish(
         string actionId,
         string eventSemanticKey,
@@ -531,14 +451,6 @@ public sealed class PreProvisionRestartReconciliationEngine
             Confidence = confidence
         });
     }
-
-    /// <summary>
-    /// Immutable result of one pending-restart observation.
-    /// </summary>
-    private sealed record PendingRestartObservation(
-        bool IsPending,
-        bool IsConclusive,
-        string Evidence);
 }
 
 public enum PreProvisionRestartDisposition

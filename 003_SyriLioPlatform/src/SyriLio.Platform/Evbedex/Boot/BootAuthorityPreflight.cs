@@ -26,8 +26,7 @@ public sealed class BootAuthorityPreflight
 		var isElevated = IsCurrentProcessElevated();
 		var state = operationalStateStore.State;
 		var operationalStateConflict = operationalStateStore.LoadDisposition is
-			EvbedexOperationalStateLoadDisposition.Corrupt or
-			EvbedexOperationalStateLoadDisposition.VersionConflict;
+			EvbedexOperationalStateLoadDisposition.CorruptQuarantined;
 		var operationalStateDetail = operationalStateStore.LoadDetail;
 
 		var operationalMissionId = Normalize(state.ActiveMissionId);
@@ -46,7 +45,7 @@ public sealed class BootAuthorityPreflight
 				? string.Empty
 				: operationalMissionId;
 
-		var effectiveEngineMissionId = missionSnapshot.Status is EvbedexMissionStatus.Failed or EvbedexMissionStatus.Compromised
+		var effectiveEngineMissionId = missionSnapshot.Status is EvbedexMissionStatus.Failed
 			? (engineProvisioningMissionSealed ? engineMissionId : string.Empty)
 			: engineMissionId;
 
@@ -86,10 +85,10 @@ public sealed class BootAuthorityPreflight
 		var (bookmarkDisposition, bookmarkDetail) = EvaluateBookmark(state, effectiveOperationalMissionId);
 
 		return new BootAuthorityPreflightResult(
-			IsElevated: isElevated,
-			OperationalStateLoadDisposition: operationalStateStore.LoadDisposition,
-			OperationalStateConflict: operationalStateConflict,
-			OperationalStateDetail: operationalStateDetail,
+			ProcessTokenElevated: isElevated,
+			ContinuityDisposition: operationalStateStore.LoadDisposition,
+			ContinuityAuthorityUsable: !operationalStateConflict,
+			ContinuityDetail: operationalStateDetail,
 			MissionIdentityDisposition: missionDisposition,
 			MissionIdentityDetail: missionDetail,
 			AdjudicatedMissionId: adjudicatedMissionId,
@@ -108,7 +107,7 @@ public sealed class BootAuthorityPreflight
 			!sealedCompleteProvisioning &&
 			(state.ScanPrepareAccepted ||
 			 !string.IsNullOrWhiteSpace(state.ScanPrepareAcceptanceVerdictId) ||
-			 state.ProvisioningCheckpoint >= ProvisioningCheckpoint.ScanPrepareAccepted);
+			 state.ProvisioningCheckpoint >= ProvisioningCheckpoint.CompatibilityConfigurationApplied);
 
 		if (operationalMissionId.Length == 0)
 		{

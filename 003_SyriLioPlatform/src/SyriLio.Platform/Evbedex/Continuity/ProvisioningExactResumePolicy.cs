@@ -72,7 +72,7 @@ public static class ProvisioningExactResumePolicy
                 $"and LastTerminal='{snapshot.LastTerminalStepId ?? "<none>"}'.");
         }
 
-        if (snapshot.LastTerminalStepStatus is not (EvbedexStepStatus.Completed or EvbedexStepStatus.CompletedWithWarnings))
+        if (snapshot.LastTerminalStepStatus is not (EvbedexStepStatus.Completed or EvbedexStepStatus.AlreadySatisfied))
             return ProvisioningExactResumeDecision.Hold(
                 snapshot,
                 $"Predecessor {expectedPredecessor} is terminal as {snapshot.LastTerminalStepStatus?.ToString() ?? "<unknown>"}, not an accepted completion.");

@@ -192,7 +192,7 @@ public static class ProvisioningFinalInstallResumePolicy
                 $"Final-install resume expected terminal predecessor {predecessor}, but LastTerminal='{snapshot.LastTerminalStepId ?? "<none>"}'.");
         }
 
-        if (snapshot.LastTerminalStepStatus is not (EvbedexStepStatus.Completed or EvbedexStepStatus.CompletedWithWarnings))
+        if (snapshot.LastTerminalStepStatus is not (EvbedexStepStatus.Completed or EvbedexStepStatus.AlreadySatisfied))
         {
             return ProvisioningFinalInstallResumeDecision.Hold(
                 snapshot,

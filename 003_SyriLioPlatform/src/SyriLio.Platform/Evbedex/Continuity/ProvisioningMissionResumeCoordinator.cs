@@ -96,7 +96,7 @@ public sealed class ProvisioningMissionResumeCoordinator
         var provisioningStarted =
             state.ResumeRequired ||
             providerTouched ||
-            (int)state.ProvisioningCheckpoint >= (int)ProvisioningCheckpoint.SafetyCheckpoint;
+            (int)state.ProvisioningCheckpoint >= (int)ProvisioningCheckpoint.MediaAcquired;
 
         if (!provisioningStarted)
         {
@@ -110,7 +110,7 @@ public sealed class ProvisioningMissionResumeCoordinator
             : $"{state.ResumeReason} {selection.Reason}";
         var windowsDeploymentAlreadyStarted =
             state.Windows11ProvisioningVerified ||
-            (int)state.ProvisioningCheckpoint >= (int)ProvisioningCheckpoint.WindowsDeployment ||
+            (int)state.ProvisioningCheckpoint >= (int)ProvisioningCheckpoint.WindowsSetupLaunched ||
             state.PathAStatus == ProvisioningRouteStatus.Succeeded ||
             state.PathBStatus == ProvisioningRouteStatus.Succeeded;
 

@@ -98,7 +98,7 @@ public sealed class PreSetupRestartGovernor
         if (windowsSetupCustodyActive)
             return PreSetupRestartContinuationTruthDecision.Hold(expectedContinuation, "Windows Setup custody is active. Pre-Setup restart continuation may not reacquire mission authority while Setup owns installation custody.");
         if (state.Windows11ProvisioningVerified ||
-            state.ProvisioningCheckpoint >= EvbedexProvisioningCheckpoint.PreOobeCustodyActive)
+            state.ProvisioningCheckpoint >= ProvisioningCheckpoint.WindowsSetupCommitted)
             return PreSetupRestartContinuationTruthDecision.Hold(expectedContinuation, "The machine has crossed the Windows Setup custody boundary. Pre-Setup restart continuation is no longer admissible.");
 
         if (string.IsNullOrWhiteSpace(snapshot.MissionId) ||
@@ -120,8 +120,8 @@ public sealed class PreSetupRestartGovernor
                 expectedContinuation,
                 $"Restart continuation predecessor is not the last completed mission boundary. LastCompleted='{snapshot.LastCompletedStepId ?? "<none>"}'; LastTerminal='{snapshot.LastTerminalStepId}'.");
         if (snapshot.LastTerminalStepStatus is not (
-            SyriLio.Platform.Engines.Mission.EvbedexStepStatus.Passed or
-            SyriLio.Platform.Engines.Mission.EvbedexStepStatus.Warned))
+            SyriLio.Platform.Engines.Mission.EvbedexStepStatus.Completed or
+            SyriLio.Platform.Engines.Mission.EvbedexStepStatus.AlreadySatisfied))
             return PreSetupRestartContinuationTruthDecision.Hold(expectedContinuation, $"Restart predecessor {snapshot.LastTerminalStepId} has terminal status {snapshot.LastTerminalStepStatus?.ToString() ?? "<unknown>"}, not an accepted completion.");
         if (snapshot.LastTerminalSuccessorEligibility != SyriLio.Platform.Engines.Mission.EvbedexSuccessorEligibility.Eligible)
             return PreSetupRestartContinuationTruthDecision.Hold(expectedContinuation, $"Restart predecessor {snapshot.LastTerminalStepId} did not grant successor eligibility: {snapshot.LastTerminalSuccessorEligibility}.");
@@ -171,7 +171,7 @@ public sealed class PreSetupRestartGovernor
         }
 
         if (state.Windows11ProvisioningVerified ||
-            state.ProvisioningCheckpoint >= EvbedexProvisioningCheckpoint.PreOobeCustodyActive)
+            state.ProvisioningCheckpoint >= ProvisioningCheckpoint.WindowsSetupCommitted)
         {
             string reason = "Pre-Setup Restart Governor refuses to operate after Windows Setup custody. Exact continuation " + continuation + " remains blocked for adjudication.";
             await _store.RecordPreSetupRestartGovernorHoldAsync(reason, cancellationToken);

@@ -31,7 +31,7 @@ public sealed class ProvisioningRouteReconciler
         }
 
         CurrentWindowsIdentityEvidence os = CurrentWindowsIdentityProbe.Observe();
-        bool productWasApplied = state.ProvisioningCheckpoint >= ProvisioningCheckpoint.Path1Completed
+        bool productWasApplied = state.ProvisioningCheckpoint >= ProvisioningCheckpoint.WindowsSetupCommitted
             || state.PathAStatus != ProvisioningRouteStatus.NotAttempted
             || state.PathBStatus != ProvisioningRouteStatus.NotAttempted;
         if (os.BuildNumber >= 22000 && productWasApplied)
@@ -89,17 +89,17 @@ public sealed class ProvisioningRouteReconciler
     {
         ProvisioningRouteStatus.Failed => ProvisioningRoute.PathBLegacyCompatibility,
         ProvisioningRouteStatus.NotAttempted => ProvisioningRoute.PathAStandard,
-        ProvisioningRouteStatus.Launching or ProvisioningRouteStatus.Launched => ProvisioningRoute.PathAStandard,
+        ProvisioningRouteStatus.Launched => ProvisioningRoute.PathAStandard,
         ProvisioningRouteStatus.Succeeded => ProvisioningRoute.PathAStandard,
         _ => ProvisioningRoute.PathAStandard,
     };
 
     static ProvisioningRoute? GetPendingRoute(EvbedexOperationalState state) => state.PathBStatus switch
     {
-        ProvisioningRouteStatus.Launching or ProvisioningRouteStatus.Launched => ProvisioningRoute.PathBLegacyCompatibility,
+        ProvisioningRouteStatus.Launched => ProvisioningRoute.PathBLegacyCompatibility,
         _ => state.PathAStatus switch
         {
-            ProvisioningRouteStatus.Launching or ProvisioningRouteStatus.Launched => ProvisioningRoute.PathAStandard,
+            ProvisioningRouteStatus.Launched => ProvisioningRoute.PathAStandard,
             _ => null
         }
     };
@@ -120,7 +120,7 @@ public sealed class ProvisioningRouteReconciler
             return $"Boot {state.BootCount}: Path B selected because Path A failed. {reason}";
         }
 
-        return state.PathAStatus is ProvisioningRouteStatus.Launching or ProvisioningRouteStatus.Launched
+        return state.PathAStatus is ProvisioningRouteStatus.Launched
             ? $"Boot {state.BootCount}: Path A remains active; EVBEDEX has not observed a post-launch reboot proving failure."
             : $"Boot {state.BootCount}: Path A selected as the first provisioning route for this mission.";
     }
@@ -179,13 +179,13 @@ public sealed class ProvisioningRouteReconciler
     static string Collapse(string value)
         => string.Join(' ', value.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
 
-    static void WriteStateReport(string eventName, string detail, CurrentWindowsIdentityEvidence os, string? evidence = null)
+    void WriteStateReport(string eventName, string detail, CurrentWindowsIdentityEvidence os, string? evidence = null)
     {
         try
         {
             string directory = Path.Combine(RuntimePaths.Reports, "Provisioning Reports");
             Directory.CreateDirectory(directory);
-            EvbedexOperationalState state = App.OperationalStateStore.State;
+            EvbedexOperationalState state = _store.State;
             string path = Path.Combine(directory, $"Provisioning_State_Boot_{state.BootCount:000}_{DateTime.UtcNow:yyyyMMdd_HHmmss}.txt");
             StringBuilder builder = new();
             builder.AppendLine("SyriLio EVBEDEX Provisioning State Report");
