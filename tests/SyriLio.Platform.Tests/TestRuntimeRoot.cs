@@ -21,10 +21,24 @@ internal static class TestRuntimeRoot
 
     public static void Reset()
     {
+        // The cutover caches its accepted receipt for the process; each test starts without it.
+        typeof(CanonicalTopologyCutoverCoordinator)
+            .GetField("_cached", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .SetValue(null, null);
         if (Directory.Exists(RuntimePaths.ProductRoot))
             Directory.Delete(RuntimePaths.ProductRoot, recursive: true);
         if (Directory.Exists(RuntimePaths.LegacyDocumentsVault))
             Directory.Delete(RuntimePaths.LegacyDocumentsVault, recursive: true);
+    }
+
+    /// <summary>A runtime tree as the first run leaves it: runtime folders, protected skeleton, accepted cutover.</summary>
+    public static void ResetWithSkeleton()
+    {
+        Reset();
+        new RuntimeDirectoryInitializer().Initialize();
+        foreach (var directory in RuntimePaths.CanonicalProtectedDirectories)
+            Directory.CreateDirectory(directory);
+        CanonicalTopologyCutoverCoordinator.EnsureAccepted();
     }
 }
 
