@@ -153,7 +153,7 @@ public sealed class HardwareTruthEngine
                 diskNamesByDeviceId[deviceId] = new DiskHardwareIdentity(
                     DisplayName: displayName,
                     RawModel: model,
-                    RawManufacturer: manufacturer,
+                    Manufacturer: manufacturer,
                     InterfaceType: interfaceType,
                     MediaType: mediaType,
                     PnpDeviceId: pnpDeviceId);

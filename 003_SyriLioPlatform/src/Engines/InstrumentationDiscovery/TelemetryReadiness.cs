@@ -6,6 +6,6 @@ public sealed record TelemetryReadinessResult(
     string Evidence)
 {
     public bool Resolved =>
-        State is TelemetryReadinessState.TelemetryReady or
-                 TelemetryReadinessState.GuardianReady;
+        State is TelemetryReadinessState.Ready or
+                 TelemetryReadinessState.Degraded;
 }

@@ -32,7 +32,7 @@ public sealed class TelemetryHub
     private TelemetrySnapshot? _latestSnapshot;
 
     private TelemetryReadinessState _readiness =
-        TelemetryReadinessState.Unknown;
+        TelemetryReadinessState.Pending;
 
     private bool _firstCoherentReportPublished;
 
@@ -121,7 +121,7 @@ public sealed class TelemetryHub
                 startupEvidence = BuildEvidence(snapshot);
             }
 
-            if (_readiness == TelemetryReadinessState.Unknown
+            if (_readiness == TelemetryReadinessState.Pending
                 && _firstCoherentReportPublished)
             {
                 _readiness =
@@ -238,7 +238,7 @@ public sealed class TelemetryHub
 
             lock (_gate)
             {
-                if (_readiness == TelemetryReadinessState.Unknown)
+                if (_readiness == TelemetryReadinessState.Pending)
                 {
                     _readiness =
                         TelemetryReadinessState.Degraded;

@@ -53,7 +53,7 @@ public sealed class StorageHardwareTruthProvider : IHardwareTruthProvider
             }
 
             sw.Stop();
-            return new HardwareDiscoveryFragment(new ProviderObservation(Name, true, sw.Elapsed, 0.88, $"{devices.Count} storage devices discovered.", new Dictionary<string, string> { ["Devices"] = devices.Count.ToString(), ["MountedVolumes"] = volumeMap.Count.ToString() }), Disks: devices);
+            return new HardwareDiscoveryFragment(new ProviderObservation(Name, true, sw.Elapsed, 0.88, $"{devices.Count} storage devices discovered.", new Dictionary<string, string> { ["Devices"] = devices.Count.ToString(), ["MountedVolumes"] = volumeMap.Count.ToString() }), Storage: devices);
         }
         catch (Exception ex)
         {
@@ -132,6 +132,103 @@ public sealed class RegistryDeviceProvider : IHardwareTruthProvider
         {
             sw.Stop();
             return new HardwareDiscoveryFragment(new ProviderObservation(Name, false, sw.Elapsed, 0, "Registry device discovery failed.", new Dictionary<string, string>(), ex.Message));
+        }
+    }
+}
+
+public sealed class FirmwareSecurityProvider : IHardwareTruthProvider
+{
+    public string Name => "Firmware/TPM/SecureBoot";
+
+    public Task<HardwareDiscoveryFragment> DiscoverAsync(CancellationToken cancellationToken = default) =>
+        Task.Run(() => Discover(cancellationToken), cancellationToken);
+
+    private HardwareDiscoveryFragment Discover(CancellationToken token)
+    {
+        var sw = Stopwatch.StartNew();
+        try
+        {
+            var firmware = WmiQuery.Execute("SELECT Manufacturer,SMBIOSBIOSVersion,ReleaseDate,SerialNumber FROM Win32_BIOS")
+                .Select(x => new FirmwareIdentity(WmiQuery.Text(x, "Manufacturer"), WmiQuery.Text(x, "SMBIOSBIOSVersion"), WmiQuery.Text(x, "ReleaseDate"), WmiQuery.Text(x, "SerialNumber"), ""))
+                .FirstOrDefault();
+            token.ThrowIfCancellationRequested();
+
+            var tpm = WmiQuery.Execute("SELECT IsEnabled_InitialValue,IsActivated_InitialValue,ManufacturerVersion,SpecVersion FROM Win32_Tpm", @"root\CIMV2\Security\MicrosoftTpm")
+                .Select(x =>
+                {
+                    var enabled = WmiQuery.Bool(x, "IsEnabled_InitialValue");
+                    var activated = WmiQuery.Bool(x, "IsActivated_InitialValue");
+                    return new TpmIdentity(true, enabled && activated, enabled, activated, WmiQuery.Text(x, "ManufacturerVersion"), WmiQuery.Text(x, "SpecVersion"));
+                })
+                .FirstOrDefault() ?? new TpmIdentity(false, false, false, false, "", "");
+
+            using var secureBootKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State");
+            var secureBootValue = secureBootKey?.GetValue("UEFISecureBootEnabled");
+            var secureBoot = new SecureBootIdentity(
+                secureBootValue is not null,
+                secureBootValue is int enabledValue && enabledValue == 1,
+                secureBootKey is null ? "Registry: SecureBoot state absent (legacy BIOS or unsupported)" : "Registry: UEFISecureBootEnabled");
+
+            sw.Stop();
+            var facts = new Dictionary<string, string>
+            {
+                ["Firmware"] = firmware is null ? "Unknown" : (firmware.Manufacturer + " " + firmware.Version).Trim(),
+                ["TPM"] = tpm.Present ? $"Present; Spec={tpm.SpecificationVersion}; Ready={tpm.Ready}" : "Not observed",
+                ["SecureBoot"] = secureBoot.Supported ? (secureBoot.Enabled ? "Enabled" : "Disabled") : "Unsupported"
+            };
+            return new HardwareDiscoveryFragment(
+                new ProviderObservation(Name, true, sw.Elapsed, firmware is null ? 0.6 : 0.9, "Firmware, TPM and Secure Boot state observed.", facts),
+                Firmware: firmware,
+                Tpm: tpm,
+                SecureBoot: secureBoot);
+        }
+        catch (Exception ex)
+        {
+            sw.Stop();
+            return new HardwareDiscoveryFragment(new ProviderObservation(Name, false, sw.Elapsed, 0, "Firmware security discovery failed.", new Dictionary<string, string>(), ex.Message));
+        }
+    }
+}
+
+public sealed class LibreHardwareMonitorProvider : IHardwareTruthProvider
+{
+    public string Name => "LibreHardwareMonitor";
+
+    public Task<HardwareDiscoveryFragment> DiscoverAsync(CancellationToken cancellationToken = default) =>
+        Task.Run(() => Discover(cancellationToken), cancellationToken);
+
+    private HardwareDiscoveryFragment Discover(CancellationToken token)
+    {
+        var sw = Stopwatch.StartNew();
+        var computer = new LibreHardwareMonitor.Hardware.Computer { IsCpuEnabled = true, IsMemoryEnabled = true, IsStorageEnabled = true, IsGpuEnabled = true };
+        try
+        {
+            computer.Open();
+            var sensors = new List<SensorIdentity>();
+            foreach (var hardware in computer.Hardware)
+            {
+                token.ThrowIfCancellationRequested();
+                hardware.Update();
+                sensors.AddRange(hardware.Sensors.Select(sensor => new SensorIdentity(
+                    hardware.Name, sensor.Name, sensor.SensorType.ToString(), sensor.Value, sensor.Identifier.ToString())));
+            }
+
+            sw.Stop();
+            return new HardwareDiscoveryFragment(
+                new ProviderObservation(Name, sensors.Count > 0, sw.Elapsed, sensors.Count > 0 ? 0.7 : 0,
+                    $"{sensors.Count} sensors on {computer.Hardware.Count} hardware nodes.",
+                    new Dictionary<string, string> { ["Hardware"] = computer.Hardware.Count.ToString(), ["Sensors"] = sensors.Count.ToString() },
+                    sensors.Count > 0 ? null : "No hardware sensors are available to the sensor driver."),
+                Sensors: sensors);
+        }
+        catch (Exception ex)
+        {
+            sw.Stop();
+            return new HardwareDiscoveryFragment(new ProviderObservation(Name, false, sw.Elapsed, 0, "Sensor inventory failed.", new Dictionary<string, string>(), ex.Message));
+        }
+        finally
+        {
+            computer.Close();
         }
     }
 }
