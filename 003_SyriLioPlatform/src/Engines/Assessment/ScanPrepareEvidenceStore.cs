@@ -54,7 +54,7 @@ public sealed class ScanPrepareEvidenceStore
         var acceptance = ScanPrepareAcceptanceContract.Evaluate(
             assessment,
             state,
-            adjusted: false);
+            requireBookmark: false);
         if (!acceptance.SuccessorEligible)
         {
             throw new InvalidOperationException(
@@ -199,18 +199,18 @@ public sealed class ScanPrepareEvidenceStore
             missionId,
             "SC-0330",
             DateTimeOffset.UtcNow,
-            IntegrityCheckpointIdentities: [verdictId],
-            AcceptedEvidenceReferences: evidence,
+            AcceptanceVerdictIds: [verdictId],
+            EvidenceReferences: evidence,
             BookmarkIntegrityIdentity: string.Empty,
-            AcceptanceVerdictReference: verdictId,
-            AcceptanceVerdictLocator: verdictLocator,
-            AcceptanceVerdictIntegrityIdentity: verdictHash,
+            AcceptedVerdictIdentity: verdictId,
+            AcceptedVerdictLocator: verdictLocator,
+            AcceptedVerdictIntegrityIdentity: verdictHash,
             AcceptanceContractId: verdict.AcceptanceContractId,
             AcceptanceContractVersion: verdict.AcceptanceContractVersion,
-            AdjudicatedUtc: verdict.AdjudicatedUtc,
-            BootNumber: verdict.BootNumber,
+            AcceptedUtc: verdict.AdjudicatedUtc,
+            AcceptedBootNumber: verdict.BootNumber,
             CorrelationId: verdict.CorrelationId,
-            LegalSuccessorIdentity: verdict.LegalSuccessorIdentity);
+            AuthorizedSuccessorIdentity: verdict.LegalSuccessorIdentity);
 
         var bookmarkIntegrity = "SHA256:" + HashCanonical(bookmarkWithoutIntegrity);
         var bookmark = bookmarkWithoutIntegrity with

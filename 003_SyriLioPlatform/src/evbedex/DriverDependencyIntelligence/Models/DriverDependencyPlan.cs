@@ -15,10 +15,10 @@ public sealed record DriverDependencyPlan(
     double Confidence
 )
 {
-    public bool PlanReady => Dependencies.Any(d => d.Kind == DriverDependencyKind.BaseNetwork || d.Kind == DriverDependencyKind.ProvisionNetwork) && Dependencies.Any(d => d.Kind == DriverDependencyKind.Chipset);
+    public bool PlanReady => Dependencies.Any(d => d.Kind == DriverDependencyKind.Ethernet || d.Kind == DriverDependencyKind.WiFi) && Dependencies.Any(d => d.Kind == DriverDependencyKind.Chipset);
     public bool CriticalSearchReady => Dependencies.Where(d => d.Priority == DriverDependencyPriority.Critical).ToArray() is { Length: > 0 } critical && critical.All(d => d.SearchEligible || d.Kind == DriverDependencyKind.Chipset);
     public bool CriticalAcquisitionReady => Dependencies.Where(d => d.Priority == DriverDependencyPriority.Critical).ToArray() is { Length: > 0 } critical && critical.All(d => d.AcquisitionEligible);
-    public bool NetworkRecoveryPlanningReady => Dependencies.Where(d => d.Kind == DriverDependencyKind.BaseNetwork || d.Kind == DriverDependencyKind.ProvisionNetwork).Where(d => d.Priority == DriverDependencyPriority.Critical).ToArray() is { Length: > 0 } critical && critical.All(d => d.SearchEligible && d.EvidenceState == DependencyEvidenceState.Verified);
+    public bool NetworkRecoveryPlanningReady => Dependencies.Where(d => d.Kind == DriverDependencyKind.Ethernet || d.Kind == DriverDependencyKind.WiFi).Where(d => d.Priority == DriverDependencyPriority.Critical).ToArray() is { Length: > 0 } critical && critical.All(d => d.SearchEligible && d.EvidenceState == DependencyEvidenceState.Verified);
     public bool ProvisionRecoveryReady => NetworkRecoveryPlanningReady;
     public bool Ready => PlanReady;
 

@@ -116,8 +116,8 @@ internal static class DriverDependencyPlanner
             dependencies.Add(
                 Create(
                     intel
-                        ? DriverDependencyKind.ManagementFirmware
-                        : DriverDependencyKind.PlatformSecurity,
+                        ? DriverDependencyKind.ManagementEngine
+                        : DriverDependencyKind.PlatformSecurityProcessor,
                     DriverDependencyPriority.Recommended,
                     intel
                         ? "Intel Management Engine components"
@@ -191,7 +191,7 @@ internal static class DriverDependencyPlanner
                 adapter.AdapterKind ==
                 NetworkAdapterKind.Ethernet
                     ? DriverDependencyKind.Ethernet
-                    : DriverDependencyKind.Wifi;
+                    : DriverDependencyKind.WiFi;
 
             bool hasHardwareIdentity =
                 adapter.HardwareIds.Any(
@@ -220,8 +220,8 @@ internal static class DriverDependencyPlanner
             var evidenceState =
                 hasHardwareIdentity ||
                 operational.InterfaceMatched
-                    ? DependencyEvidenceState.Confirmed
-                    : DependencyEvidenceState.Partial;
+                    ? DependencyEvidenceState.Verified
+                    : DependencyEvidenceState.Inferred;
 
             dependencies.Add(
                 Create(
@@ -313,8 +313,8 @@ internal static class DriverDependencyPlanner
                               "required for boot access.",
                     evidenceState:
                         string.IsNullOrWhiteSpace(hardwareId)
-                            ? DependencyEvidenceState.Partial
-                            : DependencyEvidenceState.Confirmed,
+                            ? DependencyEvidenceState.Inferred
+                            : DependencyEvidenceState.Verified,
                     dependencyConfidence:
                         raid ? 0.95 : 0.80,
                     identityConfidence:
@@ -388,8 +388,8 @@ internal static class DriverDependencyPlanner
                         "display controls, and power behavior after connectivity is secured.",
                     evidenceState:
                         identityAvailable
-                            ? DependencyEvidenceState.Confirmed
-                            : DependencyEvidenceState.Partial,
+                            ? DependencyEvidenceState.Verified
+                            : DependencyEvidenceState.Inferred,
                     dependencyConfidence:
                         0.90,
                     identityConfidence:

@@ -30,7 +30,7 @@ internal static class NetworkOperationalProbe
                 DnsFunctional: false,
                 InternetReachable: false,
                 IsCurrentRouteCandidate: false,
-                LinkSpeedBps: 0,
+                LinkSpeedBitsPerSecond: 0,
                 InterfaceName: "Unknown",
                 Summary:
                     "No live Windows interface could be correlated to this driver identity.");
@@ -97,7 +97,7 @@ internal static class NetworkOperationalProbe
             DnsFunctional: dns,
             InternetReachable: internet,
             IsCurrentRouteCandidate: candidate,
-            LinkSpeedBps: nic.Speed,
+            LinkSpeedBitsPerSecond: nic.Speed,
             InterfaceName: nic.Name,
             Summary: state);
     }

@@ -500,9 +500,7 @@ public partial class ScanStageView : UserControl
         var row = _checkRows[_completedChecks];
         var blocking = result.IsBlocking;
         var preserved = result.EvidenceDisposition
-            is AssessmentEvidenceDisposition.CachedEngineeringEvidence
-            or AssessmentEvidenceDisposition.PreservedStableTruth
-            or AssessmentEvidenceDisposition.AcceptedState;
+            is AssessmentEvidenceDisposition.Observed;
         var notRequired = result.EvidenceDisposition == AssessmentEvidenceDisposition.NotRequired;
         var informational = result.Status == AssessmentStatus.Informational;
         row.Marker.Text = blocking ? "!" : preserved ? "?" : notRequired ? "-" : informational ? "•" : "✓";
@@ -699,7 +697,7 @@ public partial class ScanStageView : UserControl
             return;
         }
 
-        var isNetworkPackage = package.Kind is DriverDependencyKind.Ethernet or DriverDependencyKind.Wireless;
+        var isNetworkPackage = package.Kind is DriverDependencyKind.Ethernet or DriverDependencyKind.WiFi;
         var activity = isNetworkPackage && !_driverVaultOpenedThisAssessment
             ? DriverVaultActivityKind.Open
             : DriverVaultActivityKind.Pulse;
@@ -928,7 +926,7 @@ public partial class ScanStageView : UserControl
             EventSemanticKey = EngineeringEventSemanticCatalog.ForAssessment(result.Key),
             Engine = engine,
             Category = category,
-            Severity = result.IsBlocking || result.EvidenceDisposition is AssessmentEvidenceDisposition.CachedEngineeringEvidence or AssessmentEvidenceDisposition.PreservedStableTruth
+            Severity = result.IsBlocking || result.EvidenceDisposition is AssessmentEvidenceDisposition.Observed
                 ? EngineeringSeverity.Warning
                 : result.Status == AssessmentStatus.Informational
                     ? EngineeringSeverity.Information
@@ -936,7 +934,7 @@ public partial class ScanStageView : UserControl
             Outcome = outcome,
             Lifecycle = result.IsBlocking
                 ? SystoryLifecycleState.Failed
-                : result.EvidenceDisposition is AssessmentEvidenceDisposition.CachedEngineeringEvidence or AssessmentEvidenceDisposition.PreservedStableTruth
+                : result.EvidenceDisposition is AssessmentEvidenceDisposition.Observed
                     ? SystoryLifecycleState.Preserved
                     : result.Status == AssessmentStatus.Informational
                         ? SystoryLifecycleState.Skipped

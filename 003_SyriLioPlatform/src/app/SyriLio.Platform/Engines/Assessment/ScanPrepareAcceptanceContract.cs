@@ -58,7 +58,7 @@ public static class ScanPrepareAcceptanceContract
                 blockers.Add(check.OwnerLabel + " did not reach its required verified-pass disposition.");
             if (check.EvidenceDisposition == AssessmentEvidenceDisposition.Degraded && !check.IsBlocking)
                 warnings.Add(check.OwnerLabel + ": evidence is degraded but successor-admissible. " + check.Summary);
-            if (check.EvidenceDisposition is AssessmentEvidenceDisposition.Unavailable or AssessmentEvidenceDisposition.Stale)
+            if (check.EvidenceDisposition is AssessmentEvidenceDisposition.Unknown or AssessmentEvidenceDisposition.InsufficientEvidence)
             {
                 if (AllowedDegraded.Contains(check.Key) && !check.IsBlocking)
                     warnings.Add($"{check.OwnerLabel}: evidence remains {check.EvidenceDisposition}.");

@@ -66,7 +66,6 @@ public sealed record AdeDependencyGraph(
         Nodes.Any(node =>
             node.Proven &&
             node.Relationship is
-                AdeDependencyRelationship.ChipsetUsb or
-                AdeDependencyRelationship.PcieRootPort or
-                AdeDependencyRelationship.PlatformPower);
+                AdeDependencyRelationship.Parent or
+                AdeDependencyRelationship.Ancestor);
 }

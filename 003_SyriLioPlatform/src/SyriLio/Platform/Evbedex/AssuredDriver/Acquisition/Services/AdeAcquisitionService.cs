@@ -74,7 +74,7 @@ public sealed class AdeAcquisitionService : IAdeAcquisitionService
                 .Where(d => d.Kind is DriverDependencyKind.Ethernet or DriverDependencyKind.WiFi)
                 .Where(d => d.SearchEligible)
                 .Concat(graph.Nodes
-                    .Where(node => node.Relationship is AdeDependencyRelationship.Required or AdeDependencyRelationship.Prequisite)
+                    .Where(node => node.Relationship is AdeDependencyRelationship.Parent or AdeDependencyRelationship.Ancestor)
                     .Where(node => node.ExportEligible)
                     .Select(ToDriverDependency))
                 .GroupBy(d => d.InstalledInf + "|" + d.DeviceIdentity, StringComparer.OrdinalIgnoreCase)
@@ -105,9 +105,9 @@ public sealed class AdeAcquisitionService : IAdeAcquisitionService
             AdeAcquisitionState state = jobs.Length == 0
                 ? AdeAcquisitionState.Failed
                 : results.All(r => r.Validated)
-                    ? AdeAcquisitionState.Verified
+                    ? AdeAcquisitionState.Ready
                     : results.Any(r => r.Validated)
-                        ? AdeAcquisitionState.Staged
+                        ? AdeAcquisitionState.Partial
                         : AdeAcquisitionState.Failed;
             AdeAcquisitionSnapshot snapshot = new(
                 Guid.NewGuid(),
@@ -330,7 +330,7 @@ public sealed class AdeAcquisitionService : IAdeAcquisitionService
             node.InfName,
             true,
             node.Reason,
-            node.Proven ? DependencyEvidenceState.Proven : DependencyEvidenceState.Missing,
+            node.Proven ? DependencyEvidenceState.Verified : DependencyEvidenceState.Insufficient,
             node.Proven ? 1 : 0,
             node.Proven ? 1 : 0,
             0,

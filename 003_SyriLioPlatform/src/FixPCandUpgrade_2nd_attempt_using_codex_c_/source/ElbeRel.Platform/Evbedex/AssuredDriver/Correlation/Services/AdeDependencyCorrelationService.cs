@@ -20,7 +20,7 @@ public sealed class AdeDependencyCorrelationService : IAdeDependencyCorrelationS
 
 		foreach(DriverDependency target in plan.Dependencies
 			.Where(item => item.Priority == DriverDependencyPriority.Critical)
-			.Where(item => item.Kind is DriverDependencyKind.Network or DriverDependencyKind.StorageController)
+			.Where(item => item.Kind is DriverDependencyKind.Ethernet or DriverDependencyKind.WiFi)
 			.Where(item => item.SearchEligible)) {
 			cancellationToken.ThrowIfCancellationRequested();
 			string instanceId = FirstMeaningful(target.DeviceIdentity,target.HardwareIds.FirstOrDefault());
@@ -52,7 +52,7 @@ public sealed class AdeDependencyCorrelationService : IAdeDependencyCorrelationS
 				bool platformNode = IsPlatformNode(parentRegistration,parentKind);
 				bool exportEligible = platformNode && IsThirdPartyInf(parentRegistration.InfName);
 				bool criticalForRecovery = platformNode;
-				DriverDependencyPriority priority = exportEligible ? DriverDependencyPriority.Critical : DriverDependencyPriority.Advisory;
+				DriverDependencyPriority priority = exportEligible ? DriverDependencyPriority.Critical : DriverDependencyPriority.Optional;
 				AdeDependencyRelationship relationship = depth == 1 ? AdeDependencyRelationship.Parent : AdeDependencyRelationship.Ancestor;
 				List<string> evidence = [
 					"PnP child: " + previousInstanceId,
