@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -49,3 +50,47 @@ public sealed record WallOfLegendsHandoffResult(
     string Message,
     Uri? JoinUri = null,
     DateTimeOffset? ExpiresAt = null);
+
+/// <summary>
+/// Client of PELRALOR's Wall of Legends handoff service. The server verifies the licence proof and
+/// answers a short-lived join URI, or an outcome word that the Settings window explains.
+/// </summary>
+public sealed class WallOfLegendsApiClient
+{
+    private static readonly HttpClient SharedHttpClient = Licensing.PelralorApi.CreateClient();
+    private readonly HttpClient _httpClient;
+
+    public WallOfLegendsApiClient(HttpClient? httpClient = null)
+    {
+        _httpClient = httpClient ?? SharedHttpClient;
+    }
+
+    public async Task<WallOfLegendsHandoffResult> CreateHandoffAsync(WallOfLegendsHandoffRequest request, CancellationToken cancellationToken = default)
+    {
+        var endpoint = Licensing.PelralorApi.Endpoint("wall-of-legends/handoffs");
+        HttpResponseMessage response;
+        try
+        {
+            response = await _httpClient.PostAsJsonAsync(endpoint, request, Licensing.PelralorApi.Json, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
+        {
+            return new WallOfLegendsHandoffResult(false, "unavailable", "The Wall of Legends service could not be reached. " + exception.Message);
+        }
+
+        using (response)
+        {
+            try
+            {
+                var result = await response.Content.ReadFromJsonAsync<WallOfLegendsHandoffResult>(Licensing.PelralorApi.Json, cancellationToken).ConfigureAwait(false);
+                if (result is not null)
+                    return response.IsSuccessStatusCode ? result : result with { Success = false, JoinUri = null };
+            }
+            catch (JsonException)
+            {
+            }
+
+            return new WallOfLegendsHandoffResult(false, "unavailable", $"The Wall of Legends service answered HTTP {(int)response.StatusCode} without a readable result.");
+        }
+    }
+}

@@ -1,0 +1,104 @@
+using System.Net;
+using System.Text;
+using SyriLio.Platform.Contracts.Licensing;
+using SyriLio.Platform.Engines.Licensing;
+using SyriLio.Platform.Evbedex.Session;
+using SyriLio.Platform.Services.Licensing;
+using SyriLio.Platform.Services.WallOfLegends;
+
+namespace SyriLio.Platform.Tests;
+
+[Collection("Runtime tree")]
+public sealed class LicensingTests
+{
+    [Fact]
+    public async Task ActivationNeedsAKeyAndAServerRefusalLeavesThisComputerUnlicensed()
+    {
+        var handler = new Handler(_ => Json(HttpStatusCode.Forbidden,
+            "{\"authorized\":false,\"failureCode\":\"NOT_AUTHORIZED\",\"message\":\"This licence key is not authorized for this computer.\"}"));
+        var engine = new LicensingEngine(new HardwareFingerprintProvider(), new LicenseApiClient(new HttpClient(handler)));
+
+        var empty = await engine.ActivateAsync("  ");
+        Assert.Equal("KEY_REQUIRED", empty.FailureCode);
+        Assert.Empty(handler.Requests);
+
+        var refused = await engine.ActivateAsync(" SYR-1234-5678 ");
+        var request = Assert.Single(handler.Requests);
+        Assert.Equal("/api/platform/licenses/activate", request.Uri.AbsolutePath);
+        Assert.Contains("\"licenseKey\":\"SYR-1234-5678\"", request.Body);
+        Assert.Contains("\"fingerprintVersion\":\"SYRILIO-FP-V1\"", request.Body);
+        Assert.False(refused.IsAuthorized);
+        Assert.Null(refused.License);
+        Assert.Equal("NOT_AUTHORIZED", refused.FailureCode);
+        Assert.False(engine.IsAuthorized);
+        Assert.Null(engine.CurrentLicense);
+    }
+
+    [Fact]
+    public async Task OwnerSessionRestoresOnlyASavedLicence()
+    {
+        TestRuntimeRoot.ResetWithSkeleton();
+        var empty = new SessionManager();
+        await empty.InitializeAsync();
+        Assert.False(empty.IsRestored);
+        Assert.Null(empty.ToLicenseInfo());
+
+        var changed = 0;
+        empty.SessionChanged += (_, _) => changed++;
+        await empty.ApplyLicenseAsync(new LicenseInfo { LicenseKey = "K", FirstName = "Ada", LastName = "Lovelace", Email = "ada@example.com", Status = "Active" });
+        var restored = new SessionManager();
+        await restored.InitializeAsync();
+
+        Assert.Equal(1, changed);
+        Assert.True(restored.IsRestored);
+        Assert.Equal("Ada Lovelace", restored.Owner!.DisplayName);
+        Assert.Equal("K", restored.ToLicenseInfo()!.LicenseKey);
+    }
+
+    [Fact]
+    public async Task PurchaseStaysUnpaidAndAnUnreachableServiceThrows()
+    {
+        var client = new DesktopPurchaseClient(new HttpClient(new Handler(request => request.RequestUri!.AbsolutePath.EndsWith("/checkout")
+            ? Json(HttpStatusCode.OK, "{\"checkoutUrl\":\"https://checkout.test/c/T1\",\"purchaseToken\":\"T1\"}")
+            : Json(HttpStatusCode.OK, "{\"outcome\":\"unpaid\",\"activationLicenseKey\":null}"))));
+        var offline = new DesktopPurchaseClient(new HttpClient(new Handler(_ => throw new HttpRequestException("No route to host."))));
+
+        var checkout = await client.CreateCheckoutAsync("single", "ada@example.com", "Ada", "Lovelace");
+        var status = await client.GetStatusAsync(checkout.PurchaseToken);
+
+        Assert.Equal("https://checkout.test/c/T1", checkout.CheckoutUrl);
+        Assert.Equal("unpaid", status.Outcome);
+        Assert.Null(status.ActivationLicenseKey);
+        await Assert.ThrowsAsync<HttpRequestException>(() => offline.CreateCheckoutAsync("single", "ada@example.com", "Ada", "Lovelace"));
+    }
+
+    [Fact]
+    public async Task WallHandoffRefusalIsMappedToItsOutcome()
+    {
+        var client = new WallOfLegendsApiClient(new HttpClient(new Handler(_ => Json(HttpStatusCode.Forbidden,
+            "{\"success\":false,\"outcome\":\"not-entitled\",\"message\":\"No licence.\"}"))));
+        var profile = new WallOfLegendsPublicProfile("Desk 9", "", 2021, "Desktop", true, "Contoso", "Desk 9", "CPU", "16 GB", "GPU", "1 TB", "Windows 11");
+        var request = new WallOfLegendsHandoffRequest("K", "HASH", 1, "1.0.5",
+            new WallOfLegendsCompletionDeclaration("PR-9130", "Completed", "MissionComplete", true, true), profile);
+
+        var result = await client.CreateHandoffAsync(request);
+
+        Assert.False(result.Success);
+        Assert.Equal("not-entitled", result.Outcome);
+        Assert.Null(result.JoinUri);
+    }
+
+    private static HttpResponseMessage Json(HttpStatusCode status, string body) =>
+        new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+
+    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        public List<(Uri Uri, string Body)> Requests { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Requests.Add((request.RequestUri!, request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken)));
+            return answer(request);
+        }
+    }
+}
