@@ -23,6 +23,32 @@ public sealed class ScanStageTests
     ];
 
     [Fact]
+    public async Task BaseAssessmentReadsThisMachineAgainstTheStorageRequirement()
+    {
+        var vault = new FixedVault();
+        var roomy = await new ProvisioningAssessmentEngine(vault, requiredStorageGb: 0).RunAsync(null, CancellationToken.None);
+        var cramped = await new ProvisioningAssessmentEngine(vault, requiredStorageGb: 1_000_000).RunAsync(null, CancellationToken.None);
+
+        Assert.Equal(Keys.Take(18), roomy.Checks.Select(check => check.Key));
+        Assert.Equal(ProvisioningAssessmentEngine.OperationDescriptors.Count, Keys.Length);
+        Assert.Equal(AssessmentStatus.Pass, roomy.Checks.Single(c => c.Key == "storage.available").Status);
+        var storage = cramped.Checks.Single(c => c.Key == "storage.available");
+        Assert.Equal(AssessmentStatus.ActionRequired, storage.Status);
+        Assert.True(storage.IsBlocking);
+        Assert.True(cramped.StorageRemediationAvailable);
+        Assert.Equal(1_000_000 - cramped.AvailableStorageGb, cramped.AdditionalStorageRequiredGb, 1);
+        Assert.Contains("Driver Vault preserved: vault ready", roomy.Checks.Single(c => c.Key == "storage.cleanup").Detail);
+        if (!OperatingSystem.IsWindows())
+        {
+            // Off Windows the servicing registry cannot be read: the restart check stays unknown, not pending.
+            var restart = roomy.Checks.Single(c => c.Key == "system.pendingrestart");
+            Assert.Equal(AssessmentEvidenceDisposition.Unknown, restart.EvidenceDisposition);
+            Assert.False(restart.IsBlocking);
+            Assert.True(roomy.Checks.Single(c => c.Key == "windows.version").IsBlocking);
+        }
+    }
+
+    [Fact]
     public void AcceptanceAdmitsTheSuccessorOnlyWithoutBlockersAndWithTheCommittedBookmark()
     {
         AssessmentCheckResult Pass(string key) => new(key, key, AssessmentStatus.Pass, "ok", "ok", false,
@@ -52,6 +78,11 @@ public sealed class ScanStageTests
         Assert.False(withoutBookmark.SuccessorEligible);
         Assert.True(accepted.SuccessorEligible);
         Assert.Equal("Scan / Prepare accepted.", accepted.Summary);
+    }
+
+    private sealed class FixedVault : SyriLio.Platform.Contracts.Provisioning.IDriverVaultReadinessProvider
+    {
+        public SyriLio.Platform.Contracts.Provisioning.DriverVaultReadiness GetReadiness() => new(true, "vault ready");
     }
 
     [Fact]

@@ -136,9 +136,9 @@ public partial class MainWindow
             case AssessmentRibbonStep.Scan:
                 SetDisplayStage(MissionDisplayStage.Scan, false);
                 break;
-            case AssessmentRibbonStep.Read:
-            case AssessmentRibbonStep.Verify:
-            case AssessmentRibbonStep.Authorize:
+            case AssessmentRibbonStep.Report:
+            case AssessmentRibbonStep.Details:
+            case AssessmentRibbonStep.Ready:
                 SetDisplayStage(MissionDisplayStage.Details, false);
                 break;
         }
@@ -244,7 +244,7 @@ public partial class MainWindow
 
     private void ScanStage_DriverVaultActivity(object? sender, DriverVaultActivityEventArgs e)
     {
-        if (e.Kind == DriverVaultActivityKind.PrimerCompleted && !_vaultOpen) ToggleVault();
+        if (e.Kind == DriverVaultActivityKind.Open && !_vaultOpen) ToggleVault();
         if (_vaultOpen) PulseDriverVault();
     }
 

@@ -12,8 +12,6 @@ using SyriLio.Platform.Engines.Assessment;
 using SyriLio.Platform.Engines.Compatibility;
 using SyriLio.Platform.Engines.NetworkDiagnostics;
 using SyriLio.Platform.EventArchitecture.Events;
-using SyriLio.Platform.Modules.Provisioning.Mission;
-using SyriLio.Platform.Modules.Provisioning.Models;
 using SyriLio.Platform.Evbedex.AssuredDriver.Acquisition.Models;
 using SyriLio.Platform.Evbedex.Continuity;
 using SyriLio.Platform.Evbedex.DriverDependencyIntelligence.Models;
@@ -180,7 +178,7 @@ public partial class ScanStageView : UserControl
                 checks,
                 baseResult.RequiredStorageGb,
                 baseResult.AvailableStorageGb);
-            var acceptance = ScanPrepareAcceptanceContract.Evaluate(result, App.OperationalStateStore.State, evidenceBookmarkAvailable: false);
+            var acceptance = ScanPrepareAcceptanceContract.Evaluate(result, App.OperationalStateStore.State, requireBookmark: false);
             if (acceptance.SuccessorEligible)
             {
                 if (App.AssuredDriver.Current is null || App.DriverDependencyIntelligence.Current is null || App.AdeAcquisition.Current is null)
@@ -207,7 +205,7 @@ public partial class ScanStageView : UserControl
                         ? ScanPrepareAcceptanceContract.Evaluate(
                             result,
                             App.OperationalStateStore.State,
-                            evidenceBookmarkAvailable: true)
+                            requireBookmark: true)
                         : new ScanPrepareAcceptanceResult(false, false, [bookmarkVerification.Detail], []);
                 }
             }
@@ -550,7 +548,7 @@ public partial class ScanStageView : UserControl
                 "Your installed network devices and their current driver evidence have been identified.",
                 false,
                 AssessmentEvidenceDisposition.Verified,
-                confidence: 1)
+                Confidence: 1)
             : new AssessmentCheckResult(
                 "drivers.hardware",
                 "Network Hardware",
@@ -559,7 +557,7 @@ public partial class ScanStageView : UserControl
                 "EVBEDEX could not establish reliable network-driver identity.",
                 true,
                 AssessmentEvidenceDisposition.Verified,
-                confidence: 1);
+                Confidence: 1);
         results.Add(hardwareResult);
         ApplyCheckResult(hardwareResult);
         await NarrativePauseAsync(cancellationToken);
@@ -591,7 +589,7 @@ public partial class ScanStageView : UserControl
                 "I identified the critical network recovery packages required for this computer.",
                 false,
                 AssessmentEvidenceDisposition.Verified,
-                confidence: 1)
+                Confidence: 1)
             : new AssessmentCheckResult(
                 "drivers.network.plan",
                 "Network Recovery Drivers",
@@ -600,7 +598,7 @@ public partial class ScanStageView : UserControl
                 "EVBEDEX needs stronger driver evidence before provisioning can continue.",
                 true,
                 AssessmentEvidenceDisposition.Verified,
-                confidence: 1);
+                Confidence: 1);
         results.Add(planResult);
         ApplyCheckResult(planResult);
         await NarrativePauseAsync(cancellationToken);
@@ -640,7 +638,7 @@ public partial class ScanStageView : UserControl
                 "Driver preparation completed and the technical evidence was recorded for this provisioning mission.",
                 false,
                 AssessmentEvidenceDisposition.Verified,
-                confidence: 1)
+                Confidence: 1)
             : new AssessmentCheckResult(
                 "drivers.dependencies",
                 "Platform Dependencies",
@@ -649,7 +647,7 @@ public partial class ScanStageView : UserControl
                 "An earlier network-recovery planning result already determines whether provisioning can continue.",
                 false,
                 AssessmentEvidenceDisposition.NotRequired,
-                confidence: 0);
+                Confidence: 0);
         results.Add(dependencyResult);
         ApplyCheckResult(dependencyResult);
         await NarrativePauseAsync(cancellationToken);
@@ -672,7 +670,7 @@ public partial class ScanStageView : UserControl
                 "Available recovery driver resources were prepared and the exact engineering evidence was retained for this mission.",
                 false,
                 AssessmentEvidenceDisposition.Verified,
-                confidence: 1)
+                Confidence: 1)
             : new AssessmentCheckResult(
                 "drivers.vault",
                 "Driver Vault",
@@ -681,7 +679,7 @@ public partial class ScanStageView : UserControl
                 "An earlier network-recovery planning result already determines whether provisioning can continue.",
                 false,
                 AssessmentEvidenceDisposition.NotRequired,
-                confidence: 0);
+                Confidence: 0);
         results.Add(driverVaultResult);
         if (acquisitionCompleted) DriverVaultActivity?.Invoke(this, new(DriverVaultActivityKind.Pulse, "Readiness"));
         ApplyCheckResult(driverVaultResult);
