@@ -13,7 +13,7 @@ internal static class TestRuntimeRoot
     internal static void Initialize()
     {
         var home = Path.Combine(Path.GetTempPath(), "syrilio-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
+        Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", null);

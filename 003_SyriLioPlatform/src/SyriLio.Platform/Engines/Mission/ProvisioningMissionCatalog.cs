@@ -47,7 +47,7 @@ public static class ProvisioningMissionCatalog
 
     public static EvbedexMissionStepIdentity Resolve(
         string checkpoint,
-        ProvisioningRoute? route)
+        ProvisioningRoute? route = null)
     {
         if (!Boundaries.TryGetValue(checkpoint, out var id))
         {

@@ -1,0 +1,130 @@
+using System.Net;
+using System.Security.Cryptography;
+using SyriLio.Platform.Engines.MediaAcquisition;
+using SyriLio.Platform.Engines.Provisioning;
+using SyriLio.Platform.Engines.Recovery;
+using SyriLio.Platform.Evbedex.Continuity;
+using SyriLio.Platform.Runtime;
+
+namespace SyriLio.Platform.Tests;
+
+[Collection("Runtime tree")]
+public sealed class ProvisioningTests
+{
+    [Fact]
+    public async Task AcceptedMediaIsAdmittedAndAChangedIsoIsNot()
+    {
+        TestRuntimeRoot.ResetWithSkeleton();
+        var store = new EvbedexOperationalStateStore();
+        await store.InitializeAsync();
+        await store.AcceptFreshContinuityAsync();
+        var engine = new MctSemanticAutomationEngine(store);
+
+        var none = await engine.AdjudicateMediaSourceAsync(CancellationToken.None);
+
+        var iso = MctSemanticAutomationEngine.ManagedIsoPath;
+        File.WriteAllBytes(iso, [1, 2, 3, 4]);
+        await store.SetManagedIsoEvidenceAsync(iso, 4, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(iso))));
+        var admitted = await engine.AdjudicateMediaSourceAsync(CancellationToken.None);
+        File.WriteAllBytes(iso, [1, 2, 3, 5]);
+        var changed = await engine.ReproveAcceptedMediaAsync();
+
+        Assert.False(none.ReusableMediaAdmitted);
+        Assert.True(admitted.ReusableMediaAdmitted);
+        Assert.Equal(iso, admitted.ManagedIsoPath);
+        Assert.False(changed.ReusableMediaAdmitted);
+        Assert.Contains("content changed", changed.Detail);
+    }
+
+    [Fact]
+    public void SetupPreflightNeedsMountedSetupAndNoPendingServicing()
+    {
+        var mount = Directory.CreateTempSubdirectory("syrilio-mount-").FullName;
+        var clear = new WindowsServicingStateObservation(false, true, "clear");
+
+        var unmounted = WindowsSetupPreflightEngine.Decide("w.iso", null, clear, ProvisioningRoute.PathAStandard);
+        var noSetup = WindowsSetupPreflightEngine.Decide("w.iso", mount, clear, ProvisioningRoute.PathAStandard);
+        File.WriteAllText(Path.Combine(mount, "setup.exe"), "MZ");
+        var pending = WindowsSetupPreflightEngine.Decide("w.iso", mount, new WindowsServicingStateObservation(true, true, "CBS:RebootPending"), ProvisioningRoute.PathAStandard);
+        var ready = WindowsSetupPreflightEngine.Decide("w.iso", mount, clear, ProvisioningRoute.PathAStandard);
+
+        Assert.False(unmounted.Success);
+        Assert.False(noSetup.Success);
+        Assert.Contains("does not contain Windows Setup", noSetup.Message);
+        Assert.False(pending.Success);
+        Assert.True(pending.ServicingRestartRequired);
+        Assert.True(ready.Success);
+        Assert.Equal(Path.Combine(mount, "setup.exe"), ready.SetupPath);
+    }
+
+    [Fact]
+    public void InterruptedIsolationIsRetriedOnlyWithKnownAdaptersNoneLeftDown()
+    {
+        var started = DateTimeOffset.UtcNow;
+        var capture = new ProvisioningNetworkAdapterState(started, [new("Ethernet", "Intel I219", true), new("Wi-Fi", "AX201", true)]);
+
+        var unknown = NetworkIsolationEngine.Assess(null, started, []);
+        var leftDown = NetworkIsolationEngine.Assess(capture, started, [new("Ethernet", "Intel I219", true), new("Wi-Fi", "AX201", false)]);
+        var safe = NetworkIsolationEngine.Assess(capture, started, [new("Ethernet", "Intel I219", true), new("Wi-Fi", "AX201", true)]);
+
+        Assert.False(unknown.SafeToRetry);
+        Assert.False(leftDown.SafeToRetry);
+        Assert.Equal(["Wi-Fi"], leftDown.AdminDownAdapters);
+        Assert.True(safe.SafeToRetry);
+        Assert.Equal(2, safe.PhysicalAdapterCount);
+    }
+
+    [Fact]
+    public async Task SafetyCheckpointFailsWhenNoRestorePointCanBeMade()
+    {
+        if (OperatingSystem.IsWindows())
+            return; // A real restore point would be created on Windows.
+        var updates = new List<CedeProgressUpdate>();
+
+        var result = await new CedeSafetyCheckpointEngine().CreateAndVerifyAsync(CancellationToken.None, new SyncProgress<CedeProgressUpdate>(updates.Add));
+
+        Assert.False(result.Success);
+        Assert.Contains("could not be made", result.Message);
+        Assert.True(updates[^1].IsFailure);
+    }
+
+    [Fact]
+    public async Task FailedToolDownloadLeavesNoToolAndSaysWhy()
+    {
+        TestRuntimeRoot.ResetWithSkeleton();
+        var engine = new MediaAcquisitionEngine(new HttpClient(new StatusHandler(HttpStatusCode.ServiceUnavailable)));
+
+        var result = await engine.AcquireMediaCreationToolAsync();
+
+        Assert.False(result.Success);
+        Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage));
+        Assert.Empty(Directory.EnumerateFiles(RuntimePaths.Downloads));
+    }
+
+    [Fact]
+    public async Task RestartRequirementIsHeldWhenServicingCannotBeRead()
+    {
+        if (OperatingSystem.IsWindows())
+            return; // On Windows the registry is conclusive.
+        TestRuntimeRoot.ResetWithSkeleton();
+        var store = new EvbedexOperationalStateStore();
+        await store.InitializeAsync();
+        await store.AcceptFreshContinuityAsync();
+
+        var result = await new PreProvisionRestartReconciliationEngine(store).AdjudicateRequirementAsync();
+
+        Assert.Equal(PreProvisionRestartDisposition.Hold, result.Disposition);
+        Assert.False(result.SuccessorEligible);
+    }
+
+    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
+    }
+
+    private sealed class StatusHandler(HttpStatusCode status) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(status));
+    }
+}
