@@ -590,8 +590,7 @@ public partial class MainWindow : Window
         EvbedexMissionSnapshot mission = App.MissionEngine.Snapshot;
         bool hasCompletedSteps =
             !string.IsNullOrWhiteSpace(mission.LastCompletedStepId) ||
-            mission.Status is EvbedexMissionStatus.RollbackRequired or
-                EvbedexMissionStatus.Failed or
+            mission.Status is EvbedexMissionStatus.Failed or
                 EvbedexMissionStatus.Cancelled;
 
         return hasCompletedSteps

@@ -130,9 +130,9 @@ public partial class MainWindow : Window
                 ProvisioningFinalInstallResumePolicy.Evaluate(
                     mission,
                     App.OperationalStateStore.State,
-                    hasOwnedRunningHandle: true,
-                    recoverySafe: _pendingInterruptedPr2500RecoverySafe,
-                    recoveryReason: _pendingInterruptedPr2500RecoveryReason);
+                    requireDurableResumeMarker: false,
+                    interruptedIsolationOwnerSafeToRetry: _pendingInterruptedPr2500RecoverySafe,
+                    interruptedIsolationOwnerRecoveryReason: _pendingInterruptedPr2500RecoveryReason);
 
             bool authoritySetMatchesDecision = string.IsNullOrWhiteSpace(_pendingFinalInstallResumeStepId)
                 || string.Equals(
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
                     mission,
                     state,
                     OwnerExitTrustEvaluator.IsWindowsSetupCustodyActive(),
-                    hasOwnedRunningHandle: true);
+                    requireDurableResumeMarker: false);
                 return App.StartupBootAuthorityPreflight.ReconciliationEligible && baseline.CanResume;
             }
 
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                     mission,
                     App.OperationalStateStore.State,
                     OwnerExitTrustEvaluator.IsWindowsSetupCustodyActive(),
-                    hasOwnedRunningHandle: true);
+                    requireDurableResumeMarker: false);
 
             bool authoritySetMatchesDecision = string.IsNullOrWhiteSpace(_pendingExactPreSetupResumeStepId)
                 || string.Equals(
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         }
 
         if (state.Windows11ProvisioningVerified
-            || state.ProvisioningCheckpoint >= Evbedex.Continuity.ProvisioningCheckpoint.Windows11Verified
+            || state.ProvisioningCheckpoint >= Evbedex.Continuity.ProvisioningCheckpoint.WindowsSetupCommitted
             || OwnerExitTrustEvaluator.IsWindowsSetupCustodyActive())
         {
             reason = "Pre-Setup Restart Governor cannot resume after Windows Setup custody or verified Windows 11 transition.";
@@ -263,7 +263,7 @@ public partial class MainWindow : Window
                 state,
                 continuationStepId,
                 OwnerExitTrustEvaluator.IsWindowsSetupCustodyActive(),
-                hasOwnedRunningHandle: true);
+                requireDurableResumeMarker: false);
         if (!parkedSuccessorTruth.CanResume)
         {
             reason = "Governor parked-successor truth rejected the continuation. " + parkedSuccessorTruth.Reason;
@@ -397,7 +397,7 @@ public partial class MainWindow : Window
 
                 _pendingPreSetupRestartGovernorStepId = current.ContinuationStepId;
                 _pendingExactPreSetupResumeStepId = null;
-                await RunPm006MediaOnlyPassAsync(current.ContinuationStepId, launchEncapsulatedMedia: false);
+                await RunPm006MediaOnlyPassAsync(current.ContinuationStepId);
                 return true;
 
             default:
@@ -531,7 +531,7 @@ public partial class MainWindow : Window
         }
 
         EvbedexMissionStatus status = App.MissionEngine.Snapshot.Status;
-        _resumeAfterPowerRestored = status is EvbedexMissionStatus.Running or EvbedexMissionStatus.Pausing;
+        _resumeAfterPowerRestored = status is EvbedexMissionStatus.Running or EvbedexMissionStatus.PauseRequested;
         _powerPrerequisiteHold = true;
         _evbedexPauseRequested = true;
         PauseTaskClock();
@@ -544,7 +544,7 @@ public partial class MainWindow : Window
             " and stop at the next verified checkpoint.",
             "Hard stop • Reconnect AC power");
 
-        if (status is EvbedexMissionStatus.Starting or EvbedexMissionStatus.Running)
+        if (status is EvbedexMissionStatus.Ready or EvbedexMissionStatus.Running)
         {
             await App.MissionEngine.RequestPauseAsync(_provisioningCancellation?.Token ?? CancellationToken.None);
         }
@@ -572,7 +572,7 @@ public partial class MainWindow : Window
 
         _powerPrerequisiteHold = false;
         if (_resumeAfterPowerRestored
-            && App.MissionEngine.Snapshot.Status is EvbedexMissionStatus.Pausing or EvbedexMissionStatus.Paused)
+            && App.MissionEngine.Snapshot.Status is EvbedexMissionStatus.PauseRequested or EvbedexMissionStatus.Paused)
         {
             SetD2Status(
                 "Provisioning",

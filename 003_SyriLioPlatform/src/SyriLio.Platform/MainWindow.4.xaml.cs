@@ -372,8 +372,8 @@ public partial class MainWindow : Window
         }
 
         var phase = servicing.IsConclusive
-            ? SyriLio.Platform.Evbedex.Continuity.PreSetupRestartGovernorPhase.PendingRestartAuthorized
-            : SyriLio.Platform.Evbedex.Continuity.PreSetupRestartGovernorPhase.ObservingNaturalRestart;
+            ? SyriLio.Platform.Evbedex.Continuity.PreSetupRestartGovernorPhase.AwaitingOwnerRestart
+            : SyriLio.Platform.Evbedex.Continuity.PreSetupRestartGovernorPhase.Hold;
         var evidence = $"SafeBoundary={checkpoint}; ExactSuccessor={step.StepId}; Route={route?.ToString() ?? "<none>"}; ServicingConclusive={servicing.IsConclusive}; ServicingPending={servicing.IsPending}; {servicing.Evidence}";
         await App.OperationalStateStore.ArmPreSetupRestartGovernorAsync(
             step.StepId,

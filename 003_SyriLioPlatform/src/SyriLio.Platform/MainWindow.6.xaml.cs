@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             try
             {
                 var missionStatus = App.MissionEngine.Snapshot.Status;
-                if (missionStatus is EvbedexMissionStatus.Paused or EvbedexMissionStatus.Interrupted)
+                if (missionStatus is EvbedexMissionStatus.Paused)
                 {
                     if (!App.StartupBootAuthorityPreflight.ReconciliationEligible)
                     {
@@ -376,12 +376,12 @@ public partial class MainWindow : Window
                         }
 
                         var route = routeDecision.Route;
-                        var routeText = route == ProvisioningRoute.PathA
+                        var routeText = route == ProvisioningRoute.PathAStandard
                                 ? "Path A • Standard Windows 11 Setup"
                                 : "Path B • Legacy Compatibility Setup";
                         SetD2Status("Provisioning", routeText, routeDecision.Reason, "Responsive • State-aware route selected");
                         ProvisionStage.ShowProvisioningActivity(
-                            route == ProvisioningRoute.PathA ? "PATH A • MEDIA ROUTE ADMITTED" : "PATH B • MEDIA ROUTE ADMITTED",
+                            route == ProvisioningRoute.PathAStandard ? "PATH A • MEDIA ROUTE ADMITTED" : "PATH B • MEDIA ROUTE ADMITTED",
                             routeDecision.Reason,
                             "✓ Media source adjudicated",
                             mediaSourceDecision.ReusableMediaAdmitted ? "• Existing Windows 11 ISO admitted for canonical verification" : "• Microsoft media-creation branch admitted",
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
                             "Provisioning Route Selected",
                             routeText,
                             routeDecision.Reason,
-                            route == ProvisioningRoute.PathA ? "PROVISION:PATH_A:SELECTED" : "PROVISION:PATH_B:SELECTED",
+                            route == ProvisioningRoute.PathAStandard ? "PROVISION:PATH_A:SELECTED" : "PROVISION:PATH_B:SELECTED",
                             EngineeringOutcome.Verified);
 
                         var launch = await _mctSemanticAutomationEngine.LaunchAndAutomateAsync(
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
                         }
 
                         var state = App.OperationalStateStore.State;
-                        if (route == ProvisioningRoute.PathA &&
+                        if (route == ProvisioningRoute.PathAStandard &&
                             state.PathAStatus == ProvisioningRouteStatus.Failed &&
                             launch.RouteFailure &&
                             launch.ResourcesReleased)
@@ -537,7 +537,7 @@ public partial class MainWindow : Window
                         }
                         else
                         {
-                            if (route == ProvisioningRoute.PathA &&
+                            if (route == ProvisioningRoute.PathAStandard &&
                                 state.PathAStatus == ProvisioningRouteStatus.Failed &&
                                 launch.RouteFailure &&
                                 !launch.ResourcesReleased)

@@ -241,9 +241,9 @@ namespace SyriLio.Platform
 
             var engineStatus = App.MissionEngine.Snapshot.Status;
             var engineOwnsMissionSurface =
-                engineStatus == EvbedexMissionStatus.Active ||
-                engineStatus == EvbedexMissionStatus.AwaitingOwner ||
-                engineStatus == EvbedexMissionStatus.Resuming;
+                engineStatus == EvbedexMissionStatus.Running ||
+                engineStatus == EvbedexMissionStatus.Paused ||
+                engineStatus == EvbedexMissionStatus.PauseRequested;
 
             if (stage == ProvisioningStage.Provision &&
                 !_provisioningPassRunning &&

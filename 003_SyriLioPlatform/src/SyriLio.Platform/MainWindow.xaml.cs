@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Resources;
+using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using SyriLio.Platform.Engines.MediaAcquisition;
@@ -12,12 +16,195 @@ using SyriLio.Platform.Evbedex.OwnerTrust;
 using WinForms = System.Windows.Forms;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Threading;
+using SyriLio.Platform.Engines.Compatibility;
+using SyriLio.Platform.Engines.HardwareTruth;
+using SyriLio.Platform.Engines.InstrumentationDiscovery;
+using SyriLio.Platform.Engines.NetworkDiagnostics;
+using SyriLio.Platform.Engines.Recovery;
+using SyriLio.Platform.Engines.TuneUp;
+using SyriLio.Platform.Engines.Updater;
+using SyriLio.Platform.EventArchitecture.Events;
+using SyriLio.Platform.EventArchitecture.Interpretation;
+using SyriLio.Platform.Evbedex.Boot;
 
 namespace SyriLio.Platform;
 
 public partial class MainWindow : Window
 {
+    private const int HudHistoryLength = 24;
+    private const double WorkspaceOnlyBreakpoint = 1180;
+    private const double TelemetryCollapseBreakpoint = 1440;
+    private const int WmSetIcon = 0x0080;
+    private const int WmGetMinMaxInfo = 0x0024;
+    private const int WmDeviceChange = 0x0219;
+    private const int DbtDeviceArrival = 0x8000;
+    private const int DbtDeviceRemoveComplete = 0x8004;
+    private const int MonitorDefaultToNearest = 2;
+
+    private readonly HardwareTruthEngine _hardwareTruth = new();
+    private readonly EvbedexBootCoordinator _bootCoordinator = new();
+    private readonly PreSetupRestartGovernor _preSetupRestartGovernor = new(App.OperationalStateStore);
+    private readonly EngineeringEventRouter _engineeringEventRouter = EngineeringEventRouter.Instance;
+    private readonly MediaAcquisitionEngine _mediaAcquisitionEngine = new();
+    private readonly Windows11CompatibilityContingencyEngine _compatibilityContingencyEngine = new();
+    private readonly FullTuneUpEngine _fullTuneUpEngine = new();
+    private readonly MctSemanticAutomationEngine _mctSemanticAutomationEngine = new(App.OperationalStateStore);
+    private readonly CedeSafetyCheckpointEngine _cedeSafetyCheckpointEngine = new();
+    private readonly Stopwatch _missionStopwatch = new();
+    private readonly Stopwatch _d2StageStopwatch = new();
+    private readonly TaskCompletionSource<DateTimeOffset> _firstPaintReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly DispatcherTimer _provisioningTelemetryHeartbeat = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _powerTruthTimer = new() { Interval = TimeSpan.FromSeconds(5) };
+    private readonly DispatcherTimer _ownerTrustRealityTimer = new() { Interval = TimeSpan.FromSeconds(15) };
+    private readonly DispatcherTimer _evbedexDiagnosticsTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+    private readonly DispatcherTimer _d2ElapsedTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _vaultPayloadTimer = new() { Interval = TimeSpan.FromSeconds(3) };
+    private readonly Queue<double> _cpuHistory = new();
+    private readonly Queue<double> _memoryHistory = new();
+    private readonly Queue<double> _gpuHistory = new();
+    private readonly HashSet<System.Windows.Controls.StackPanel> _initializedInterpretationPanels = [];
+    private readonly Dictionary<string, DriveState> _knownDriveStates = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<MissionDisplayStage, TimeSpan> _stageDurations = [];
+    private readonly object _powerSystoryGate = new();
+
+    private string _activeDiagnosticsConsole = "Instrumentation";
+    private MissionDisplayStage _activeDisplayStage = MissionDisplayStage.Scan;
+    private string _activeInterpretationView = "Owner";
+    private ProvisioningStage _activeProvisioningStage = ProvisioningStage.Welcome;
+    private string _selectedModule = "Provisioning Manager";
+    private bool _ca126PhysicalRestartWitnessVerified;
+    private int _driveRefreshGeneration;
+    private bool _ownerAutoScroll = true;
+    private bool _engineeringAutoScroll = true;
+    private bool _matrixAutoScroll = true;
+    private int _ownerInterpretationEventCount;
+    private int _engineeringInterpretationEventCount;
+    private int _matrixInterpretationEventCount;
+    private int _evbedexDiagnosticsTapCount;
+    private int _instrumentationDiscoveryTapCount;
+    private int _hardwareTruthTapCount;
+    private int _provisioningResetTapCount;
+    private DateTime _lastEvbedexDiagnosticsTapUtc;
+    private DateTime _lastInstrumentationDiscoveryTapUtc;
+    private DateTime _lastHardwareTruthTapUtc;
+    private DateTime _lastProvisioningResetTapUtc;
+    private bool _evbedexPauseRequested;
+    private bool _evbedexPaused;
+    private DateTimeOffset? _firstPaintUtc;
+    private int _lastDriverPayloadCount = -1;
+    private int _lastReportPayloadCount = -1;
+    private bool? _lastObservedAcConnected;
+    private DateTimeOffset _lastProvisioningHeartbeatUtc;
+    private DateTimeOffset _lastTelemetrySnapshotUtc = DateTimeOffset.MinValue;
+    private string? _latestInstrumentationDiscoveryReport;
+    private LiveNetworkTruth _liveNetworkTruth = LiveNetworkTruth.Unknown("Live network truth has not been observed yet.");
+    private int _ownerTrustRealityBusy;
+    private string? _pendingExactPreSetupResumeStepId;
+    private string? _pendingFinalInstallResumeStepId;
+    private string? _pendingInterruptedPr2500RecoveryReason;
+    private bool _pendingInterruptedPr2500RecoverySafe;
+    private string? _pendingPreSetupRestartGovernorStepId;
+    private string? _pendingPreSetupServicingRecoveryIsoPath;
+    private string? _pendingPreSetupServicingRecoveryStepId;
+    private bool _plansAccessPromptedForCurrentAssessment;
+    private bool _powerPrerequisiteHold;
+    private int _powerTransitionBusy;
+    private CancellationTokenSource? _provisioningCancellation;
+    private bool _provisioningPassRunning;
+    private bool _resumeAfterPowerRestored;
+    private bool _resumePreProvisionRestartOnNextRun;
+    private bool _setupInstallationPresentationActive;
+    private bool _startupDiscoveryReady;
+    private bool _startupHardwareTruthReady;
+    private bool _startupReadyGateVerified;
+    private bool _startupSequenceCompleted;
+    private bool _startupTelemetryReady;
+    private bool _taskClockAuthorized;
+    private bool _telemetryChassisLockQueued;
+    private bool _vaultOpen;
+    private HwndSource? _windowSource;
+    private System.Drawing.Icon? _windowTaskbarIcon;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        _provisioningTelemetryHeartbeat.Tick += ProvisioningTelemetryHeartbeat_Tick;
+        _powerTruthTimer.Tick += PowerTruthTimer_Tick;
+        _ownerTrustRealityTimer.Tick += OwnerTrustRealityTimer_Tick;
+        _evbedexDiagnosticsTimer.Tick += EvbedexDiagnosticsTimer_Tick;
+        _d2ElapsedTimer.Tick += D2ElapsedTimer_Tick;
+        _vaultPayloadTimer.Tick += VaultPayloadTimer_Tick;
+        _powerTruthTimer.Start();
+        _ownerTrustRealityTimer.Start();
+        _evbedexDiagnosticsTimer.Start();
+        _d2ElapsedTimer.Start();
+        _vaultPayloadTimer.Start();
+
+        App.TelemetryHub.SnapshotUpdated += TelemetryHub_SnapshotUpdated;
+        App.InstrumentationService.DiscoveryCompleted += InstrumentationService_DiscoveryCompleted;
+        _engineeringEventRouter.InterpretationReady += EngineeringEventRouter_InterpretationReady;
+        EngineeringEventBus.Instance.Subscribe(SetupProgressEventReceived);
+        App.UpdaterEngine.AvailabilityChanged += UpdaterEngine_AvailabilityChanged;
+        App.MissionEngine.StateChanged += EvbedexMissionEngine_StateChanged;
+        App.UpdaterEngine.StartAutomaticChecks();
+
+        ShowProvisioningStage(ProvisioningStage.Welcome);
+        ApplyActiveAutoScrollState();
+        UpdateInterpretationEventCounter();
+        Loaded += MainWindow_Loaded;
+    }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr MonitorFromWindow(IntPtr hwnd, int flags);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern bool GetMonitorInfo(IntPtr hMonitor, ref MonitorInfo info);
+
+    /// <summary>The startup chain after first paint: infrastructure, durable HUD, boot sequence, resume routing.</summary>
+    private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+    {
+        Loaded -= MainWindow_Loaded;
+        await WaitForFirstPaintAsync();
+        try
+        {
+            await App.WaitForStartupInfrastructureAsync();
+        }
+        catch (Exception)
+        {
+            // App reports the infrastructure failure and shuts down.
+            return;
+        }
+
+        RestoreProvisionHudFromDurableSystory();
+        if (await RunEvbedexStartupSequenceAsync())
+        {
+            await ApplyProvisioningStartupResumeAsync();
+        }
+    }
+
+    private void UpdaterEngine_AvailabilityChanged(object? sender, UpdateAvailabilitySnapshot snapshot)
+    {
+        if (snapshot.Disposition != UpdateAvailabilityDisposition.Available || _provisioningPassRunning)
+        {
+            return;
+        }
+
+        Dispatcher.BeginInvoke(() => SetD2Status(
+            CurrentPhaseText.Text,
+            CurrentActivityText.Text,
+            $"SyriLio {snapshot.TargetVersion} is available. Open Settings > Updates when the mission allows.",
+            CurrentSystemStateText.Text));
+    }
+
+    private void SetProvisioningWaitState(int percent, string headline, string detail, string step1, string step2, string footer)
+        => ProvisionStage.ShowPostProvisionProgress(percent, headline, detail, step1, step2, string.Empty, footer);
+
     private async Task ApplyProvisioningStartupResumeAsync()
     {
         // A finished machine is not reopened into an engineering loop by stale
@@ -55,7 +242,7 @@ public partial class MainWindow : Window
 
         ProvisioningServicingInterruptionResumeDecision servicingResume =
             EvaluatePreSetupServicingInterruptionResume();
-        if (servicingResume.Disposition != ProvisioningServicingInterruptionResumeDisposition.NotServicingInterruption)
+        if (servicingResume.Disposition != ProvisioningServicingInterruptionResumeDisposition.NotApplicable)
         {
             ShowProvisioningStage(ProvisioningStage.Provision);
             if (!_vaultOpen)

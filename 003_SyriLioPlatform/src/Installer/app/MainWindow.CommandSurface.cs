@@ -354,7 +354,7 @@ public partial class MainWindow
             servicingState,
             OwnerExitTrustEvaluator.IsWindowsSetupCustodyActive(),
             currentIdentity.BuildNumber >= 22000,
-            requireExactFinalEvidence: true);
+            requireDurableResumeMarker: true);
     }
 
     private bool IsPreSetupServicingRecoveryRequested()
@@ -474,7 +474,7 @@ public partial class MainWindow
             missionSnapshot,
             App.OperationalStateStore.State,
             OwnerExitTrustEvaluator.IsWindowsSetupCustodyActive(),
-            requireExactBootMediaFinalEvidence: true);
+            requireDurableResumeMarker: true);
         bool successorMatches = string.IsNullOrWhiteSpace(_pendingExactPreSetupResumeStepId) ||
             string.Equals(_pendingExactPreSetupResumeStepId, decision.NextLegalSuccessorActionId, StringComparison.OrdinalIgnoreCase);
         if (!decision.CanResume || !successorMatches)
@@ -508,9 +508,9 @@ public partial class MainWindow
         decision = ProvisioningFinalInstallResumePolicy.Evaluate(
             App.MissionEngine.Snapshot,
             App.OperationalStateStore.State,
-            ownerPathAuthorized: true,
-            pr2500RecoverySafe: _pendingInterruptedPr2500RecoverySafe,
-            pr2500RecoveryReason: _pendingInterruptedPr2500RecoveryReason);
+            requireDurableResumeMarker: true,
+            interruptedIsolationOwnerSafeToRetry: _pendingInterruptedPr2500RecoverySafe,
+            interruptedIsolationOwnerRecoveryReason: _pendingInterruptedPr2500RecoveryReason);
         if (!App.StartupBootAuthorityPreflight.ReconciliationEligible)
         {
             ContinueStageButton.Tag = "Hold";

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text.Json;
 using SyriLio.Platform.Engines.HardwareTruth;
 using SyriLio.Platform.EventArchitecture.Events;
-using SyriLio.Platform.Modules;
 using SyriLio.Platform.Runtime;
 using SyriLio.Platform.Evbedex;
 using SyriLio.Platform.Evbedex.Settings;
@@ -54,9 +53,9 @@ public partial class MainWindow : Window
     {
         var firstPaintUtc = _firstPaintUtc ?? DateTimeOffset.UtcNow;
         PublishStartupEvent(
-            id: "BT-0050",
-            eventId: "boot.cockpit.first_paint.verified",
-            state: SystoryLifecycleState.Verified,
+            actionId: "BT-0050",
+            eventSemanticKey: "boot.cockpit.first_paint.verified",
+            lifecycle: SystoryLifecycleState.Verified,
             title: "Cockpit First Paint Verified",
             narrative: $"The SyriLio cockpit completed first content render at {firstPaintUtc:O} before startup-stack admission.",
             severity: EngineeringSeverity.Verified,

@@ -176,7 +176,7 @@ Privacy should never be confusing. We will always strive to explain what informa
 
         if (hardware?.Memory is { Count: > 0 })
         {
-            var memoryBytes = hardware.Memory.Sum(module => module.CapacityBytes);
+            var memoryBytes = hardware.Memory.Sum(module => (double)module.CapacityBytes);
             var memoryGb = memoryBytes / 1024d / 1024d / 1024d;
             SystemMemoryText.Text = $"{memoryGb:N0} GB";
         }
@@ -580,7 +580,7 @@ Privacy should never be confusing. We will always strive to explain what informa
         string? memory = null;
         if (hardware.Memory.Count > 0)
         {
-            var memoryBytes = hardware.Memory.Sum(module => module.CapacityBytes);
+            var memoryBytes = hardware.Memory.Sum(module => (double)module.CapacityBytes);
             var memoryGb = memoryBytes / 1024d / 1024d / 1024d;
             memory = $"{memoryGb:N0} GB";
         }
