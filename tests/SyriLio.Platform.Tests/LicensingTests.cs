@@ -2,6 +2,8 @@ using System.Net;
 using System.Text;
 using SyriLio.Platform.Contracts.Licensing;
 using SyriLio.Platform.Engines.Licensing;
+using SyriLio.Platform.Engines.Mission;
+using SyriLio.Platform.Evbedex.Continuity;
 using SyriLio.Platform.Evbedex.Session;
 using SyriLio.Platform.Services.Licensing;
 using SyriLio.Platform.Services.WallOfLegends;
@@ -70,6 +72,25 @@ public sealed class LicensingTests
         Assert.Equal("unpaid", status.Outcome);
         Assert.Null(status.ActivationLicenseKey);
         await Assert.ThrowsAsync<HttpRequestException>(() => offline.CreateCheckoutAsync("single", "ada@example.com", "Ada", "Lovelace"));
+    }
+
+    [Fact]
+    public void WallOfLegendsAdmitsOnlyASealedVerifiedMission()
+    {
+        var mission = new EvbedexMissionSnapshot { MissionId = "m1", Status = EvbedexMissionStatus.Running, LastCompletedStepId = "PR-9120" };
+        var state = new EvbedexOperationalState { ActiveMissionId = "m1", ProvisioningCheckpoint = ProvisioningCheckpoint.NetworkRestored, Windows11ProvisioningVerified = true };
+
+        var running = WallOfLegendsMissionAdmission.Evaluate(state, mission);
+        state.ProvisioningCheckpoint = ProvisioningCheckpoint.MissionComplete;
+        state.PostProvisionNetworkResetVerified = true;
+        mission.Status = EvbedexMissionStatus.Completed;
+        mission.LastCompletedStepId = PostProvisionMissionCatalog.MvpFinalization.StepId;
+        var sealedMission = WallOfLegendsMissionAdmission.Evaluate(state, mission);
+        var declaration = WallOfLegendsMissionAdmission.CreateCompletionDeclaration(state, mission);
+
+        Assert.False(running.Eligible);
+        Assert.True(sealedMission.Eligible);
+        Assert.Equal(new WallOfLegendsCompletionDeclaration("PR-9130", "Completed", "MissionComplete", true, true), declaration);
     }
 
     [Fact]
