@@ -60,6 +60,42 @@ public sealed class PostProvisionTests
     }
 
     [Fact]
+    public async Task MissionSealsAtPr9130AndTheStateBecomesMissionComplete()
+    {
+        TestRuntimeRoot.ResetWithSkeleton();
+        var store = new EvbedexOperationalStateStore();
+        await store.InitializeAsync();
+        await store.AcceptFreshContinuityAsync();
+        await store.EnsureMissionAsync("Windows11InPlaceProvisioning", "Windows 10", "Windows 11");
+        var engine = new EvbedexMissionEngine();
+        await engine.InitializeAsync(store.State.BootCount);
+        await engine.EnsureMissionAsync("ProvisioningManager", "Windows10ToWindows11InPlaceUpgrade", "1.0", store.State.ActiveMissionId);
+        await engine.ResumeAsync();
+
+        // Walk the registered provisioning graph from its entry to the post-provision seal.
+        var stepId = "PR-0100";
+        var walked = new List<string>();
+        while (true)
+        {
+            var step = stepId.StartsWith("PR-91", StringComparison.Ordinal)
+                ? PostProvisionMissionCatalog.ResolveStep(stepId)
+                : new EvbedexMissionStepIdentity(stepId, stepId, "PROVISIONING", ProvisioningRoute.PathAStandard.ToString());
+            await engine.ExecuteStepAsync(step, _ => Task.FromResult(EvbedexMissionStepResult.Completed(stepId + " verified.")));
+            walked.Add(stepId);
+            if (stepId == PostProvisionMissionCatalog.MvpFinalization.StepId)
+                break;
+            stepId = ProvisioningSuccessorAdmissionGate.GetRegisteredSuccessors(stepId).First();
+        }
+        await engine.CompleteMissionAsync(PostProvisionMissionCatalog.MvpFinalization.StepId, "Provisioning Manager 1.0 sealed.");
+        await store.MarkMissionCompleteAsync();
+
+        Assert.Equal(["PR-9100", "PR-9110", "PR-9120", "PR-9130"], walked.TakeLast(4));
+        Assert.Equal(EvbedexMissionStatus.Completed, engine.Snapshot.Status);
+        Assert.Equal("PR-9130", engine.Snapshot.LastCompletedStepId);
+        Assert.Equal(ProvisioningCheckpoint.MissionComplete, store.State.ProvisioningCheckpoint);
+    }
+
+    [Fact]
     public void DevicesWithoutASecuredPackageNeedAttentionAndAreNotInstalled()
     {
         var wifi = new PostProvisionDriverDevice(@"PCI\VEN_8086&DEV_A0F0\3&1", "Wi-Fi 6 AX201", [@"PCI\VEN_8086&DEV_A0F0&SUBSYS_00748086"], 28);

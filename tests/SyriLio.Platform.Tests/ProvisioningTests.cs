@@ -117,6 +117,34 @@ public sealed class ProvisioningTests
         Assert.False(result.SuccessorEligible);
     }
 
+    [Fact]
+    public async Task TuneUpAndCompatibilityRefuseWhatTheyCannotDoHere()
+    {
+        if (OperatingSystem.IsWindows())
+            return; // On Windows these run for real.
+        var published = new List<EventArchitecture.Events.EngineeringEvent>();
+        void Capture(EventArchitecture.Events.EngineeringEvent e) => published.Add(e);
+        EventArchitecture.Events.EngineeringEventBus.Instance.Subscribe(Capture);
+        try
+        {
+            var tuneUp = await new Engines.TuneUp.FullTuneUpEngine().RunAsync(null, CancellationToken.None);
+            var compatibility = new Engines.Compatibility.Windows11CompatibilityContingencyEngine();
+            var applied = compatibility.ApplyAndVerify();
+            var verified = compatibility.VerifyOnly();
+
+            Assert.False(tuneUp.Success);
+            Assert.Contains("Administrator rights are required", tuneUp.Message);
+            Assert.All(tuneUp.Operations, operation => Assert.Equal(Engines.TuneUp.FullTuneUpOperationStatus.Pending, operation.Status));
+            Assert.False(applied.Success);
+            Assert.False(verified.Success);
+            Assert.Contains(published, e => e.Title == "Windows 11 Compatibility Preparation Failed");
+        }
+        finally
+        {
+            EventArchitecture.Events.EngineeringEventBus.Instance.Unsubscribe(Capture);
+        }
+    }
+
     private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
