@@ -5,6 +5,7 @@ using SyriLio.Platform.Evbedex.AssuredDriver.Acquisition.Models;
 using SyriLio.Platform.Evbedex.AssuredDriver.Acquisition.Reports;
 using SyriLio.Platform.Evbedex.AssuredDriver.Acquisition.Services;
 using SyriLio.Platform.Evbedex.AssuredDriver.Correlation.Models;
+using SyriLio.Platform.Evbedex.AssuredDriver.Models;
 using SyriLio.Platform.Evbedex.Continuity;
 using SyriLio.Platform.Evbedex.DriverDependencyIntelligence.Models;
 
@@ -78,6 +79,30 @@ public sealed class ScanStageTests
         Assert.False(withoutBookmark.SuccessorEligible);
         Assert.True(accepted.SuccessorEligible);
         Assert.Equal("Scan / Prepare accepted.", accepted.Summary);
+    }
+
+    [Fact]
+    public void NetworkRecoveryPlanningIsReadyOnlyForAdaptersWithHardwareIdentity()
+    {
+        var hardware = new SyriLio.Platform.Evbedex.HardwareTruth.Correlation.HardwareCorrelationEngine().Correlate([], null, DateTime.UtcNow, TimeSpan.Zero);
+        NetworkDriverIdentity Adapter(params string[] hardwareIds) => new(
+            "Intel Ethernet I219-V", "Intel", NetworkAdapterKind.Ethernet, "{no-such-interface}", "00:11:22:33:44:55", @"PCI\VEN_8086&DEV_15BC\1",
+            hardwareIds, "Intel", "12.19.2.45", DateTime.UtcNow, "oem12.inf", true, true, true, true, 0.95, "test");
+        DriverDependencyPlan Plan(NetworkDriverIdentity adapter)
+        {
+            var discovery = new AssuredDriverDiscoverySnapshot(Guid.NewGuid(), hardware.SnapshotId, DateTime.UtcNow, TimeSpan.Zero, [adapter], 0.95, []);
+            var (dependencies, warnings) = SyriLio.Platform.Evbedex.DriverDependencyIntelligence.Planning.DriverDependencyPlanner.Build(hardware, discovery);
+            return new DriverDependencyPlan(Guid.NewGuid(), hardware.SnapshotId, discovery.SnapshotId, DateTime.UtcNow, TimeSpan.Zero, dependencies, warnings, 0.9);
+        }
+
+        var identified = Plan(Adapter(@"PCI\VEN_8086&DEV_15BC&SUBSYS_00008086"));
+        var anonymous = Plan(Adapter());
+
+        var ethernet = Assert.Single(identified.Dependencies, d => d.Kind == DriverDependencyKind.Ethernet);
+        Assert.Equal(DependencyEvidenceState.Verified, ethernet.EvidenceState);
+        Assert.True(identified.NetworkRecoveryPlanningReady);
+        Assert.Equal(DependencyEvidenceState.Inferred, Assert.Single(anonymous.Dependencies, d => d.Kind == DriverDependencyKind.Ethernet).EvidenceState);
+        Assert.False(anonymous.NetworkRecoveryPlanningReady);
     }
 
     private sealed class FixedVault : SyriLio.Platform.Contracts.Provisioning.IDriverVaultReadinessProvider
