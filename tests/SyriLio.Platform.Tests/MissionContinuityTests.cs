@@ -61,15 +61,7 @@ public sealed class MissionContinuityTests
     [Fact]
     public async Task InterruptedMissionIsRecoveredPausedAndResumesOnRequest()
     {
-        TestRuntimeRoot.ResetWithSkeleton();
-        var store = new EvbedexOperationalStateStore();
-        await store.InitializeAsync();
-        await store.AcceptFreshContinuityAsync();
-        await store.EnsureMissionAsync("Windows11InPlaceProvisioning", "Windows 10", "Windows 11");
-        var engine = new EvbedexMissionEngine();
-        await engine.InitializeAsync(store.State.BootCount);
-        await engine.EnsureMissionAsync("ProvisioningManager", "Windows10ToWindows11InPlaceUpgrade", "1.0", store.State.ActiveMissionId);
-        await engine.ResumeAsync();
+        var (store, engine) = await TestContinuity.RunningMissionAsync();
         Assert.Equal(EvbedexMissionStatus.Running, engine.Snapshot.Status);
 
         // The process is lost without a clean stop; the next start reads the same files.
@@ -129,10 +121,7 @@ public sealed class MissionContinuityTests
     [Fact]
     public async Task RestartGovernorDecidesFromTheDurableReceipt()
     {
-        TestRuntimeRoot.ResetWithSkeleton();
-        var store = new EvbedexOperationalStateStore();
-        await store.InitializeAsync();
-        await store.AcceptFreshContinuityAsync();
+        var store = await TestContinuity.FreshStoreAsync();
         var governor = new PreSetupRestartGovernor(store);
 
         Assert.Equal(PreSetupRestartGovernorDisposition.NotApplicable, (await governor.ReconcileStartupAsync()).Disposition);

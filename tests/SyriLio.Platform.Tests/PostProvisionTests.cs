@@ -29,10 +29,7 @@ public sealed class PostProvisionTests
     [Fact]
     public async Task RecoveryNeedsNoResetWhenRestoredAndVerifiesOnlyOnALaterBootWhenSatisfied()
     {
-        TestRuntimeRoot.ResetWithSkeleton();
-        var store = new EvbedexOperationalStateStore();
-        await store.InitializeAsync();
-        await store.AcceptFreshContinuityAsync();
+        var store = await TestContinuity.FreshStoreAsync();
         store.State.PreProvisionWlanIntent = HomeWifi;
         var live = OnHomeWifi;
         var engine = new PostProvisionNetworkRecoveryEngine(store, _ => Task.FromResult(live), TimeSpan.Zero);
@@ -62,15 +59,7 @@ public sealed class PostProvisionTests
     [Fact]
     public async Task MissionSealsAtPr9130AndTheStateBecomesMissionComplete()
     {
-        TestRuntimeRoot.ResetWithSkeleton();
-        var store = new EvbedexOperationalStateStore();
-        await store.InitializeAsync();
-        await store.AcceptFreshContinuityAsync();
-        await store.EnsureMissionAsync("Windows11InPlaceProvisioning", "Windows 10", "Windows 11");
-        var engine = new EvbedexMissionEngine();
-        await engine.InitializeAsync(store.State.BootCount);
-        await engine.EnsureMissionAsync("ProvisioningManager", "Windows10ToWindows11InPlaceUpgrade", "1.0", store.State.ActiveMissionId);
-        await engine.ResumeAsync();
+        var (store, engine) = await TestContinuity.RunningMissionAsync();
 
         // Walk the registered provisioning graph from its entry to the post-provision seal.
         var stepId = "PR-0100";

@@ -14,10 +14,7 @@ public sealed class ProvisioningTests
     [Fact]
     public async Task AcceptedMediaIsAdmittedAndAChangedIsoIsNot()
     {
-        TestRuntimeRoot.ResetWithSkeleton();
-        var store = new EvbedexOperationalStateStore();
-        await store.InitializeAsync();
-        await store.AcceptFreshContinuityAsync();
+        var store = await TestContinuity.FreshStoreAsync();
         var engine = new MctSemanticAutomationEngine(store);
 
         var none = await engine.AdjudicateMediaSourceAsync(CancellationToken.None);
@@ -106,10 +103,7 @@ public sealed class ProvisioningTests
     {
         if (OperatingSystem.IsWindows())
             return; // On Windows the registry is conclusive.
-        TestRuntimeRoot.ResetWithSkeleton();
-        var store = new EvbedexOperationalStateStore();
-        await store.InitializeAsync();
-        await store.AcceptFreshContinuityAsync();
+        var store = await TestContinuity.FreshStoreAsync();
 
         var result = await new PreProvisionRestartReconciliationEngine(store).AdjudicateRequirementAsync();
 

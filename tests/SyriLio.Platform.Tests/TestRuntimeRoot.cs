@@ -42,6 +42,31 @@ internal static class TestRuntimeRoot
     }
 }
 
+internal static class TestContinuity
+{
+    /// <summary>A fresh runtime tree with an admitted, writable operational state.</summary>
+    public static async Task<SyriLio.Platform.Evbedex.Continuity.EvbedexOperationalStateStore> FreshStoreAsync()
+    {
+        TestRuntimeRoot.ResetWithSkeleton();
+        var store = new SyriLio.Platform.Evbedex.Continuity.EvbedexOperationalStateStore();
+        await store.InitializeAsync();
+        await store.AcceptFreshContinuityAsync();
+        return store;
+    }
+
+    /// <summary>An active provisioning mission joined to the mission engine, as the Scan stage starts it, and running.</summary>
+    public static async Task<(SyriLio.Platform.Evbedex.Continuity.EvbedexOperationalStateStore Store, SyriLio.Platform.Engines.Mission.EvbedexMissionEngine Engine)> RunningMissionAsync()
+    {
+        var store = await FreshStoreAsync();
+        await store.EnsureMissionAsync("Windows11InPlaceProvisioning", "Windows 10", "Windows 11");
+        var engine = new SyriLio.Platform.Engines.Mission.EvbedexMissionEngine();
+        await engine.InitializeAsync(store.State.BootCount);
+        await engine.EnsureMissionAsync("ProvisioningManager", "Windows10ToWindows11InPlaceUpgrade", "1.0", store.State.ActiveMissionId);
+        await engine.ResumeAsync();
+        return (store, engine);
+    }
+}
+
 [CollectionDefinition("Runtime tree")]
 public sealed class RuntimeTreeCollection;
 
