@@ -99,16 +99,25 @@ public sealed class ProvisioningTests
     }
 
     [Fact]
-    public async Task RestartRequirementIsHeldWhenServicingCannotBeRead()
+    public async Task PreProvisionRestartIsHeldWithoutEvidenceAndWaitsForALaterBoot()
     {
-        if (OperatingSystem.IsWindows())
-            return; // On Windows the registry is conclusive.
-        var store = await TestContinuity.FreshStoreAsync();
+        var (store, _) = await TestContinuity.RunningMissionAsync();
+        var engine = new PreProvisionRestartReconciliationEngine(store);
 
-        var result = await new PreProvisionRestartReconciliationEngine(store).AdjudicateRequirementAsync();
+        if (!OperatingSystem.IsWindows()) // On Windows the registry is conclusive.
+            Assert.Equal(PreProvisionRestartDisposition.Hold, (await engine.AdjudicateRequirementAsync()).Disposition);
+        await store.RecordPreProvisionRestartObligationAsync(false, "clear");
+        var unobliged = await engine.ScheduleControlledRestartAsync();
+        await store.RecordPreProvisionRestartObligationAsync(true, "RebootPending");
+        await store.ArmPreProvisionRestartAsync(PreProvisionRestartReconciliationEngine.RestartActionId, "owner");
+        await store.RecordPreProvisionRestartScheduledAsync(PreProvisionRestartReconciliationEngine.RestartActionId, "accepted");
+        var rescheduled = await engine.ScheduleControlledRestartAsync();
+        var sameBoot = await engine.VerifyPostRestartBoundaryAsync();
 
-        Assert.Equal(PreProvisionRestartDisposition.Hold, result.Disposition);
-        Assert.False(result.SuccessorEligible);
+        Assert.Equal(PreProvisionRestartDisposition.Hold, unobliged.Disposition);
+        Assert.Equal(PreProvisionRestartDisposition.AwaitingPhysicalReboot, rescheduled.Disposition);
+        Assert.Equal(PreProvisionRestartDisposition.AwaitingPhysicalReboot, sameBoot.Disposition);
+        Assert.False(sameBoot.SuccessorEligible);
     }
 
     [Fact]
