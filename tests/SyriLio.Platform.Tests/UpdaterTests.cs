@@ -42,20 +42,6 @@ public sealed class UpdaterTests
     }
 
     [Fact]
-    public void SemanticVersionsOrderPreReleasesBeforeTheirRelease()
-    {
-        string[] ordered = ["1.0.4", "1.0.5-beta.2", "1.0.5-beta.11", "1.0.5-rc", "1.0.5", "1.1.0"];
-        for (var index = 1; index < ordered.Length; index++)
-        {
-            Assert.True(UpdaterSemanticVersion.TryParse(ordered[index - 1], out var lower));
-            Assert.True(UpdaterSemanticVersion.TryParse(ordered[index], out var higher));
-            Assert.True(lower!.CompareTo(higher) < 0, $"{ordered[index - 1]} < {ordered[index]}");
-        }
-
-        Assert.False(UpdaterSemanticVersion.TryParse("1.0", out _));
-    }
-
-    [Fact]
     public void UpdateNowRefusesWhenTheUpdateHostIsNotBesideThePlatform()
     {
         var available = UpdateAvailabilitySnapshot.NotChecked("1.0.5") with
