@@ -54,6 +54,7 @@ public sealed class PostProvisionTests
         Assert.Equal(EvbedexStepStatus.Completed, restored.Status);
         Assert.True(store.State.PostProvisionNetworkResetVerified);
         Assert.Equal(ProvisioningCheckpoint.NetworkRestored, store.State.ProvisioningCheckpoint);
+        Assert.Equal(PostProvisionMissionCatalog.MvpFinalization, PostProvisionMissionCatalog.ResolveCurrent(store.State));
     }
 
     [Fact]

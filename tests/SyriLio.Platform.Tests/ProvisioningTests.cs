@@ -1,6 +1,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using SyriLio.Platform.Engines.MediaAcquisition;
+using SyriLio.Platform.Engines.Mission;
 using SyriLio.Platform.Engines.Provisioning;
 using SyriLio.Platform.Engines.Recovery;
 using SyriLio.Platform.Evbedex.Continuity;
@@ -15,7 +16,7 @@ public sealed class ProvisioningTests
     public async Task AcceptedMediaIsAdmittedAndAChangedIsoIsNot()
     {
         var store = await TestContinuity.FreshStoreAsync();
-        var engine = new MctSemanticAutomationEngine(store);
+        var engine = new MctSemanticAutomationEngine(store, new EvbedexMissionEngine());
 
         var none = await engine.AdjudicateMediaSourceAsync(CancellationToken.None);
 
@@ -31,6 +32,56 @@ public sealed class ProvisioningTests
         Assert.Equal(iso, admitted.ManagedIsoPath);
         Assert.False(changed.ReusableMediaAdmitted);
         Assert.Contains("content changed", changed.Detail);
+    }
+
+    private static readonly string[] StepsBeforeTheCorridor =
+        ["telemetry validation", "pre-provision restart requirement", "full Tune-Up", "safety checkpoint creation", "Microsoft media acquisition", "route boundary"];
+
+    private static async Task ReplayAsync(EvbedexMissionEngine mission, IEnumerable<string> checkpoints)
+    {
+        foreach (var checkpoint in checkpoints)
+            await mission.ExecuteStepAsync(ProvisioningMissionCatalog.Resolve(checkpoint, ProvisioningRoute.PathAStandard),
+                _ => Task.FromResult(EvbedexMissionStepResult.Completed(checkpoint + " passed.")));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task CorridorRunsInTheMissionGraphsOrderForNewAndReusedMedia(bool reuseAcceptedMedia)
+    {
+        var (_, mission) = await TestContinuity.RunningMissionAsync();
+
+        await ReplayAsync(mission, StepsBeforeTheCorridor.Concat(MctSemanticAutomationEngine.CorridorOrder(reuseAcceptedMedia)));
+
+        Assert.Equal("PR-2600", mission.Snapshot.LastCompletedStepId);
+        Assert.Equal("PR-9100", mission.Snapshot.NextStepId);
+    }
+
+    [Fact]
+    public async Task PendingServicingAfterAcceptedMediaParksSetupLaunchUntilALaterBoot()
+    {
+        var (store, mission) = await TestContinuity.RunningMissionAsync();
+        await store.RecordScanPrepareAcceptanceAsync("verdict-1", "bookmark-1");
+        await ReplayAsync(mission, StepsBeforeTheCorridor.Concat(MctSemanticAutomationEngine.CorridorOrder(true).TakeWhile(step => step != "Windows Setup launch")));
+        var engine = new MctSemanticAutomationEngine(store, mission);
+        var clear = new WindowsServicingStateObservation(false, true, "clear");
+
+        Assert.False(await engine.ParkSetupLaunchForServicingAsync(ProvisioningRoute.PathAStandard, clear, CancellationToken.None));
+        store.State.LastObservedBootUtc = store.State.LastObservedBootUtc!.Value.AddHours(-1);
+        Assert.True(await engine.ParkSetupLaunchForServicingAsync(ProvisioningRoute.PathAStandard, new(true, true, "CBS:RebootPending"), CancellationToken.None));
+        var sameBoot = ProvisioningServicingInterruptionResumePolicy.Evaluate(mission.Snapshot, store.State, clear, false, false);
+
+        // Windows restarts; the next start reads the same files.
+        var restartedStore = new EvbedexOperationalStateStore();
+        await restartedStore.InitializeAsync();
+        var restarted = new EvbedexMissionEngine();
+        await restarted.InitializeAsync(restartedStore.State.BootCount);
+        var afterRestart = ProvisioningServicingInterruptionResumePolicy.Evaluate(restarted.Snapshot, restartedStore.State, clear, false, false);
+
+        Assert.Equal(ProvisioningServicingInterruptionResumeDisposition.Hold, sameBoot.Disposition);
+        Assert.True(afterRestart.CanResume, afterRestart.Reason);
+        Assert.Equal("PR-1700", afterRestart.NextLegalSuccessorActionId);
+        Assert.Equal(ProvisioningRoute.PathAStandard, afterRestart.RecoveryRoute);
     }
 
     [Fact]

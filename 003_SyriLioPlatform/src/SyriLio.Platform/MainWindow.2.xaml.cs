@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         EvbedexOperationalState state = App.OperationalStateStore.State;
         if (!state.Windows11ProvisioningVerified ||
             !state.PostProvisionNetworkResetVerified ||
-            state.ProvisioningCheckpoint < ProvisioningCheckpoint.PostProvisionFinalizationComplete)
+            state.ProvisioningCheckpoint < ProvisioningCheckpoint.NetworkRestored)
         {
             throw new InvalidOperationException(
                 "Provisioning Manager 1.0 finalization requires verified Windows 11 machine truth and PR-9120 network restoration.");

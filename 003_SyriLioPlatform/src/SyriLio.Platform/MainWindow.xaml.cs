@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     private readonly MediaAcquisitionEngine _mediaAcquisitionEngine = new();
     private readonly Windows11CompatibilityContingencyEngine _compatibilityContingencyEngine = new();
     private readonly FullTuneUpEngine _fullTuneUpEngine = new();
-    private readonly MctSemanticAutomationEngine _mctSemanticAutomationEngine = new(App.OperationalStateStore);
+    private readonly MctSemanticAutomationEngine _mctSemanticAutomationEngine = new(App.OperationalStateStore, App.MissionEngine);
     private readonly CedeSafetyCheckpointEngine _cedeSafetyCheckpointEngine = new();
     private readonly Stopwatch _missionStopwatch = new();
     private readonly Stopwatch _d2StageStopwatch = new();

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using SyriLio.Platform.Engines.NetworkDiagnostics;
 using SyriLio.Platform.Evbedex.Continuity;
 using SyriLio.Platform.Evbedex.HardwareTruth.Providers;
 using SyriLio.Platform.Runtime;
@@ -10,7 +11,7 @@ public sealed record NetworkAdapterCapture(string Name, string Description, bool
 public sealed record ProvisioningNetworkAdapterState(DateTimeOffset CapturedUtc, IReadOnlyList<NetworkAdapterCapture> Adapters);
 
 /// <summary>
-/// PR-2500 network isolation: the physical adapters are captured, then disabled, so Windows Setup
+/// PR-2500 network isolation: the owner's WLAN intent and the physical adapters are captured, then the adapters disabled, so Windows Setup
 /// commits offline; the capture is evidence for recovery and for the post-provision restore.
 /// </summary>
 public sealed class NetworkIsolationEngine
@@ -29,6 +30,9 @@ public sealed class NetworkIsolationEngine
         var adapters = ReadPhysicalAdapters();
         if (adapters.Count == 0)
             return (false, "No physical network adapter was observed; isolation cannot be proven.");
+
+        var wlan = await WindowsWlanIntentEvidenceProvider.CaptureAsync(cancellationToken);
+        await _store.RecordPreProvisionWlanIntentAsync(wlan.Intent, cancellationToken);
 
         Directory.CreateDirectory(RuntimePaths.EvidenceNetwork);
         await File.WriteAllTextAsync(CapturePath, JsonSerializer.Serialize(new ProvisioningNetworkAdapterState(DateTimeOffset.UtcNow, adapters)), cancellationToken);

@@ -184,7 +184,7 @@ public static class PostProvisionMissionCatalog
 
         if (!state.PostProvisionNetworkResetVerified
             || state.ProvisioningCheckpoint <
-                Evbedex.Continuity.ProvisioningCheckpoint.MissionComplete)
+                Evbedex.Continuity.ProvisioningCheckpoint.NetworkRestored)
         {
             return NetworkRestored;
         }

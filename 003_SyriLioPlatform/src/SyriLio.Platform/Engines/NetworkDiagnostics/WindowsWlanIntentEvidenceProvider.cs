@@ -21,7 +21,9 @@ public static class WindowsWlanIntentEvidenceProvider
     public static async Task<WlanIntentEvidence> CaptureAsync(CancellationToken cancellationToken)
     {
         var wireless = NetworkInterface.GetAllNetworkInterfaces()
-            .FirstOrDefault(adapter => adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211);
+            .Where(adapter => adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
+            .OrderByDescending(adapter => adapter.OperationalStatus == OperationalStatus.Up)
+            .FirstOrDefault();
         var intent = new WlanConnectionIntent { CapturedUtc = DateTimeOffset.UtcNow };
         if (wireless is null)
             return new WlanIntentEvidence(intent, AssessmentEvidenceDisposition.NotRequired, "No WLAN interface is present; wired recovery applies.", 1.0);

@@ -31,8 +31,6 @@ public sealed class PostProvisionNetworkRecoveryEngine
         _settleBudget = settleBudget ?? DefaultSettleBudget;
     }
 
-    public event Action<PostProvisionNetworkSettleProgress>? SettleProgress;
-
     private WlanConnectionIntent? Intent => _store.State.PreProvisionWlanIntent ?? _store.State.ScanWlanIntentBaseline;
 
     public async Task<EvbedexMissionStepResult> ExecuteNetworkResetCheckpointAsync()
@@ -91,8 +89,6 @@ public sealed class PostProvisionNetworkRecoveryEngine
             var live = await _observe(cancellationToken);
             var satisfaction = Satisfaction(Intent, live);
             var satisfied = satisfaction != PostProvisionOwnerNetworkSatisfaction.NotSatisfied;
-            var percent = satisfied ? 100 : (int)Math.Min(99, 100 * clock.Elapsed.TotalSeconds / _settleBudget.TotalSeconds);
-            SettleProgress?.Invoke(new PostProvisionNetworkSettleProgress(attempt, percent, clock.Elapsed, _settleBudget, satisfied, satisfaction, false, live.Detail));
             if (satisfied || clock.Elapsed >= _settleBudget)
             {
                 return new PostProvisionNetworkSettleResult(satisfied, satisfaction, false, attempt, clock.Elapsed,
@@ -124,7 +120,16 @@ public sealed class PostProvisionNetworkRecoveryEngine
     private async Task<PostProvisionTargetedRestoreDisposition> TryTargetedRestoreAsync()
     {
         foreach (var adapter in _store.State.IntentionallyIsolatedNetworkAdapters)
-            await RunAsync("powershell.exe", $"-NoProfile -NonInteractive -Command \"Enable-NetAdapter -Name {PowerShellRunner.Quote(adapter)} -Confirm:$false\"");
+        {
+            try
+            {
+                await PowerShellRunner.RunAsync($"Enable-NetAdapter -Name {PowerShellRunner.Quote(adapter)} -Confirm:$false", TimeSpan.FromSeconds(30), CancellationToken.None);
+            }
+            catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception or OperationCanceledException)
+            {
+            }
+        }
+
         if (Intent is { WasConnected: true, ProfileName: { Length: > 0 } profile })
             await RunAsync("netsh.exe", $"wlan connect name=\"{profile}\"");
 

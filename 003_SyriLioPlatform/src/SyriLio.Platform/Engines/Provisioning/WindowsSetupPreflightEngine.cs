@@ -12,7 +12,7 @@ public sealed record WindowsSetupPreflightResult(
     string Message);
 
 /// <summary>
-/// Gate before Windows Setup opens: the accepted ISO is mounted and holds setup.exe, and Windows
+/// Gate before Windows Setup opens: the accepted ISO is mounted (mounted here when it is not attached) and holds setup.exe, and Windows
 /// servicing does not require a restart first (Setup and servicing must not compete).
 /// </summary>
 public sealed class WindowsSetupPreflightEngine
@@ -29,11 +29,7 @@ public sealed class WindowsSetupPreflightEngine
         string? mountRoot;
         try
         {
-            var (exitCode, output) = PowerShellRunner.RunAsync(
-                $"$v = Get-DiskImage -ImagePath {PowerShellRunner.Quote(isoPath)} | Get-Volume; if ($v.DriveLetter) {{ $v.DriveLetter + ':\\' }}",
-                TimeSpan.FromSeconds(30),
-                CancellationToken.None).GetAwaiter().GetResult();
-            mountRoot = exitCode == 0 && output.Length >= 3 ? output[..3] : null;
+            mountRoot = MctSemanticAutomationEngine.MountAsync(isoPath, CancellationToken.None).GetAwaiter().GetResult();
         }
         catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception or OperationCanceledException)
         {

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Windows.Automation;
 using SyriLio.Platform.Runtime;
 
 namespace SyriLio.Platform.Engines.WindowIdentity;
@@ -11,6 +12,7 @@ public static class WindowIdentityEngine
 {
     private static readonly object Gate = new();
     private static readonly List<WindowIdentityObservation> History = [];
+    private static int _evidenceLinesRead;
 
     private static string EvidencePath => Path.Combine(RuntimePaths.EvidenceWie, "window-identity.jsonl");
 
@@ -69,16 +71,39 @@ public static class WindowIdentityEngine
         }
     }
 
+    /// <summary>Records one observation of an owned window (null when it could not be found): appended to the evidence ledger and the history.</summary>
+    public static void Record(WindowIdentityContext context, AutomationElement? window, string @event)
+    {
+        var bounds = window is null ? default : window.Current.BoundingRectangle;
+        var observation = new WindowIdentityObservation(
+            DateTime.UtcNow, context.Mission, context.Route, context.Step, context.Engine,
+            context.ProcessFamily.ToString(), window?.Current.ProcessId ?? 0, window?.Current.NativeWindowHandle ?? 0, window?.Current.Name ?? string.Empty,
+            bounds.Left, bounds.Top, bounds.Width, bounds.Height,
+            window is null ? "Absent" : "Present", window is not null, @event,
+            SemanticStage: context.SemanticStage, WindowClass: window?.Current.ClassName ?? string.Empty,
+            Reason: window is null ? $"No {context.ProcessFamily} window was found." : string.Empty);
+        lock (Gate)
+        {
+            LoadPersistedEvidence();
+            Directory.CreateDirectory(RuntimePaths.EvidenceWie);
+            File.AppendAllText(EvidencePath, JsonSerializer.Serialize(observation) + Environment.NewLine);
+            _evidenceLinesRead++;
+            History.Add(observation);
+        }
+    }
+
     private static bool IsIssue(WindowIdentityObservation observation) => !observation.IdentityVerified;
 
     private static void LoadPersistedEvidence()
     {
         lock (Gate)
         {
-            if (History.Count > 0 || !File.Exists(EvidencePath))
+            if (!File.Exists(EvidencePath))
                 return;
 
-            foreach (var line in File.ReadLines(EvidencePath).Where(line => !string.IsNullOrWhiteSpace(line)).TakeLast(120))
+            var appended = File.ReadLines(EvidencePath).Skip(_evidenceLinesRead).ToList();
+            _evidenceLinesRead += appended.Count;
+            foreach (var line in appended.Where(line => !string.IsNullOrWhiteSpace(line)).TakeLast(120))
             {
                 try
                 {

@@ -20,7 +20,7 @@ public sealed class AdeDependencyCorrelationService : IAdeDependencyCorrelationS
 
 		foreach(DriverDependency target in plan.Dependencies
 			.Where(item => item.Priority == DriverDependencyPriority.Critical)
-			.Where(item => item.Kind is DriverDependencyKind.Ethernet or DriverDependencyKind.WiFi)
+			.Where(item => item.Kind is DriverDependencyKind.Ethernet or DriverDependencyKind.WiFi or DriverDependencyKind.Storage)
 			.Where(item => item.SearchEligible)) {
 			cancellationToken.ThrowIfCancellationRequested();
 			string instanceId = FirstMeaningful(target.DeviceIdentity,target.HardwareIds.FirstOrDefault());
