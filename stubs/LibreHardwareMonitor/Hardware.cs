@@ -5,31 +5,24 @@ namespace LibreHardwareMonitor.Hardware;
 
 public enum HardwareType
 {
-    Motherboard,
     Cpu,
     Memory,
     GpuNvidia,
     GpuAmd,
     GpuIntel,
-    Storage,
-    Network
+    Storage
 }
 
 public enum SensorType
 {
-    Voltage,
     Clock,
     Temperature,
     Load,
-    Fan,
     Data,
     Throughput
 }
 
-public sealed class Identifier(params string[] parts)
-{
-    public override string ToString() => "/" + string.Join('/', parts);
-}
+public sealed class Identifier;
 
 public interface ISensor
 {

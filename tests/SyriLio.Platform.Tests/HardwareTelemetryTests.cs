@@ -1,6 +1,7 @@
 using System.Text.Json;
 using SyriLio.Platform.Engines.InstrumentationDiscovery;
 using SyriLio.Platform.Engines.WindowIdentity;
+using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Evbedex.HardwareTruth.Correlation;
 using SyriLio.Platform.Evbedex.HardwareTruth.Discovery;
 using SyriLio.Platform.Evbedex.HardwareTruth.Inventory;
@@ -40,17 +41,32 @@ public sealed class HardwareTelemetryTests
         var first = new TaskCompletionSource<TelemetrySnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
         hub.SnapshotUpdated += snapshot => first.TrySetResult(snapshot);
         await using var service = new SystemInstrumentationService(hub);
+        var discovered = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        service.DiscoveryCompleted += report => discovered.TrySetResult(report);
+        var events = new List<string>();
+        void Collect(EngineeringEvent published) { lock (events) events.Add(published.EventSemanticKey); }
+        EngineeringEventBus.Instance.Subscribe(Collect);
 
         await service.StartAsync();
         var sample = await first.Task.WaitAsync(TimeSpan.FromSeconds(10));
         var readiness = await hub.WaitForReadinessAsync(TimeSpan.FromMilliseconds(200));
+        await discovered.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.True(service.IsRunning);
         await service.StopAsync();
+        EngineeringEventBus.Instance.Unsubscribe(Collect);
 
         Assert.True(sample.IsPartial);
         Assert.Null(sample.Cpu.TotalLoadPercent);
+        Assert.Null(sample.Cpu.Name);
+        Assert.True(sample.Network.SessionBytesReceived is null or 0);
         Assert.Equal(TelemetryReadinessState.Degraded, readiness.State);
         Assert.False(service.IsRunning);
+        Assert.NotNull(service.LatestDiscoveryReport);
+        lock (events)
+        {
+            Assert.Contains("boot.instrumentation.provider.librehardwaremonitor.degraded", events);
+            Assert.Contains("boot.instrumentation.discovery.verified", events);
+        }
     }
 
     [Fact]

@@ -4,14 +4,14 @@ namespace SyriLio.Platform.Engines.InstrumentationDiscovery;
 /// CPU telemetry sample captured through the LibreHardwareMonitor inspection adapter.
 /// </summary>
 public sealed record CpuTelemetry(
-    string Name,
+    string? Name,
     int PhysicalCoreCount,
     int LogicalProcessorCount,
     double? TotalLoadPercent,
     double? PackageTemperatureCelsius,
     double? PackageClockMegahertz,
-    string LoadSensorName,
-    string TemperatureSensorName);
+    string? LoadSensorName,
+    string? TemperatureSensorName);
 
 /// <summary>
 /// Memory telemetry sample captured through LibreHardwareMonitor.
