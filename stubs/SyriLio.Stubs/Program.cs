@@ -91,4 +91,7 @@ app.MapPost("/api/platform/wall-of-legends/handoffs", () => Results.Json(
     new { success = false, outcome = "not-entitled", message = "No licence authorized by the licence server backs this request." },
     statusCode: StatusCodes.Status403Forbidden));
 
+// GET /ping.txt: the connectivity witness's exact plain-text token.
+app.MapGet("/ping.txt", () => Results.Text("PELRALOR_OK", "text/plain"));
+
 app.Run();

@@ -28,6 +28,8 @@ public sealed class AppShellTests
         Assert.Contains("<LogonTrigger>", resume);
         Assert.Contains($"<UserId>{User}</UserId>", resume);
         Assert.DoesNotContain("<LogonTrigger>", launch);
+        // A second start from the Launcher runs a new instance, which hands over to the running SyriLio.
+        Assert.Contains("<MultipleInstancesPolicy>Parallel</MultipleInstancesPolicy>", launch);
         Assert.True(ScheduledTaskRegistry.Matches(resume, Exe, StartupResumeTaskService.ResumeArgument, logonTrigger: true, out _));
         Assert.True(ScheduledTaskRegistry.Matches(launch, Exe, string.Empty, logonTrigger: false, out _));
         Assert.False(ScheduledTaskRegistry.Matches(resume, @"C:\Other\SyriLio.Platform.exe", StartupResumeTaskService.ResumeArgument, logonTrigger: true, out var otherExe));

@@ -37,24 +37,36 @@ public sealed class LicensingTests
     }
 
     [Fact]
-    public async Task OwnerSessionRestoresOnlyASavedLicence()
+    public async Task OwnerSessionRestoresOnlyASavedLicenceBoundToThisComputer()
     {
         TestRuntimeRoot.ResetWithSkeleton();
-        var empty = new SessionManager();
+        var fingerprints = new HardwareFingerprintProvider();
+        var thisComputer = await fingerprints.GetFingerprintAsync();
+        var empty = new SessionManager(fingerprints);
         await empty.InitializeAsync();
         Assert.False(empty.IsRestored);
         Assert.Null(empty.ToLicenseInfo());
 
         var changed = 0;
         empty.SessionChanged += (_, _) => changed++;
-        await empty.ApplyLicenseAsync(new LicenseInfo { LicenseKey = "K", FirstName = "Ada", LastName = "Lovelace", Email = "ada@example.com", Status = "Active" });
-        var restored = new SessionManager();
+        var license = new LicenseInfo
+        {
+            LicenseKey = "K", FirstName = "Ada", LastName = "Lovelace", Email = "ada@example.com", Status = "Active",
+            HardwareHash = thisComputer.HardwareHash, FingerprintVersion = thisComputer.Version
+        };
+        await empty.ApplyLicenseAsync(license);
+        var restored = new SessionManager(fingerprints);
         await restored.InitializeAsync();
+        await empty.ApplyLicenseAsync(new LicenseInfo { LicenseKey = "K", Status = "Active", HardwareHash = "FOREIGN", FingerprintVersion = thisComputer.Version });
+        var foreign = new SessionManager(fingerprints);
+        await foreign.InitializeAsync();
 
-        Assert.Equal(1, changed);
+        Assert.Equal(2, changed);
         Assert.True(restored.IsRestored);
         Assert.Equal("Ada Lovelace", restored.Owner!.DisplayName);
         Assert.Equal("K", restored.ToLicenseInfo()!.LicenseKey);
+        Assert.False(foreign.IsRestored);
+        Assert.Null(foreign.ToLicenseInfo());
     }
 
     [Fact]

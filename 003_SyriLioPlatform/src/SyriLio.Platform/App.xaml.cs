@@ -50,7 +50,7 @@ namespace SyriLio.Platform
         public static SyriLio.Platform.Evbedex.DriverDependencyIntelligence.Contracts.IDriverDependencyIntelligenceService DriverDependencyIntelligence { get; } = new SyriLio.Platform.Evbedex.DriverDependencyIntelligence.Services.DriverDependencyIntelligenceService(HardwareTruth, AssuredDriver);
         public static SyriLio.Platform.Evbedex.AssuredDriver.Correlation.Contracts.IAdeDependencyCorrelationService AdeDependencyCorrelation { get; } = new SyriLio.Platform.Evbedex.AssuredDriver.Correlation.Services.AdeDependencyCorrelationService();
         public static SyriLio.Platform.Evbedex.AssuredDriver.Acquisition.Contracts.IAdeAcquisitionService AdeAcquisition { get; } = new SyriLio.Platform.Evbedex.AssuredDriver.Acquisition.Services.AdeAcquisitionService(DriverDependencyIntelligence, AdeDependencyCorrelation);
-        public static SessionManager SessionManager { get; } = new();
+        public static SessionManager SessionManager { get; } = new(new HardwareFingerprintProvider());
         public static EvbedexOperationalStateStore OperationalStateStore { get; } = new();
         public static EvbedexMissionLedgerStore MissionLedgerStore { get; } = new();
         public static EvbedexMissionEngine MissionEngine { get; } = new(MissionLedgerStore);

@@ -88,7 +88,7 @@ public static class OwnerExitTrustEvaluator
 
         bool executeOrVerifyInFlight =
             !string.IsNullOrWhiteSpace(snapshot.CurrentStepId) &&
-            snapshot.Status is EvbedexMissionStatus.Running;
+            snapshot.Status is EvbedexMissionStatus.Running or EvbedexMissionStatus.PauseRequested;
 
         if (executeOrVerifyInFlight)
         {

@@ -20,7 +20,7 @@ public sealed record PelralorConnectivityWitnessResult(DateTimeOffset ObservedUt
 /// </summary>
 public static class PelralorConnectivityWitness
 {
-    public const string Endpoint = "https://pelralor.example/ping.txt";
+    public static string Endpoint => Services.Licensing.PelralorApi.BaseUrl + "/ping.txt";
     public const string ExpectedToken = "PELRALOR_OK";
     // HttpClient is reusable and thread-safe. A single no-redirect client keeps
     // the owner check below the 5-second wait budget instead of paying a new

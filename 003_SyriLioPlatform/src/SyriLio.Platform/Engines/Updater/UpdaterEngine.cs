@@ -25,9 +25,7 @@ public sealed class UpdaterEngine
 {
     private const int ManifestSchemaVersion = 1;
     private const string DefaultChannel = "stable";
-    private static readonly Uri DefaultManifestEndpoint = new(
-        (Environment.GetEnvironmentVariable("SYRILIO_API_BASE_URL") ?? "https://api.pelralor.com").TrimEnd('/') + "/api/platform/updates/manifest",
-        UriKind.Absolute);
+    private static readonly Uri DefaultManifestEndpoint = Services.Licensing.PelralorApi.Endpoint("updates/manifest");
     private static readonly HttpClient SharedHttpClient = CreateHttpClient();
     private static readonly JsonSerializerOptions Json = new()
     {

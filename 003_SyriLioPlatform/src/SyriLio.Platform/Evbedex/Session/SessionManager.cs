@@ -16,12 +16,18 @@ public sealed class OwnerSession
 /// <summary>
 /// The owner's session: the licence the licence server authorized on this computer and the owner it
 /// names, saved under the runtime Session folder and restored at the next start. Without a saved
-/// authorized licence nothing is restored.
+/// authorized licence bound to this computer's hardware fingerprint nothing is restored.
 /// </summary>
 public sealed class SessionManager
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly ILicenseFingerprintProvider _fingerprintProvider;
+
+    public SessionManager(ILicenseFingerprintProvider fingerprintProvider)
+    {
+        _fingerprintProvider = fingerprintProvider ?? throw new ArgumentNullException(nameof(fingerprintProvider));
+    }
 
     public event EventHandler? SessionChanged;
 
@@ -48,6 +54,14 @@ public sealed class SessionManager
             catch (JsonException)
             {
                 License = null;
+            }
+
+            if (License is not null)
+            {
+                var fingerprint = await _fingerprintProvider.GetFingerprintAsync();
+                if (!string.Equals(License.HardwareHash, fingerprint.HardwareHash, StringComparison.OrdinalIgnoreCase)
+                    || !string.Equals(License.FingerprintVersion, fingerprint.Version, StringComparison.Ordinal))
+                    License = null;
             }
 
             Owner = License is null ? null : ToOwner(License);

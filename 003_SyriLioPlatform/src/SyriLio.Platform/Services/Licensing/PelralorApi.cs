@@ -5,16 +5,16 @@ using System.Text.Json;
 namespace SyriLio.Platform.Services.Licensing;
 
 /// <summary>
-/// PELRALOR's platform API, the host the updater uses. The setting SYRILIO_API_BASE_URL points it at
+/// PELRALOR's platform API, the host the updater and the connectivity witness use. The setting SYRILIO_API_BASE_URL points it at
 /// another host (the stand-in in stubs/ on a development machine).
 /// </summary>
 internal static class PelralorApi
 {
     internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    internal static Uri Endpoint(string relativePath) => new(
-        (Environment.GetEnvironmentVariable("SYRILIO_API_BASE_URL") ?? "https://api.pelralor.com").TrimEnd('/') + "/api/platform/" + relativePath,
-        UriKind.Absolute);
+    internal static string BaseUrl => (Environment.GetEnvironmentVariable("SYRILIO_API_BASE_URL") ?? "https://api.pelralor.com").TrimEnd('/');
+
+    internal static Uri Endpoint(string relativePath) => new(BaseUrl + "/api/platform/" + relativePath, UriKind.Absolute);
 
     internal static HttpClient CreateClient() => new() { Timeout = TimeSpan.FromSeconds(20) };
 
