@@ -111,10 +111,13 @@ public sealed class MissionContinuityTests
         var complete = new EvbedexMissionSnapshot { MissionId = "m1", Status = EvbedexMissionStatus.Completed };
 
         var held = OwnerExitTrustEvaluator.Evaluate(running, new EvbedexOperationalState { ActiveMissionId = "m1" });
+        running.Status = EvbedexMissionStatus.PauseRequested; // the current step still runs until its boundary
+        var pausing = OwnerExitTrustEvaluator.Evaluate(running, new EvbedexOperationalState { ActiveMissionId = "m1" });
         var released = OwnerExitTrustEvaluator.Evaluate(complete, new EvbedexOperationalState { ProvisioningCheckpoint = ProvisioningCheckpoint.MissionComplete });
 
         Assert.False(held.CanLeave);
         Assert.Contains("PR-1200", held.Reason);
+        Assert.False(pausing.CanLeave);
         Assert.True(released.CanLeave);
     }
 
