@@ -692,6 +692,7 @@ public partial class MainWindow : Window
         await Task.Delay(900);
 
         var fadeOut = new DoubleAnimation(1d, 0d, TimeSpan.FromMilliseconds(360));
+        var faded = new TaskCompletionSource();
         fadeOut.Completed += (_, _) =>
         {
             EvbedexStartupView.Visibility = Visibility.Collapsed;
@@ -702,9 +703,12 @@ public partial class MainWindow : Window
             {
                 _missionStopwatch.Start();
             }
+            faded.SetResult();
         };
         EvbedexStartupView.BeginAnimation(UIElement.OpacityProperty, fadeOut);
         _startupSequenceCompleted = true;
+        // The startup resume routes the workspace only once the startup view has faded out.
+        await faded.Task;
         return true;
     }
 
