@@ -134,5 +134,9 @@ public sealed class HardwareTelemetryTests
         Assert.Contains("LATEST EVENT ........... IDENTITY_LOST", WindowIdentityEngine.BuildLiveDiagnosticReport());
         Assert.Contains("WINDOW_ACQUIRED", WindowIdentityEngine.BuildSystoryDiagnosticReport());
         Assert.Contains("IDENTITY_LOST          VERIFIED=NO", WindowIdentityEngine.BuildIssueReport());
+
+        // A row appended later (another writer, the corridor) is picked up by the running reader.
+        File.AppendAllLines(Path.Combine(RuntimePaths.EvidenceWie, "window-identity.jsonl"), [JsonSerializer.Serialize(Observation("SETUP_WINDOW_ACQUIRED", true))]);
+        Assert.Contains("LATEST EVENT ........... SETUP_WINDOW_ACQUIRED", WindowIdentityEngine.BuildLiveDiagnosticReport());
     }
 }
