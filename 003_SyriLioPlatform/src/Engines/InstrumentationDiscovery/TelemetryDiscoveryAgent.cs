@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 
 namespace SyriLio.Platform.Engines.InstrumentationDiscovery;
 
@@ -270,8 +271,8 @@ public sealed class TelemetryDiscoveryAgent
                 return new PowerShellProbeResult(false, string.Empty, "PowerShell did not start.");
             }
 
-            string output = process.StandardOutput.ReadToEnd();
-            string error = process.StandardError.ReadToEnd();
+            Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
+            Task<string> errorTask = process.StandardError.ReadToEndAsync();
 
             if (!process.WaitForExit((int)PowerShellTimeout.TotalMilliseconds))
             {
@@ -284,8 +285,11 @@ public sealed class TelemetryDiscoveryAgent
                     // Best effort only.
                 }
 
-                return new PowerShellProbeResult(false, output, "Provider scan timed out.");
+                return new PowerShellProbeResult(false, outputTask.IsCompleted ? outputTask.Result : string.Empty, "Provider scan timed out.");
             }
+
+            string output = outputTask.Result;
+            string error = errorTask.Result;
 
             if (process.ExitCode != 0)
             {
