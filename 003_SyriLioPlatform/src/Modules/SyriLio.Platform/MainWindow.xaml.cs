@@ -483,7 +483,7 @@ namespace SyriLio.Platform
             MissionColumn.MinWidth = workspaceOnly ? 0 : 220;
             MissionColumn.Width = workspaceOnly
                 ? new GridLength(0, GridUnitType.Pixel)
-                : new GridLength(telemetryCollapsed ? HudHistoryLength : 18, GridUnitType.Star);
+                : new GridLength(telemetryCollapsed ? 24 : 18, GridUnitType.Star);
 
             WorkspaceColumn.MinWidth = workspaceOnly ? 0 : 480;
             WorkspaceColumn.Width = workspaceOnly
