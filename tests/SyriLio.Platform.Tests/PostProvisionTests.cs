@@ -86,6 +86,34 @@ public sealed class PostProvisionTests
     }
 
     [Fact]
+    public async Task AStepParkedByAnOwnerPauseWakesWhenTheSystemResumesItsExactSuccessor()
+    {
+        var (_, engine) = await TestContinuity.RunningMissionAsync();
+        var stepId = "PR-0100";
+        while (stepId != "PR-9110")
+        {
+            var step = new EvbedexMissionStepIdentity(stepId, stepId, "PROVISIONING", ProvisioningRoute.PathAStandard.ToString());
+            await engine.ExecuteStepAsync(step, _ => Task.FromResult(EvbedexMissionStepResult.Completed(stepId + " verified.")));
+            stepId = ProvisioningSuccessorAdmissionGate.GetRegisteredSuccessors(stepId).First();
+        }
+
+        // The owner pauses while PR-9110 runs: it finishes and its caller waits before PR-9120.
+        var parked = engine.ExecuteStepAsync(PostProvisionMissionCatalog.ResolveStep("PR-9110"), async _ =>
+        {
+            await engine.RequestPauseAsync();
+            return EvbedexMissionStepResult.Completed("PR-9110 verified.");
+        });
+        while (engine.Snapshot.Status != EvbedexMissionStatus.Paused)
+            await Task.Delay(10);
+        Assert.False(parked.IsCompleted);
+
+        await engine.ResumeSystemExactSuccessorAsync(PostProvisionMissionCatalog.ResolveStep("PR-9120"), "Live truth verified.");
+
+        await parked.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal("PR-9120", engine.Snapshot.CurrentStepId);
+    }
+
+    [Fact]
     public void DevicesWithoutASecuredPackageNeedAttentionAndAreNotInstalled()
     {
         var wifi = new PostProvisionDriverDevice(@"PCI\VEN_8086&DEV_A0F0\3&1", "Wi-Fi 6 AX201", [@"PCI\VEN_8086&DEV_A0F0&SUBSYS_00748086"], 28);

@@ -783,6 +783,7 @@ public sealed class EvbedexMissionEngine
 
             Snapshot.PauseRequested = false;
             Snapshot.Status = EvbedexMissionStatus.Running;
+            _resumeSignal?.TrySetResult(true);
             _resumeSignal = null;
 
             var admission = _provisioningSuccessorGate.AdjudicateAndActivate(
@@ -913,6 +914,8 @@ public sealed class EvbedexMissionEngine
                 () => StartStepUnsafe(exactSuccessor));
             if (!admission.MayActivate)
                 throw new InvalidOperationException($"Graph-migration successor reconciliation could not admit {exactSuccessor.StepId}. {admission.Reason}");
+            _resumeSignal?.TrySetResult(true);
+            _resumeSignal = null;
 
             await PersistTransitionAsync(
                 EvbedexStepStatus.Running,
