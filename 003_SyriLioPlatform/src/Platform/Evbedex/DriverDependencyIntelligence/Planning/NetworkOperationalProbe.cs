@@ -17,7 +17,9 @@ internal static class NetworkOperationalProbe
     {
         NetworkInterface? nic =
             NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(n => Matches(n, adapter));
+                .Where(n => Matches(n, adapter))
+                .OrderByDescending(n => ExactMatch(n, adapter))
+                .FirstOrDefault();
 
         if (nic is null)
         {
@@ -106,6 +108,15 @@ internal static class NetworkOperationalProbe
         NetworkInterface nic,
         NetworkDriverIdentity adapter)
     {
+        return ExactMatch(nic, adapter) ||
+               TextMatch(nic.Description, adapter.DeviceName) ||
+               TextMatch(nic.Name, adapter.DeviceName);
+    }
+
+    private static bool ExactMatch(
+        NetworkInterface nic,
+        NetworkDriverIdentity adapter)
+    {
         if (!string.IsNullOrWhiteSpace(adapter.InterfaceId) &&
             string.Equals(
                 Normalize(nic.Id),
@@ -120,8 +131,7 @@ internal static class NetworkOperationalProbe
                 StringComparison.OrdinalIgnoreCase))
             return true;
 
-        return TextMatch(nic.Description, adapter.DeviceName) ||
-               TextMatch(nic.Name, adapter.DeviceName);
+        return false;
     }
 
     private static bool Ping(IPAddress address)
