@@ -68,6 +68,11 @@ public sealed class GenesisMissionLedgerStore
         WriteIndented = true,
         PropertyNameCaseInsensitive = true
     };
+    private readonly JsonSerializerOptions _ledgerJson = new()
+    {
+        WriteIndented = false,
+        PropertyNameCaseInsensitive = true
+    };
 
     public string SnapshotPath => Path.Combine(RuntimePaths.Session, SnapshotFileName);
 
@@ -137,7 +142,7 @@ public sealed class GenesisMissionLedgerStore
 
             if (appendEntry is not null)
             {
-                var line = JsonSerializer.Serialize(appendEntry, _json) + Environment.NewLine;
+                var line = JsonSerializer.Serialize(appendEntry, _ledgerJson) + Environment.NewLine;
 
                 await File.AppendAllTextAsync(
                     LedgerPath,
