@@ -54,7 +54,7 @@ internal static class AuthenticodeVerifier
         return true;
     }
 
-    private static uint VerifyEmbeddedSignature(string filePath)
+    internal static uint VerifyEmbeddedSignature(string filePath)
     {
         var fileInfo = new WinTrustFileInfo
         {

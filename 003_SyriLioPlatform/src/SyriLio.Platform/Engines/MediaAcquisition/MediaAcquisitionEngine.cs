@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using SyriLio.Platform.EventArchitecture.Events;
 using SyriLio.Platform.Runtime;
+using SyriLio.UpdateHost;
 
 namespace SyriLio.Platform.Engines.MediaAcquisition;
 
@@ -169,6 +170,10 @@ public sealed class MediaAcquisitionEngine
         {
             using var cert = X509Certificate.CreateFromSignedFile(path);
             var subject = cert.Subject ?? string.Empty;
+
+            if (AuthenticodeVerifier.VerifyEmbeddedSignature(path) != 0)
+                throw new InvalidOperationException(
+                    "The signature of the downloaded tool does not match its contents: " + subject);
 
             using var signer = new X509Certificate2(cert);
             using var chain = new X509Chain();
