@@ -183,7 +183,8 @@ public sealed class FullTuneUpEngine
     }
     private static bool IsSystemDriveSsd()
     {
-        string output = RunPowerShell("Get-PhysicalDisk | Select-Object -ExpandProperty MediaType");
+        string letter = (Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\").Substring(0, 1);
+        string output = RunPowerShell("Get-PhysicalDisk | Where-Object { $_.DeviceId -eq (Get-Partition -DriveLetter " + letter + ").DiskNumber } | Select-Object -ExpandProperty MediaType");
         return output.Contains("SSD", StringComparison.OrdinalIgnoreCase) || output.Contains("SCM", StringComparison.OrdinalIgnoreCase);
     }
     private static string RunPowerShell(string command)
@@ -227,7 +228,7 @@ public sealed class FullTuneUpEngine
     [DllImport("Shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHEmptyRecycleBin(IntPtr hwnd, string? root, uint flags);
     private sealed record StepResult(bool Success, string Message, double RecoveredMb);
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [StructLayout(LayoutKind.Sequential)]
     private struct ShQueryRbInfo
     {
         public int cbSize;
