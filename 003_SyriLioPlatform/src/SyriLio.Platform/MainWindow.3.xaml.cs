@@ -491,6 +491,7 @@ public partial class MainWindow : Window
 
         if (Interlocked.Exchange(ref _powerTransitionBusy, 1) != 0)
         {
+            _lastObservedAcConnected = previousAcConnected;
             return;
         }
 
