@@ -70,7 +70,7 @@ namespace SyriLio.Platform
             {
                 if (resumeDecision.RecoverExistingCurrentOwner)
                 {
-                    // WP-07 D1 same-owner process-custody recovery: the interrupted canonical
+                    // Same-owner process-custody recovery: the interrupted canonical
                     // successor remains Current. Prove its most recent legal tree was still pre-
                     // disruption, then re-enter that owner once. Never replay accepted predecessors
                     // and never create a second successor authority record.

@@ -8,7 +8,7 @@ using SyriLio.Platform.EventArchitecture.Events;
 namespace SyriLio.Platform.Runtime;
 
 /// <summary>
-/// Executes the WP-03/B3 canonical cutover. This is deliberately small and
+/// Executes the canonical topology cutover. This is deliberately small and
 /// fail-closed: it does not scan for new data and select by timestamp.
 /// </summary>
 public static class CanonicalTopologyCutoverCoordinator

@@ -30,7 +30,7 @@ public sealed record ProvisioningFinalInstallResumeDecision(
 
 /// <summary>
 /// Strict owner-directed resume policy for Provisioning after PR-2400 acceptance.
-/// Accepting PR-2400 paused for administrator-presence prompting; WP-07 replaces
+/// Accepting PR-2400 paused for administrator-presence prompting; the final-install resume replaces
 /// that generic pause with one bounded same-boot autonomous install owner.
 /// </summary>
 public static class ProvisioningFinalInstallResumePolicy
@@ -49,7 +49,7 @@ public static class ProvisioningFinalInstallResumePolicy
 
     /// <summary>
     /// True only for a completed pre-cutoff road-end that no longer owns execution and
-    /// still presents the exact accepted predecessor ledger consumed by WP-07.
+    /// still presents the exact accepted predecessor ledger consumed by the final-install resume.
     /// Callers must pair this quick witness with a full successful Sentry validation
     /// before reconciling a legacy pause into PR-2500.
     /// </summary>
@@ -86,7 +86,7 @@ public static class ProvisioningFinalInstallResumePolicy
                 $"OperationalState='{state.ActiveMissionId ?? "<none>"}'.");
         }
 
-        // WP-09 narrowly supplements the WP-07 road-end authority contract with the
+        // This narrowly supplements the road-end authority contract with the
         // exact current-boundary recovery predicate. An owner interrupted while running
         // PR-2500 is not stepwise-resumable, but remains the only same-owner interval when
         // its in-memory ownership and its evidence-qualified pre-disruption oracle survived.

@@ -6,7 +6,7 @@ namespace SyriLio.Platform.EventArchitecture.Events
     /// <summary>
     /// Governed authored identity for the stable, finite engine set.
     /// Source Schematica and Schemata remain the canonical architecture artifacts;
-    /// this catalog compiles the already-approved S0002 D3 identity answer into bounded C#
+    /// this catalog compiles the already-approved D3 identity answer into bounded C#
     /// until the source-side warehouse artifact can be authored and bound directly.
     /// </summary>
     public static class EngineeringIdentityCatalog
