@@ -95,7 +95,7 @@ public sealed class MediaAcquisitionEngine
 
                     if (totalBytes > 0)
                     {
-                        var percent = (double)downloadedBytes * 100d / totalBytes;
+                        var percent = downloadedBytes * 100d / totalBytes;
                         progress?.Report(percent);
 
                         var bucket = (int)(percent / 10d);
