@@ -372,6 +372,18 @@ public partial class MainWindow
             return;
         }
 
+        var confirmation = MessageBox.Show(
+            "This will archive the current EVBEDEX provisioning mission and return Provisioning Manager to a virgin Windows 10 → Windows 11 test state.\n\nLicensing, owner settings, ISO media, Driver Vault, reports, archives, recovery resources, and restore points will remain intact.\n\nContinue?",
+            "EVBEDEX Mission Reset",
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Warning,
+            MessageBoxResult.No);
+
+        if (confirmation != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
         if (_provisioningPassRunning)
         {
             if (App.MissionEngine.Snapshot.Status != Engines.Mission.EvbedexMissionStatus.Paused)
@@ -404,18 +416,6 @@ public partial class MainWindow
                 ReturnFromProvisioningResetButton.IsEnabled = true;
                 return;
             }
-        }
-
-        var confirmation = MessageBox.Show(
-            "This will archive the current EVBEDEX provisioning mission and return Provisioning Manager to a virgin Windows 10 → Windows 11 test state.\n\nLicensing, owner settings, ISO media, Driver Vault, reports, archives, recovery resources, and restore points will remain intact.\n\nContinue?",
-            "EVBEDEX Mission Reset",
-            MessageBoxButton.YesNo,
-            MessageBoxImage.Warning,
-            MessageBoxResult.No);
-
-        if (confirmation != MessageBoxResult.Yes)
-        {
-            return;
         }
 
         ResetProvisioningMissionButton.IsEnabled = false;
