@@ -62,6 +62,13 @@ internal static class NetworkOperationalProbe
         bool hasGateway =
             gateway is not null;
 
+        var localAddress =
+            ip?.UnicastAddresses
+                .Select(a => a.Address)
+                .Where(a => !IPAddress.IsLoopback(a) && !a.IsIPv6LinkLocal)
+                .OrderBy(a => a.AddressFamily != AddressFamily.InterNetwork)
+                .FirstOrDefault();
+
         bool gatewayReachable =
             linkUp &&
             gateway is not null &&
@@ -76,7 +83,8 @@ internal static class NetworkOperationalProbe
             linkUp &&
             hasIp &&
             hasGateway &&
-            TestInternet();
+            localAddress is not null &&
+            TestInternet(localAddress);
 
         bool candidate =
             linkUp &&
@@ -162,11 +170,11 @@ internal static class NetworkOperationalProbe
         }
     }
 
-    private static bool TestInternet()
+    private static bool TestInternet(IPAddress localAddress)
     {
         try
         {
-            using var client = new TcpClient();
+            using var client = new TcpClient(new IPEndPoint(localAddress, 0));
 
             return
                 client.ConnectAsync(
