@@ -33,7 +33,7 @@ public static class NetworkDiagnosticsEngine
     private static readonly object Gate = new();
     private static readonly List<NetworkDiagnosticObservation> History = [];
     private static readonly string EvidencePath = Path.Combine(RuntimePaths.SensoryOperational, "EvbedexNetworkDiagnostics.jsonl");
-    private static readonly TimeSpan DiagnosticTimeout = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan DiagnosticTimeout = TimeSpan.FromSeconds(15);
 
     public static bool HasDiagnosticIssues
     {
@@ -73,7 +73,8 @@ $external = $false
 if ($includeExternal -and $hasIp -and $hasGateway) {{
     try {{ $dns = [bool](Resolve-DnsName 'reachability-check.example' -Type A -ErrorAction Stop | Select-Object -First 1) }} catch {{}}
     if ($dns) {{
-        try {{ $external = Test-NetConnection -ComputerName 'reachability-check.example' -Port 443 -InformationLevel Quiet -WarningAction SilentlyContinue }} catch {{}}
+        $tcp = New-Object System.Net.Sockets.TcpClient
+        try {{ $external = $tcp.ConnectAsync('reachability-check.example', 443).Wait(2000) -and $tcp.Connected }} catch {{}} finally {{ $tcp.Dispose() }}
     }}
 }}
 [pscustomobject]@{{
